@@ -1,0 +1,19 @@
+using System;
+using Server.Services;
+
+namespace Server.Services.Replication
+{
+    public class GeneratedUpdateExt
+    {
+        private readonly byte[] data;
+        private readonly string guid;
+        public GeneratedUpdateExt(byte[] data, string generatedUpdate)
+        {
+            this.data = data;
+            this.guid = generatedUpdate;
+        }
+
+        public byte[] Data { get { return data; } }
+        public string Guid { get { return guid; } }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using Contracts;
+using DB.Objects;
+
+namespace Server.Authorization
+{
+    public class Session
+    {
+        public DtoUser User { get; private set; }
+        public DateTime LastActivityTime { get; set; }
+
+        public DateTime StartSessionTime
+        {
+            get; 
+            set;
+        }
+
+        public DateTime Now
+        {
+            get { return DateTime.Now + TimeDiff; }
+            set { TimeDiff = value - DateTime.Now; }
+        }
+
+        public Ou Ou { get; set; } //OU, which owns the given IS
+        public MuoPassport Muo { get; set; } //MUO, which owns the given OU
+
+        public StudyYear StudyYear { get; set; }
+        public Session(DtoUser user)
+        {
+            User = user;
+            StartSessionTime = DateTime.Now;
+        }
+
+        public TimeSpan TimeDiff { get; private set; }
+
+        public void ResetNow()
+        {
+            TimeDiff = new TimeSpan(00); //Ставим его всегда в ноль
+        }
+    }
+}
