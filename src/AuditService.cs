@@ -46,6 +46,7 @@ namespace Server.Services
                     objectCode = @"CENTER";
                     break;
                 case ApplicationServerType.School:
+                case ApplicationServerType.GroupServer:
                     objectCode = OuService.GetCurrent().IxmenexCode;
                     break;
                 case ApplicationServerType.Region:

@@ -2,7 +2,6 @@ using System;
 using Contracts;
 using Contracts.DTO;
 using Contracts.Services;
-using Contracts.Wires;
 using DB.Dao.Interfaces;
 using DB.Objects;
 using Server.Authorization;

@@ -323,19 +323,4 @@ namespace Server.Services
         private readonly T2ReportGenerator t2ReportGenerator = new T2ReportGenerator();
         private readonly StudentTabelReportGenerator studentTabelReportGenerator = new StudentTabelReportGenerator();
     }
-
-    internal class ReportServiceHelper
-    {
-        #region Статические поля
-
-        internal static IDictionary<Privilege, ReportType[]> reportPrivileges;
-
-        internal static readonly IDictionary<ReportType, ReportGenerator> gosGenerators;
-
-        internal static readonly IDictionary<ReportType, Report2009Generator> gosGenerators2009;
-
-        internal static readonly IDictionary<ReportType, ReportGenerator> otherGenerators;
-
-        #endregion
-    }
 }

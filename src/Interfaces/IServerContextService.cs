@@ -1,6 +1,5 @@
 using Contracts.Services;
 using DB.Objects;
-using DB.Objects.Orders;
 
 namespace Server.Services.Interfaces {
     /// <summary>

@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using Contracts;
-using Contracts.Logging;
 
 namespace Server.Authorization {
     /// <summary>

@@ -56,6 +56,7 @@ namespace Server.Authorization
       SessionManager.CloseSession();
     }
 
+    [Transaction]
     public bool WebLogin(string username, string password)
     {
       var webUser = WebUserDao.Get(username);

@@ -6,7 +6,6 @@ using Contracts.Attributes;
 using Contracts.Exceptions;
 using DB.Dao;
 using DB.Dao.Interfaces;
-using Spring.Aspects.Exceptions;
 using Spring.Expressions;
 
 namespace Server.Authorization

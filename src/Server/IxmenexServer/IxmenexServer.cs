@@ -26,7 +26,6 @@ using Spring.Context;
 using Spring.Context.Support;
 using Spring.Data.Common;
 using Spring.Data.NHibernate;
-using Spring.Objects.Factory.Xml;
 using Spring.Transaction;
 using NHibernate;
 
@@ -87,6 +86,7 @@ namespace Server.IxmenexServer
                         serviceName = "Центр";
                         break;
                     case ApplicationServerType.OU:
+                    case ApplicationServerType.GroupServer:
                         var svc = (IOuService)context.GetObject("OuService");
                         svc.OnStart();
                         serviceName = svc.GetOwner().ShortName;
@@ -193,7 +193,7 @@ namespace Server.IxmenexServer
         private static void unhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             IApplicationContext context = ContextRegistry.GetContext();
-            var auditService = (IAuditService)context.GetObject("AuditDao");
+            var auditService = (IAuditService)context.GetObject("AuditService");
             auditService.Save(AuditEventType.WarnOtherError, e.ExceptionObject.ToString());
             log.Fatal(e.ExceptionObject.ToString());
         }

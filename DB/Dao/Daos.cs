@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Contracts;
+using Contracts.DTO;
+using Contracts.DTO.Dictionaries;
+using Contracts.DTO.Reports;
+using DB.Dao.Interfaces;
+using DB.Objects;
+using NHibernate.Linq;
+
+namespace DB.Dao
+{
+    public class ApplicationServerDao : BaseDao<ApplicationServer>, IApplicationServerDao
+    {
+        public ApplicationServer GetDbOwner()
+        {
+            return Do(s => s.Query<ApplicationServer>().Single(a => a.IsDbOwner));
+        }
+
+        public long GetDbOwnerId()
+        {
+            return GetDbOwner().Id;
+        }
+
+        public string GetDbOwnerCode()
+        {
+            return GetDbOwner().Code;
+        }
+
+        public long GetByIxmenexCode(string code)
+        {
+            return Do(s => s.Query<ApplicationServer>().Where(a => a.Code == code).Select(a => a.Id).FirstOrDefault());
+        }
+
+        public IList<Ou> GetChildOus(long appServerId)
+        {
+            return Do(s => s.Query<Ou>().Where(o => o.ApplicationServer.Parent.Id == appServerId).ToList());
+        }
+    }
+
+    public class UserDao : BaseDao<User>, IUserDao
+    {
+        public User Get(string name, string passwordHash, ApplicationServer appServer)
+        {
+            return Do(s => s.Query<User>().FirstOrDefault(u => u.Name == name && u.PasswordHash == passwordHash
+                                                               && u.ApplicationServer == appServer));
+        }
+    }
+
+    public class WebUserDao : BaseDao<WebUser>, IWebUserDao
+    {
+        public WebUser Get(string name)
+        {
+            return Do(s => s.Query<WebUser>().FirstOrDefault(u => u.Name == name));
+        }
+    }
+
+    public class PrivilegeDescriptionDao : IPrivilegeDescriptionDao
+    {
+        public IDictionaryDao DictionaryDao { private get; set; }
+
+        public IList<string> GetAll(Privilege[] privileges)
+        {
+            var texts = DictionaryDao.GetAll<Privilege, DtoEnumItem<Privilege>>();
+            return privileges.Select(p => texts.Where(t => t.Key == p).Select(t => t.Text).FirstOrDefault() ?? p.ToString()).ToList();
+        }
+    }
+
+    public class StudyYearDao : BaseDao<StudyYear>, IStudyYearDao
+    {
+        public StudyYear GetYearForNumber(int yearNumber)
+        {
+            return Do(s => s.Query<StudyYear>().FirstOrDefault(y => y.YearNumber == yearNumber));
+        }
+
+        public StudyYear GetLastExistingYear()
+        {
+            return Do(s => s.Query<StudyYear>().OrderByDescending(y => y.YearNumber).FirstOrDefault());
+        }
+
+        public override IList<StudyYear> GetAll()
+        {
+            return Do(s => s.Query<StudyYear>().OrderBy(y => y.YearNumber).ToList());
+        }
+    }
+
+    public class OuDao : BaseDao<Ou>, IOuDao
+    {
+        public Ou Get(ApplicationServer schoolAppServer)
+        {
+            return Do(s => s.Query<Ou>().FirstOrDefault(o => o.ApplicationServer.Id == schoolAppServer.Id));
+        }
+
+        public IList<Ou> GetOuList(long appServerId, ReportType reportType, bool excludeNonstate)
+        {
+            return Do(s => s.Query<Ou>().Where(o => o.ApplicationServer.Id == appServerId
+                                                    || o.ApplicationServer.Parent.Id == appServerId).ToList());
+        }
+    }
+
+    public class MuoPassportDao : BaseDao<MuoPassport>, IMuoPassportDao
+    {
+        public MuoPassport GetByAppServerId(long appServerId)
+        {
+            return Do(s => s.Query<MuoPassport>().FirstOrDefault(m => m.ApplicationServer.Id == appServerId));
+        }
+    }
+
+    public class AuditDao : BaseDao<DtoAuditLog>, IAuditDao
+    {
+        private static readonly Common.Logging.ILog log = Common.Logging.LogManager.GetLogger(typeof(AuditDao));
+
+        public void Init()
+        {
+            log.Info(string.Format("Журнал аудита: {0} записей", Do(s => s.Query<DtoAuditLog>().Count())));
+        }
+
+        public void Save(AuditEventType eventType, string serverCode, string objectCode, DateTime saveTime,
+                         DateTime eventTime, string user, string message)
+        {
+            Save(new DtoAuditLog
+                     {
+                         EventType = eventType, ServerCode = serverCode, ObjectCode = objectCode, SaveTime = saveTime,
+                         EventTime = eventTime, UserName = user, Message = message
+                     });
+        }
+
+        public IList<DtoAuditLog> GetLog()
+        {
+            return GetLog(new DtoAuditFilter());
+        }
+
+        public IList<DtoAuditLog> GetLog(DtoAuditFilter filter)
+        {
+            return Do(s =>
+                          {
+                              var query = s.Query<DtoAuditLog>();
+                              if (filter.From.HasValue)
+                                  query = query.Where(a => a.SaveTime >= filter.From.Value);
+                              if (filter.To.HasValue)
+                                  query = query.Where(a => a.SaveTime <= filter.To.Value);
+                              if (filter.EventType.HasValue)
+                                  query = query.Where(a => a.EventType == filter.EventType.Value);
+                              if (!string.IsNullOrEmpty(filter.UserName))
+                                  query = query.Where(a => a.UserName == filter.UserName);
+                              return query.OrderBy(a => a.Id).ToList();
+                          });
+        }
+
+        public void Clear(DateTime upTo)
+        {
+            Do(s => s.Query<DtoAuditLog>().Where(a => a.SaveTime <= upTo).Delete());
+        }
+    }
+
+    public class UpdateQueueItemDao : BaseDao<UpdateQueueItem>, IUpdateQueueItemDao
+    {
+        public IList<UpdateQueueItem> GetQueued()
+        {
+            return Do(s => s.Query<UpdateQueueItem>().Where(i => i.RecievedTime == null).OrderBy(i => i.EnqueueTime).ToList());
+        }
+    }
+
+    public class JobLogDao : BaseDao<JobLog>, IJobLogDao
+    {
+        public IList<JobLog> Get(DateTime? from, DateTime? to, int? count)
+        {
+            return Do(s =>
+                          {
+                              var query = s.Query<JobLog>();
+                              if (from.HasValue)
+                                  query = query.Where(j => j.Time >= from.Value);
+                              if (to.HasValue)
+                                  query = query.Where(j => j.Time <= to.Value);
+                              query = query.OrderByDescending(j => j.Time);
+                              return (count.HasValue ? query.Take(count.Value) : query).ToList();
+                          });
+        }
+    }
+
+    public class DictionaryDao : BaseDao<DictionaryItem>, IDictionaryDao
+    {
+        public IList<TEx> GetAll<TEnum, TEx>() where TEx : DtoEnumItem<TEnum>, new()
+        {
+            string typeName = typeof(TEnum).Name;
+            return Do(s => s.Query<DictionaryItem>().Where(d => d.TypeName == typeName).OrderBy(d => d.Value).ToList())
+                .Select(d => new TEx { Value = (ulong)d.Value, Text = d.Text, ShortText = d.ShortText })
+                .ToList();
+        }
+    }
+}

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using Contracts;
+using Contracts.DTO;
+using Contracts.DTO.Dictionaries;
+using Contracts.DTO.Reports;
+using DB.Objects;
+
+namespace DB.Dao.Interfaces
+{
+    public interface IDao<T>
+    {
+        T Get(long id);
+        IList<T> GetAll();
+        void Save(T entity);
+        T Merge(T entity);
+        void Delete(T entity);
+        IDisposable InitializeDbContext(bool open = true);
+    }
+
+    public interface IApplicationServerDao : IDao<ApplicationServer>
+    {
+        ApplicationServer GetDbOwner();
+        long GetDbOwnerId();
+        string GetDbOwnerCode();
+        /// <summary>Id сервера с кодом; 0, если такого нет.</summary>
+        long GetByIxmenexCode(string code);
+        /// <summary>ОУ школьных серверов, подчинённых серверу.</summary>
+        IList<Ou> GetChildOus(long appServerId);
+    }
+
+    public interface IUserDao : IDao<User>
+    {
+        /// <summary>Пользователь сервера с этим именем и хешем пароля; null, если нет.</summary>
+        User Get(string name, string passwordHash, ApplicationServer appServer);
+    }
+
+    public interface IWebUserDao : IDao<WebUser>
+    {
+        WebUser Get(string name);
+    }
+
+    public interface IPrivilegeDescriptionDao
+    {
+        /// <summary>Описания привилегий (из справочника "Privilege"; без записи - имя привилегии).</summary>
+        IList<string> GetAll(Privilege[] privileges);
+    }
+
+    public interface IStudyYearDao : IDao<StudyYear>
+    {
+        StudyYear GetYearForNumber(int yearNumber);
+        StudyYear GetLastExistingYear();
+    }
+
+    public interface IOuDao : IDao<Ou>
+    {
+        Ou Get(ApplicationServer schoolAppServer);
+        /// <summary>ОУ для отчёта: школы, подчинённые серверу appServerId (или сам его ОУ).</summary>
+        IList<Ou> GetOuList(long appServerId, ReportType reportType, bool excludeNonstate);
+    }
+
+    public interface IMuoPassportDao : IDao<MuoPassport>
+    {
+        MuoPassport GetByAppServerId(long appServerId);
+    }
+
+    public interface IAuditDao
+    {
+        /// <summary>Проверяет доступность журнала аудита.</summary>
+        void Init();
+        void Save(AuditEventType eventType, string serverCode, string objectCode, DateTime saveTime,
+                  DateTime eventTime, string user, string message);
+        IList<DtoAuditLog> GetLog();
+        IList<DtoAuditLog> GetLog(DtoAuditFilter filter);
+        /// <summary>Удаляет записи, сделанные не позже upTo.</summary>
+        void Clear(DateTime upTo);
+    }
+
+    public interface IUpdateQueueItemDao : IDao<UpdateQueueItem>
+    {
+        IList<UpdateQueueItem> GetQueued();
+    }
+
+    public interface IJobLogDao : IDao<JobLog>
+    {
+        IList<JobLog> Get(DateTime? from, DateTime? to, int? count);
+    }
+
+    public interface IDictionaryDao
+    {
+        /// <summary>Элементы справочника перечисления TEnum.</summary>
+        IList<TEx> GetAll<TEnum, TEx>() where TEx : DtoEnumItem<TEnum>, new();
+    }
+}

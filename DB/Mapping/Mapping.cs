@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Contracts;
+using Contracts.DTO;
+using Contracts.DTO.Components;
+using DB.Objects;
+using NHibernate;
+using NHibernate.Cfg;
+using NHibernate.Dialect;
+using NHibernate.Driver;
+using NHibernate.Mapping.ByCode;
+using Spring.Data.Common;
+using Spring.Objects.Factory;
+
+namespace DB.Mapping
+{
+    /// <summary>
+    /// Отображение сущностей на таблицы, по соглашению: таблица и колонка - имя класса или свойства
+    /// в виде UPPER_SNAKE_CASE (ApplicationServer - APPLICATION_SERVER), ссылка - ИМЯ_ID, id из
+    /// генератора HIBERNATE_SEQUENCE; иерархия - одна таблица с колонкой CLASS.
+    /// </summary>
+    public static class NHibernateMapping
+    {
+        private static readonly Type[] entities =
+            {
+                typeof(ApplicationServer), typeof(CentralAppServer), typeof(RegionAppServer), typeof(SchoolAppServer),
+                typeof(Ou), typeof(MuoPassport), typeof(StudyYear), typeof(Worker), typeof(Role), typeof(User),
+                typeof(WebUser), typeof(DictionaryItem), typeof(ReportJob), typeof(CalculatedReport),
+                typeof(DtoAuditLog), typeof(UpdateQueueItem), typeof(JobLog)
+            };
+
+        private static readonly Type[] components = { typeof(Period) };
+
+        public static string Name(string name)
+        {
+            return "`" + Regex.Replace(name, "(?<=[a-z0-9])(?=[A-Z])", "_").ToUpperInvariant() + "`";
+        }
+
+        public static Configuration Configure(string connectionString)
+        {
+            var cfg = new Configuration();
+            cfg.DataBaseIntegration(db =>
+                                        {
+                                            db.ConnectionString = connectionString;
+                                            db.Dialect<FirebirdDialect>();
+                                            db.Driver<FirebirdClientDriver>();
+                                            db.KeywordsAutoImport = Hbm2DDLKeyWords.None;
+                                        });
+            cfg.SetProperty(NHibernate.Cfg.Environment.CurrentSessionContextClass, "thread_static");
+            cfg.AddMapping(CreateMapper().CompileMappingFor(entities));
+            return cfg;
+        }
+
+        private static ConventionModelMapper CreateMapper()
+        {
+            var mapper = new ConventionModelMapper();
+            mapper.IsEntity((t, declared) => entities.Contains(t));
+            mapper.IsRootEntity((t, declared) => entities.Contains(t) && !entities.Contains(t.BaseType));
+            mapper.IsComponent((t, declared) => components.Contains(t));
+            mapper.IsTablePerClassHierarchy((t, declared) => t == typeof(ApplicationServer) || t.BaseType == typeof(ApplicationServer));
+            mapper.IsPersistentProperty((m, declared) => declared || m is PropertyInfo && ((PropertyInfo)m).CanWrite
+                                                         && !(m.DeclaringType == typeof(UpdateQueueItem) && m.Name == "Data"));
+            mapper.BeforeMapClass += (insp, type, map) =>
+                                         {
+                                             map.Table(Name(type.Name));
+                                             map.Id(id =>
+                                                        {
+                                                            id.Column("ID");
+                                                            id.Generator(Generators.Sequence, g => g.Params(new { sequence = "HIBERNATE_SEQUENCE" }));
+                                                        });
+                                             if (type.Namespace.StartsWith("Contracts"))
+                                                 map.Lazy(false);
+                                             if (type == typeof(ApplicationServer))
+                                                 map.Discriminator(d => d.Column("CLASS"));
+                                         };
+            mapper.BeforeMapSubclass += (insp, type, map) => map.DiscriminatorValue(type.Name);
+            mapper.BeforeMapProperty += (insp, member, map) =>
+                                            {
+                                                map.Column(Name(member.ToColumnName()));
+                                                if (member.LocalMember.GetPropertyOrFieldType() == typeof(string))
+                                                    map.Length(4000);
+                                            };
+            mapper.BeforeMapManyToOne += (insp, member, map) => map.Column(Name(member.LocalMember.Name + "Id"));
+            mapper.BeforeMapBag += (insp, member, map) =>
+                                       {
+                                           map.Key(k => k.Column(Name(member.GetContainerEntity(insp).Name + "Id")));
+                                       };
+            mapper.Class<ApplicationServer>(c => c.Bag(a => a.Children, b => { b.Inverse(true); b.Key(k => k.Column(Name("ParentId"))); }, r => r.OneToMany()));
+            mapper.Class<Role>(c => c.Bag(r => r.Privileges, b => b.Table(Name("RolePrivilege")), r => r.Element(e => e.Column(Name("Privilege")))));
+            mapper.Class<User>(c =>
+                                   {
+                                       c.Table(Name("Users"));
+                                       c.Bag(u => u.Roles, b => b.Table(Name("UserRole")), r => r.ManyToMany(m => m.Column(Name("RoleId"))));
+                                   });
+            return mapper;
+        }
+    }
+
+    /// <summary>
+    /// Фабрика сессий NHibernate над базой поставщика DbProvider.
+    /// </summary>
+    public class SessionFactoryObject : IFactoryObject, IInitializingObject
+    {
+        private ISessionFactory sessionFactory;
+
+        public IDbProvider DbProvider { private get; set; }
+
+        public void AfterPropertiesSet()
+        {
+            sessionFactory = NHibernateMapping.Configure(DbProvider.ConnectionString).BuildSessionFactory();
+        }
+
+        public object GetObject()
+        {
+            return sessionFactory;
+        }
+    }
+}

@@ -1,0 +1,77 @@
+using System;
+using Contracts;
+using Contracts.DTO.Reports;
+using DB.Mapping;
+using DB.Utils;
+using Migrator.Framework;
+using NHibernate.Tool.hbm2ddl;
+
+namespace Migrations.db.migrations
+{
+    /// <summary>
+    /// Миграция базы сервера.
+    /// </summary>
+    public abstract class IXMENEXMigration : Migration
+    {
+        protected long NextId()
+        {
+            return Convert.ToInt64(Database.ExecuteScalar("select gen_id(HIBERNATE_SEQUENCE, 1) from RDB$DATABASE"));
+        }
+
+        /// <summary>Создаёт недостающие таблицы, колонки и генератор по отображению сущностей.</summary>
+        protected void UpdateSchema()
+        {
+            new SchemaUpdate(NHibernateMapping.Configure(Database.ConnectionString)).Execute(false, true);
+        }
+
+        protected void AddDictionaryItem<TEnum>(TEnum value, string text)
+        {
+            Database.Insert("DICTIONARY_ITEM", new[] { "ID", "TYPE_NAME", "\"VALUE\"", "TEXT", "SHORT_TEXT" },
+                            new object[] { NextId(), typeof(TEnum).Name, Convert.ToInt64(value), text, text });
+        }
+    }
+
+    /// <summary>
+    /// Новая база: схема, сервер-владелец (центр), первый администратор (admin / admin) и справочники.
+    /// </summary>
+    [Migration(1)]
+    public class InitialMigration : IXMENEXMigration
+    {
+        public override void Up()
+        {
+            UpdateSchema();
+
+            long serverId = NextId();
+            Database.Insert("APPLICATION_SERVER", new[] { "ID", "CLASS", "CODE", "NAME", "IS_DB_OWNER" },
+                            new object[] { serverId, "CentralAppServer", "CENTER", "Центр", 1 });
+            long roleId = NextId();
+            Database.Insert("\"ROLE\"", new[] { "ID", "NAME", "DESCRIPTION", "IS_DEFAULT" },
+                            new object[] { roleId, "Администратор", "Все привилегии сервера", 0 });
+            Database.Insert("ROLE_PRIVILEGE", new[] { "ROLE_ID", "PRIVILEGE" }, new object[] { roleId, (int)Privilege.SuperUser });
+            long userId = NextId();
+            Database.Insert("USERS", new[] { "ID", "NAME", "DESCRIPTION", "PASSWORD_HASH", "APPLICATION_SERVER_ID" },
+                            new object[] { userId, "admin", "Администратор", RoleManagerService.GetPasswordHash("admin"), serverId });
+            Database.Insert("USER_ROLE", new[] { "USER_ID", "ROLE_ID" }, new object[] { userId, roleId });
+
+            AddDictionaryItem(Privilege.SuperUser, "Суперпользователь");
+            AddDictionaryItem(Privilege.AdminSettings, "Администрирование");
+            AddDictionaryItem(Privilege.EventsLogExportAll, "Просмотр и выгрузка журнала событий");
+            AddDictionaryItem(Privilege.EventsLogClear, "Очистка журнала событий");
+
+            AddDictionaryItem(StatusType.CREATED, "Создано");
+            AddDictionaryItem(StatusType.ON_CALC, "Формируется");
+            AddDictionaryItem(StatusType.CALCULATED, "Сформировано");
+            AddDictionaryItem(StatusType.TERMINATED, "Прервано");
+
+            AddDictionaryItem(ReportType.Movemet, "Движение учащихся");
+            AddDictionaryItem(ReportType.SubjectTeacher, "Учителя-предметники");
+            AddDictionaryItem(ReportType.ClassRuk, "Классные руководители");
+            AddDictionaryItem(ReportType.StudentInClass, "Учащиеся в классах");
+            AddDictionaryItem(ReportType.ClassMaster, "Классы и классные руководители");
+            AddDictionaryItem(ReportType.StudyPeriodResult, "Итоги учебного периода");
+            AddDictionaryItem(ReportType.Ege, "ЕГЭ");
+            AddDictionaryItem(ReportType.OtherTest, "Другие испытания");
+            AddDictionaryItem(ReportType.Rik83, "РИК-83");
+        }
+    }
+}

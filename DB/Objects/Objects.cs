@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Contracts;
+using Contracts.DTO;
+using Contracts.DTO.Components;
+using Contracts.DTO.Reports;
+
+namespace DB.Objects
+{
+    /// <summary>
+    /// Сервер приложения: центральный, МУО или школьный. Владелец базы - сервер, для которого она выгружена.
+    /// </summary>
+    public class ApplicationServer
+    {
+        public virtual long Id { get; set; }
+        public virtual string Code { get; set; }
+        public virtual string Name { get; set; }
+        public virtual bool IsDbOwner { get; set; }
+        public virtual ApplicationServer Parent { get; set; }
+        public virtual IList<ApplicationServer> Children { get; set; }
+    }
+
+    public class CentralAppServer : ApplicationServer { }
+
+    public class RegionAppServer : ApplicationServer { }
+
+    public class SchoolAppServer : ApplicationServer
+    {
+        public virtual string GroupCode { get; set; }
+        public virtual bool IsGroupMaster { get; set; }
+    }
+
+    /// <summary>
+    /// Образовательное учреждение.
+    /// </summary>
+    public class Ou
+    {
+        public virtual long Id { get; set; }
+        public virtual string IxmenexCode { get; set; }
+        public virtual string OuName { get; set; }
+        public virtual string OuShortName { get; set; }
+        public virtual SchoolAppServer ApplicationServer { get; set; }
+    }
+
+    /// <summary>
+    /// Паспорт МУО.
+    /// </summary>
+    public class MuoPassport
+    {
+        public virtual long Id { get; set; }
+        public virtual string IxmenexCode { get; set; }
+        public virtual string MuoName { get; set; }
+        public virtual RegionAppServer ApplicationServer { get; set; }
+    }
+
+    public class StudyYear
+    {
+        public virtual long Id { get; set; }
+        public virtual int YearNumber { get; set; }
+        public virtual DateTime Begin { get; set; }
+        public virtual DateTime End { get; set; }
+
+        public virtual DtoStudyYear ToDto()
+        {
+            return new DtoStudyYear
+                       {
+                           Id = Id, YearNumber = YearNumber, Begin = Begin, End = End,
+                           Text = string.Format("{0}/{1}", YearNumber, YearNumber + 1)
+                       };
+        }
+    }
+
+    public class Worker
+    {
+        public virtual long Id { get; set; }
+        public virtual string ShortFio { get; set; }
+
+        public virtual DtoWorker ToDtoWorker()
+        {
+            return new DtoWorker { Id = Id, ShortFio = ShortFio };
+        }
+    }
+
+    public class Role
+    {
+        public virtual long Id { get; set; }
+        public virtual string Name { get; set; }
+        public virtual string Description { get; set; }
+        public virtual bool IsDefault { get; set; }
+        public virtual IList<Privilege> Privileges { get; set; }
+    }
+
+    /// <summary>
+    /// Пользователь сервера; пароль хранится как хеш (RoleManagerService.GetPasswordHash).
+    /// </summary>
+    public class User
+    {
+        public virtual long Id { get; set; }
+        public virtual string Name { get; set; }
+        public virtual string Description { get; set; }
+        public virtual string PasswordHash { get; set; }
+        public virtual IList<Role> Roles { get; set; }
+        public virtual Worker Worker { get; set; }
+        public virtual ApplicationServer ApplicationServer { get; set; }
+    }
+
+    /// <summary>
+    /// Пользователь портала, связанный с учётной записью оператора через её имя (UserGuid).
+    /// </summary>
+    public class WebUser
+    {
+        public virtual long Id { get; set; }
+        public virtual string Name { get; set; }
+        public virtual string UserGuid { get; set; }
+        public virtual bool IsBlocked { get; set; }
+    }
+
+    /// <summary>
+    /// Элемент справочника: подпись значения перечисления TypeName.
+    /// </summary>
+    public class DictionaryItem
+    {
+        public virtual long Id { get; set; }
+        public virtual string TypeName { get; set; }
+        public virtual long Value { get; set; }
+        public virtual string Text { get; set; }
+        public virtual string ShortText { get; set; }
+    }
+
+    /// <summary>
+    /// Задание на фоновое формирование отчёта.
+    /// </summary>
+    public class ReportJob
+    {
+        public virtual long Id { get; set; }
+        public virtual ReportType ReportType { get; set; }
+        public virtual StatusType StatusType { get; set; }
+        public virtual DateTime QueryDate { get; set; }
+        public virtual long AppServerId { get; set; }
+        public virtual long StudyYearId { get; set; }
+        public virtual Period WorkPeriod { get; set; }
+        public virtual string Remark { get; set; }
+        public virtual CalculatedReport CalculatedReport { get; set; }
+
+        public virtual void SetRemark(string remark)
+        {
+            Remark = remark != null && remark.Length > 4000 ? remark.Substring(0, 4000) : remark;
+        }
+    }
+
+    /// <summary>
+    /// Результат задания: отчёт, сериализованный в XML (UTF-8).
+    /// </summary>
+    public class CalculatedReport
+    {
+        public virtual long Id { get; set; }
+        public virtual string DtoReportTypeName { get; set; }
+        public virtual byte[] Report { get; set; }
+
+        public virtual void SetXml(string xml)
+        {
+            Report = Encoding.UTF8.GetBytes(xml);
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Remoting;
+using System.ServiceProcess;
+using Mono.Unix;
+using Mono.Unix.Native;
+
+namespace Server.IxmenexServer
+{
+    /// <summary>
+    /// Запуск сервера. Без аргументов - работа до остановки процесса (Ctrl+C, SIGTERM);
+    /// "extract КОД... [cycle]" - выгрузка МУО; "extractall [КОД...]" - выгрузка школ МУО;
+    /// "service" - запуск как служба (mono-service).
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
+            var server = new IxmenexServer();
+            string command = args.Length > 0 ? args[0].ToLowerInvariant() : "";
+            var codes = args.Skip(1).ToList();
+            switch (command)
+            {
+                case "":
+                    server.Start();
+                    UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
+                    server.Stop();
+                    return 0;
+                case "extract":
+                    bool cycle = codes.Count > 0 && codes[codes.Count - 1].ToLowerInvariant() == "cycle";
+                    server.Extract(cycle ? codes.Take(codes.Count - 1).ToList() : codes, cycle);
+                    return 0;
+                case "extractall":
+                    server.ExtractAllFromMuo(codes);
+                    return 0;
+                case "service":
+                    ServiceBase.Run(new IxmenexWindowsService(server));
+                    return 0;
+                default:
+                    Console.WriteLine("Usage: Server.exe [extract CODE... [cycle] | extractall [CODE...] | service]");
+                    return 1;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Служба, запускающая и останавливающая сервер.
+    /// </summary>
+    public class IxmenexWindowsService : ServiceBase
+    {
+        private readonly IxmenexServer server;
+
+        public IxmenexWindowsService(IxmenexServer server)
+        {
+            this.server = server;
+            ServiceName = "IxmenexServer";
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            server.Start();
+        }
+
+        protected override void OnStop()
+        {
+            server.Stop();
+        }
+    }
+}

@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using Contracts;
+using Contracts.DTO;
+using Contracts.DTO.Dictionaries;
+using Contracts.Exceptions;
+using Contracts.Services;
+using DB.Dao.Interfaces;
+using DB.Objects;
+using Xunit;
+
+namespace Server.Tests
+{
+    [Collection("server")]
+    public class FoundationTests
+    {
+        private readonly ServerFixture server;
+        private readonly ILogonService logon;
+        private readonly IContextService context;
+        private readonly IAuditService audit;
+
+        public FoundationTests(ServerFixture server)
+        {
+            this.server = server;
+            logon = server.Get<ILogonService>("LogonService");
+            context = server.Get<IContextService>("ContextService");
+            audit = server.Get<IAuditService>("AuditService");
+        }
+
+        [Fact]
+        public void LoginGivesTheAdministratorAllPrivilegesAndLogoutEndsTheSession()
+        {
+            Assert.Null(logon.Login("admin", "wrong"));
+            Assert.Null(context.CurrentUser);
+
+            DtoUser user = logon.Login("admin", "admin");
+
+            Assert.True(user.IsAdmin);
+            Assert.True(user.HasAnyPrivilege(Privilege.EventsLogClear));
+            Assert.Equal("admin", context.CurrentUser.Name);
+            logon.Logout();
+            Assert.Null(context.CurrentUser);
+        }
+
+        [Fact]
+        public void WebLoginGoesThroughTheLinkedOperatorAndRefusesABlockedWebUser()
+        {
+            var webUsers = server.Get<IWebUserDao>("WebUserDao");
+            webUsers.Save(new WebUser { Name = "web", UserGuid = "admin" });
+            webUsers.Save(new WebUser { Name = "blocked", UserGuid = "admin", IsBlocked = true });
+
+            Assert.True(logon.WebLogin("web", "admin"));
+            Assert.False(logon.WebLogin("web", "wrong"));
+            Assert.False(logon.WebLogin("blocked", "admin"));
+            Assert.False(logon.WebLogin("nobody", "admin"));
+        }
+
+        [Fact]
+        public void PrivilegedCallIsRefusedWithoutSessionAndAuditIsWrittenWithItsExpression()
+        {
+            Assert.Throws<InsufficientPrivilegeException>(() => audit.GetLog());
+
+            logon.Login("admin", "admin");
+            logon.Logout();
+
+            string auditLog = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "audit.log"));
+            Assert.Contains("'Name = admin'", auditLog);
+            Assert.Contains("недостаточно привелегий", auditLog);
+        }
+
+        [Fact]
+        public void ContextTellsTheUserAndTheCentralServer()
+        {
+            logon.Login("admin", "admin");
+
+            Assert.Equal("admin", context.CurrentUser.Name);
+            Assert.Equal(ApplicationServerType.Central, context.ServerType);
+            Assert.Equal("CENTER", context.AppServerCode);
+            Assert.Equal(server.Get<IApplicationServerDao>("ApplicationServerDao").GetByIxmenexCode("CENTER"), context.GetAppServerId());
+            Assert.Equal(TimeSpan.Zero, context.TimeDiff);
+            logon.Logout();
+        }
+
+        [Fact]
+        public void PingAnswers()
+        {
+            server.Get<IPingService>("PingService").Ping();
+        }
+
+        [Fact]
+        public void AuditRecordsLoginAndLogoutExportsAndClears()
+        {
+            logon.Login("admin", "admin");
+            logon.Logout();
+            logon.Login("admin", "admin");
+
+            var logouts = audit.GetLog(new DtoAuditFilter { EventType = AuditEventType.LogOut });
+            Assert.NotEmpty(logouts);
+            Assert.All(logouts, l => Assert.Equal("admin", l.UserName));
+            Assert.Contains(audit.GetLog(), l => l.EventType == AuditEventType.LogIn && l.ServerCode == "CENTER" && l.ObjectCode == "CENTER");
+
+            string file = Path.GetTempFileName();
+            long count = audit.ExportAll(file);
+            string[] lines = File.ReadAllLines(file, System.Text.Encoding.Default);
+            Assert.Equal(DtoAuditLog.ExportHeader, lines[0]);
+            Assert.Equal(count + 1, lines.Length);
+            Assert.Equal(logouts.Count, audit.ExportFiltered(file, new DtoAuditFilter { EventType = AuditEventType.LogOut }));
+
+            audit.ClearLog(DateTime.Today);
+            var left = audit.GetLog();
+            Assert.Equal(AuditEventType.LogClear, left.Single().EventType);
+            logon.Logout();
+        }
+
+        [Fact]
+        public void StudyYearsAreListedAndFoundByNumber()
+        {
+            var years = server.Get<IStudyYearDao>("StudyYearDao");
+            years.Save(new StudyYear { YearNumber = 2030, Begin = new DateTime(2030, 9, 1), End = new DateTime(2031, 8, 31) });
+            var service = server.Get<IStudyYearService>("StudyYearService");
+
+            Assert.Contains(service.GetAll(), y => y.YearNumber == 2030);
+            Assert.Equal(2030, service.GetYearForNumber(2030).YearNumber);
+            Assert.Null(service.GetYearForNumber(1990));
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using DB.Dao.Interfaces;
+using Spring.Context;
+using Spring.Context.Support;
+using Xunit;
+
+namespace Server.Tests
+{
+    /// <summary>
+    /// The server's objects in this process, on a new database (bin/data beside the test output):
+    /// migrated and wired as IxmenexServer.Start does (Start itself runs in StartTests, as a process).
+    /// </summary>
+    public class ServerFixture
+    {
+        public ServerFixture()
+        {
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            string dataDir = Path.GetFullPath(Path.Combine("..", "..", "data"));
+            if (Directory.Exists(dataDir))
+                Directory.Delete(dataDir, true);
+            IxmenexServer.IxmenexServer.GetMigrator().MigrateToLastVersion(0);
+            Context = ContextRegistry.GetContext();
+            Get<IAuditDao>("AuditDao").Init();
+        }
+
+        public IApplicationContext Context { get; private set; }
+
+        public T Get<T>(string name)
+        {
+            return (T)Context.GetObject(name);
+        }
+    }
+
+    [CollectionDefinition("server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+}
