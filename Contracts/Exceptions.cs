@@ -41,3 +41,29 @@ namespace Contracts.Exceptions
         protected UserNotLoggedInException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }
+
+namespace Contracts.Exceptions
+{
+    [Serializable]
+    public class ServerValidationException : IxmenexException
+    {
+        public ServerValidationException(string message) : base(message) { }
+        protected ServerValidationException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+    }
+
+    /// <summary>Объект удалён, пока его редактировали.</summary>
+    [Serializable]
+    public class ObjectDeletedException : IxmenexException
+    {
+        public ObjectDeletedException(string message) : base(message) { }
+        protected ObjectDeletedException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+    }
+
+    /// <summary>Объект изменён другим пользователем, пока его редактировали.</summary>
+    [Serializable]
+    public class ObjectVersionException : IxmenexException
+    {
+        public ObjectVersionException(string message) : base(message) { }
+        protected ObjectVersionException(SerializationInfo info, StreamingContext context) : base(info, context) { }
+    }
+}

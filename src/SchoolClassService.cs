@@ -21,6 +21,7 @@ using Iesi.Collections;
 using NHibernate;
 using Spring.Transaction.Interceptor;
 using Spring.Validation;
+using ObjectDeletedException = Contracts.Exceptions.ObjectDeletedException;
 
 #endregion
 

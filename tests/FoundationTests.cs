@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Contracts;
 using Contracts.DTO;
+using Contracts.DTO.Components;
 using Contracts.DTO.Dictionaries;
 using Contracts.Exceptions;
 using Contracts.Services;
@@ -117,7 +118,7 @@ namespace Server.Tests
         public void StudyYearsAreListedAndFoundByNumber()
         {
             var years = server.Get<IStudyYearDao>("StudyYearDao");
-            years.Save(new StudyYear { YearNumber = 2030, Begin = new DateTime(2030, 9, 1), End = new DateTime(2031, 8, 31) });
+            years.Save(new StudyYear { YearNumber = 2030, Period = new Period(new DateTime(2030, 9, 1), new DateTime(2031, 8, 31)) });
             var service = server.Get<IStudyYearService>("StudyYearService");
 
             Assert.Contains(service.GetAll(), y => y.YearNumber == 2030);

@@ -101,6 +101,8 @@ namespace Contracts.DTO.Dictionaries
 
 namespace Contracts.DTO.Components
 {
+    using System.Linq;
+
     /// <summary>
     /// Период; незаданный конец - период открыт.
     /// </summary>
@@ -115,8 +117,44 @@ namespace Contracts.DTO.Components
             EndDate = endDate;
         }
 
-        public DateTime BeginDate { get; set; }
+        public DateTime? BeginDate { get; set; }
         public DateTime? EndDate { get; set; }
+
+        /// <summary>Дата внутри периода, границы включительно; незаданная граница не ограничивает.</summary>
+        public bool Contains(DateTime date)
+        {
+            return (BeginDate == null || BeginDate <= date) && (EndDate == null || date <= EndDate);
+        }
+    }
+
+    /// <summary>
+    /// Фамилия, имя, отчество.
+    /// </summary>
+    [Serializable]
+    public class Fio
+    {
+        public string Family { get; set; }
+        public string Name { get; set; }
+        public string Surname { get; set; }
+
+        public string LongFio
+        {
+            get { return string.Join(" ", new[] { Family, Name, Surname }.Where(s => !string.IsNullOrEmpty(s)).ToArray()); }
+        }
+
+        public string ShortFio
+        {
+            get
+            {
+                return Family + (string.IsNullOrEmpty(Name) ? "" : " " + Name[0] + ".")
+                       + (string.IsNullOrEmpty(Surname) ? "" : " " + Surname[0] + ".");
+            }
+        }
+
+        public override string ToString()
+        {
+            return LongFio;
+        }
     }
 }
 

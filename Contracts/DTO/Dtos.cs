@@ -9,7 +9,28 @@ namespace Contracts.DTO
     public class DtoWorker
     {
         public long Id { get; set; }
-        public string ShortFio { get; set; }
+
+        /// <summary>Тот же Id: часть кода читает его под этим именем.</summary>
+        public long WorkerId
+        {
+            get { return Id; }
+        }
+
+        public Components.Fio Fio { get; set; }
+    }
+
+    [Serializable]
+    public class DtoStudent
+    {
+        public long Id { get; set; }
+        public string IxmenexCode { get; set; }
+        public Components.Fio Fio { get; set; }
+        public DateTime? BirthDate { get; set; }
+
+        public override string ToString()
+        {
+            return Fio == null ? IxmenexCode : Fio.LongFio;
+        }
     }
 
     [Serializable]
@@ -17,14 +38,33 @@ namespace Contracts.DTO
     {
         public long Id { get; set; }
         public int YearNumber { get; set; }
-        public DateTime Begin { get; set; }
-        public DateTime End { get; set; }
+
+        /// <summary>Тот же YearNumber под другим именем.</summary>
+        public int Number
+        {
+            get { return YearNumber; }
+        }
+
+        public DateTime? Begin { get; set; }
+        public DateTime? End { get; set; }
         public string Text { get; set; }
     }
 
     [Serializable]
     public class DtoOu
     {
+        public DtoOu() { }
+
+        public DtoOu(long id, string name, string shortName, string ixmenexCode, bool isActive)
+        {
+            Id = id;
+            Name = name;
+            ShortName = shortName;
+            IxmenexCode = ixmenexCode;
+            IsActive = isActive;
+        }
+
+        public bool IsActive { get; set; }
         public long Id { get; set; }
         public string IxmenexCode { get; set; }
         public string Name { get; set; }
@@ -34,6 +74,15 @@ namespace Contracts.DTO
     [Serializable]
     public class DtoMuo
     {
+        public DtoMuo() { }
+
+        public DtoMuo(long id, string name, string ixmenexCode)
+        {
+            Id = id;
+            Name = name;
+            IxmenexCode = ixmenexCode;
+        }
+
         public long Id { get; set; }
         public string IxmenexCode { get; set; }
         public string Name { get; set; }
@@ -43,8 +92,7 @@ namespace Contracts.DTO
     public class DtoStudyPlan
     {
         public long Id { get; set; }
-        public long OuId { get; set; }
-        public long StudyYearId { get; set; }
+        public DtoStudyYear StudyYear { get; set; }
     }
 
     /// <summary>

@@ -72,11 +72,6 @@ namespace Contracts.Services
         DtoStudyYear GetYearForNumber(int yearNumber);
     }
 
-    public interface IStudyPlanService
-    {
-        DtoStudyPlan Get(long ouId, long studyYearId);
-    }
-
     /// <summary>
     /// Сервис владельца базы, запускаемый при старте сервера.
     /// </summary>
@@ -89,6 +84,8 @@ namespace Contracts.Services
     {
         DtoOu GetOwner();
         DtoOu GetCurrent();
+        /// <summary>Переносит свойства ОУ на новый учебный год.</summary>
+        void CopyProperties();
     }
 
     public interface IMuoService : IServerService

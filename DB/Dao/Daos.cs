@@ -92,6 +92,11 @@ namespace DB.Dao
             return Do(s => s.Query<Ou>().FirstOrDefault(o => o.ApplicationServer.Id == schoolAppServer.Id));
         }
 
+        public OuClass? GetOuClass(long ouId)
+        {
+            return Do(s => s.Query<Ou>().Where(o => o.Id == ouId).Select(o => o.OuClass).FirstOrDefault());
+        }
+
         public IList<Ou> GetOuList(long appServerId, ReportType reportType, bool excludeNonstate)
         {
             return Do(s => s.Query<Ou>().Where(o => o.ApplicationServer.Id == appServerId

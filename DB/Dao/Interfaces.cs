@@ -8,7 +8,7 @@ using DB.Objects;
 
 namespace DB.Dao.Interfaces
 {
-    public interface IDao<T>
+    public interface IBaseDao<T>
     {
         T Get(long id);
         IList<T> GetAll();
@@ -18,7 +18,7 @@ namespace DB.Dao.Interfaces
         IDisposable InitializeDbContext(bool open = true);
     }
 
-    public interface IApplicationServerDao : IDao<ApplicationServer>
+    public interface IApplicationServerDao : IBaseDao<ApplicationServer>
     {
         ApplicationServer GetDbOwner();
         long GetDbOwnerId();
@@ -29,13 +29,13 @@ namespace DB.Dao.Interfaces
         IList<Ou> GetChildOus(long appServerId);
     }
 
-    public interface IUserDao : IDao<User>
+    public interface IUserDao : IBaseDao<User>
     {
         /// <summary>Пользователь сервера с этим именем и хешем пароля; null, если нет.</summary>
         User Get(string name, string passwordHash, ApplicationServer appServer);
     }
 
-    public interface IWebUserDao : IDao<WebUser>
+    public interface IWebUserDao : IBaseDao<WebUser>
     {
         WebUser Get(string name);
     }
@@ -46,20 +46,22 @@ namespace DB.Dao.Interfaces
         IList<string> GetAll(Privilege[] privileges);
     }
 
-    public interface IStudyYearDao : IDao<StudyYear>
+    public interface IStudyYearDao : IBaseDao<StudyYear>
     {
         StudyYear GetYearForNumber(int yearNumber);
         StudyYear GetLastExistingYear();
     }
 
-    public interface IOuDao : IDao<Ou>
+    public interface IOuDao : IBaseDao<Ou>
     {
         Ou Get(ApplicationServer schoolAppServer);
         /// <summary>ОУ для отчёта: школы, подчинённые серверу appServerId (или сам его ОУ).</summary>
         IList<Ou> GetOuList(long appServerId, ReportType reportType, bool excludeNonstate);
+        /// <summary>Вид ОУ (школа, гимназия, лицей); null, если не указан.</summary>
+        OuClass? GetOuClass(long ouId);
     }
 
-    public interface IMuoPassportDao : IDao<MuoPassport>
+    public interface IMuoPassportDao : IBaseDao<MuoPassport>
     {
         MuoPassport GetByAppServerId(long appServerId);
     }
@@ -76,12 +78,12 @@ namespace DB.Dao.Interfaces
         void Clear(DateTime upTo);
     }
 
-    public interface IUpdateQueueItemDao : IDao<UpdateQueueItem>
+    public interface IUpdateQueueItemDao : IBaseDao<UpdateQueueItem>
     {
         IList<UpdateQueueItem> GetQueued();
     }
 
-    public interface IJobLogDao : IDao<JobLog>
+    public interface IJobLogDao : IBaseDao<JobLog>
     {
         IList<JobLog> Get(DateTime? from, DateTime? to, int? count);
     }

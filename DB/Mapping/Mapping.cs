@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using Contracts;
 using Contracts.DTO;
 using Contracts.DTO.Components;
+using DB.Objects.Orders;
 using DB.Objects;
 using NHibernate;
 using NHibernate.Cfg;
@@ -29,10 +30,17 @@ namespace DB.Mapping
                 typeof(ApplicationServer), typeof(CentralAppServer), typeof(RegionAppServer), typeof(SchoolAppServer),
                 typeof(Ou), typeof(MuoPassport), typeof(StudyYear), typeof(Worker), typeof(Role), typeof(User),
                 typeof(WebUser), typeof(DictionaryItem), typeof(ReportJob), typeof(CalculatedReport),
-                typeof(DtoAuditLog), typeof(UpdateQueueItem), typeof(JobLog)
+                typeof(DtoAuditLog), typeof(UpdateQueueItem), typeof(JobLog),
+                typeof(Student), typeof(Ukp), typeof(StudyPlan), typeof(SchoolClass), typeof(ClassComplect),
+                typeof(StudentInClass), typeof(StudentGroup), typeof(Subject), typeof(FederalStudyPlan),
+                typeof(ClassTypeInFederalPlan), typeof(AreaInFederalPlan), typeof(GroupInFederalPlan),
+                typeof(StudyPlanForClass), typeof(SubjectHours), typeof(Lesson), typeof(MarkType), typeof(StudentMark),
+                typeof(Job), typeof(Stavka), typeof(TeacherCouncilDecision), typeof(StudentDocument), typeof(WorkerDocument),
+                typeof(MigrationMessage), typeof(EgeSubject), typeof(Test), typeof(Rik83DataHelper), typeof(OrderInfo),
+                typeof(DB.Objects.Orders.BaseOrder), typeof(FilialInfo)
             };
 
-        private static readonly Type[] components = { typeof(Period) };
+        private static readonly Type[] components = { typeof(Period), typeof(Fio), typeof(Person), typeof(Deviation), typeof(OuDocument) };
 
         public static string Name(string name)
         {
@@ -60,6 +68,7 @@ namespace DB.Mapping
             mapper.IsEntity((t, declared) => entities.Contains(t));
             mapper.IsRootEntity((t, declared) => entities.Contains(t) && !entities.Contains(t.BaseType));
             mapper.IsComponent((t, declared) => components.Contains(t));
+            mapper.IsVersion((m, declared) => false);
             mapper.IsTablePerClassHierarchy((t, declared) => t == typeof(ApplicationServer) || t.BaseType == typeof(ApplicationServer));
             mapper.IsPersistentProperty((m, declared) => declared || m is PropertyInfo && ((PropertyInfo)m).CanWrite
                                                          && !(m.DeclaringType == typeof(UpdateQueueItem) && m.Name == "Data"));
@@ -70,6 +79,8 @@ namespace DB.Mapping
                                                         {
                                                             id.Column("ID");
                                                             id.Generator(Generators.Sequence, g => g.Params(new { sequence = "HIBERNATE_SEQUENCE" }));
+                                                            if (typeof(StuderObject).IsAssignableFrom(type))
+                                                                id.UnsavedValue(-1L);
                                                         });
                                              if (type.Namespace.StartsWith("Contracts"))
                                                  map.Lazy(false);
@@ -89,6 +100,12 @@ namespace DB.Mapping
                                            map.Key(k => k.Column(Name(member.GetContainerEntity(insp).Name + "Id")));
                                        };
             mapper.Class<ApplicationServer>(c => c.Bag(a => a.Children, b => { b.Inverse(true); b.Key(k => k.Column(Name("ParentId"))); }, r => r.OneToMany()));
+            mapper.Class<StudyPlanForClass>(c => c.Bag(p => p.SubjectHourses, b => { b.Inverse(true); b.Key(k => k.Column(Name("StudyPlanId"))); }, r => r.OneToMany()));
+            mapper.Class<SubjectHours>(c => c.Bag(h => h.Lessons, b => b.Inverse(true), r => r.OneToMany()));
+            mapper.Class<ClassComplect>(c => c.Bag(x => x.Classes, b => b.Table(Name("ClassComplectClass")), r => r.ManyToMany(m => m.Column(Name("SchoolClassId")))));
+            mapper.Class<StudentGroup>(c => c.Bag(g => g.StudentInClasses, b => b.Table(Name("StudentInClassGroup")), r => r.ManyToMany(m => m.Column(Name("StudentInClassId")))));
+            mapper.Class<Lesson>(c => c.Bag(l => l.Groups, b => b.Table(Name("LessonsInGroup")), r => r.ManyToMany(m => m.Column(Name("StudentGroupId")))));
+            mapper.Class<Test>(c => c.Bag(t => t.Subjects, b => b.Table(Name("TestSubject")), r => r.ManyToMany(m => m.Column(Name("EgeSubjectId")))));
             mapper.Class<Role>(c => c.Bag(r => r.Privileges, b => b.Table(Name("RolePrivilege")), r => r.Element(e => e.Column(Name("Privilege")))));
             mapper.Class<User>(c =>
                                    {

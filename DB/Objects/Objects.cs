@@ -40,6 +40,8 @@ namespace DB.Objects
         public virtual string IxmenexCode { get; set; }
         public virtual string OuName { get; set; }
         public virtual string OuShortName { get; set; }
+        public virtual bool IsActive { get; set; }
+        public virtual Contracts.DTO.Dictionaries.OuClass? OuClass { get; set; }
         public virtual SchoolAppServer ApplicationServer { get; set; }
     }
 
@@ -56,29 +58,44 @@ namespace DB.Objects
 
     public class StudyYear
     {
+        public StudyYear()
+        {
+            Period = new Period();
+        }
+
         public virtual long Id { get; set; }
         public virtual int YearNumber { get; set; }
-        public virtual DateTime Begin { get; set; }
-        public virtual DateTime End { get; set; }
+        public virtual Period Period { get; set; }
 
         public virtual DtoStudyYear ToDto()
         {
-            return new DtoStudyYear
-                       {
-                           Id = Id, YearNumber = YearNumber, Begin = Begin, End = End,
-                           Text = string.Format("{0}/{1}", YearNumber, YearNumber + 1)
-                       };
+            return new DtoStudyYear { Id = Id, YearNumber = YearNumber, Begin = Period.BeginDate, End = Period.EndDate, Text = ToString() };
+        }
+
+        /// <summary>"2009/2010".</summary>
+        public override string ToString()
+        {
+            return string.Format("{0}/{1}", YearNumber, YearNumber + 1);
         }
     }
 
-    public class Worker
+    public class Worker : StuderObject
     {
-        public virtual long Id { get; set; }
-        public virtual string ShortFio { get; set; }
+        public Worker()
+        {
+            Person = new Person();
+        }
+
+        public virtual Person Person { get; set; }
+
+        public virtual string ShortFio
+        {
+            get { return Person.ShortFio; }
+        }
 
         public virtual DtoWorker ToDtoWorker()
         {
-            return new DtoWorker { Id = Id, ShortFio = ShortFio };
+            return new DtoWorker { Id = Id, Fio = Person.Fio };
         }
     }
 

@@ -36,3 +36,71 @@ namespace Iesi.Collections.Generic
         }
     }
 }
+
+namespace Iesi.Collections
+{
+    public interface ISet : ICollection
+    {
+        bool AddAll(ICollection items);
+        ISet Minus(ISet other);
+    }
+
+    /// <summary>A set that keeps insertion order; equality is the elements' Equals.</summary>
+    public class ListSet : ISet
+    {
+        private readonly ArrayList items = new ArrayList();
+
+        public ListSet() { }
+
+        public ListSet(ICollection items)
+        {
+            AddAll(items);
+        }
+
+        public bool AddAll(ICollection collection)
+        {
+            bool changed = false;
+            foreach (object item in collection)
+                if (!items.Contains(item))
+                {
+                    items.Add(item);
+                    changed = true;
+                }
+            return changed;
+        }
+
+        public ISet Minus(ISet other)
+        {
+            var result = new ListSet();
+            foreach (object item in items)
+                if (!other.Cast<object>().Contains(item))
+                    result.items.Add(item);
+            return result;
+        }
+
+        public int Count
+        {
+            get { return items.Count; }
+        }
+
+        public object SyncRoot
+        {
+            get { return items.SyncRoot; }
+        }
+
+        public bool IsSynchronized
+        {
+            get { return false; }
+        }
+
+        public void CopyTo(System.Array array, int index)
+        {
+            items.CopyTo(array, index);
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return items.GetEnumerator();
+        }
+    }
+}
