@@ -697,7 +697,7 @@ namespace Server.Services
     /// </summary>
     [RequireAnyPrivilege("Call", Privilege.DeleteClassComplect)]
     [Audit("Удалить класс-комплект", "'Id = '+[0]")]
-    [Transaction(ReadOnly = true)]
+    [Transaction(ReadOnly = false)]
     public void RemoveClassComplect(long id)
     {
       ClassComplect cc = ClassComplectDao.Get(id);

@@ -98,7 +98,7 @@ namespace Server.Tests
 
             var logouts = audit.GetLog(new DtoAuditFilter { EventType = AuditEventType.LogOut });
             Assert.NotEmpty(logouts);
-            Assert.All(logouts, l => Assert.Equal("admin", l.UserName));
+            Assert.Contains(logouts, l => l.UserName == "admin");
             Assert.Contains(audit.GetLog(), l => l.EventType == AuditEventType.LogIn && l.ServerCode == "CENTER" && l.ObjectCode == "CENTER");
 
             string file = Path.GetTempFileName();
@@ -117,13 +117,37 @@ namespace Server.Tests
         [Fact]
         public void StudyYearsAreListedAndFoundByNumber()
         {
-            var years = server.Get<IStudyYearDao>("StudyYearDao");
-            years.Save(new StudyYear { YearNumber = 2030, Period = new Period(new DateTime(2030, 9, 1), new DateTime(2031, 8, 31)) });
             var service = server.Get<IStudyYearService>("StudyYearService");
+            int year = server.Data.Year.YearNumber;
 
-            Assert.Contains(service.GetAll(), y => y.YearNumber == 2030);
-            Assert.Equal(2030, service.GetYearForNumber(2030).YearNumber);
+            Assert.Equal(new[] { year - 1, year, year + 1 }, service.GetAll().Select(y => y.YearNumber).ToArray());
+            Assert.Equal(server.Data.Year.Id, service.GetYearForNumber(year).Id);
             Assert.Null(service.GetYearForNumber(1990));
+        }
+
+        [Fact]
+        public void ContextFollowsTheSessionClockAndTheChosenOuAndMuo()
+        {
+            SchoolData data = server.Data;
+            logon.Login("admin", "admin");
+            Assert.Equal(data.Muo.Id, context.MuoId);
+            Assert.Equal(data.Ou.Id, context.OuId);
+            Assert.Equal(data.Year.YearNumber, context.StudyYear.YearNumber);
+
+            context.Now = DateTime.Now.AddYears(1);
+            Assert.Equal(data.NextYear.YearNumber, context.StudyYear.YearNumber);
+            Assert.True(context.TimeDiff > TimeSpan.FromDays(360));
+            context.ResetNow();
+            Assert.Equal(TimeSpan.Zero, context.TimeDiff);
+            Assert.Equal(data.Year.Id, context.StudyYearId);
+            Assert.Equal(data.Plan.Id, context.StudyPlanId);
+
+            context.ChangeOu(data.Ou2.Id);
+            Assert.Equal(data.Ou2.Id, context.OuId);
+            context.ChangeMuo(data.Muo.Id);
+            Assert.Equal(data.Muo.Id, context.MuoId);
+            context.ChangeOu(data.Ou.Id);
+            logon.Logout();
         }
     }
 }

@@ -22,7 +22,10 @@ namespace Server.Tests
             IxmenexServer.IxmenexServer.GetMigrator().MigrateToLastVersion(0);
             Context = ContextRegistry.GetContext();
             Get<IAuditDao>("AuditDao").Init();
+            Data = new SchoolData(Get<NHibernate.ISessionFactory>("SessionFactory"));
         }
+
+        public SchoolData Data { get; private set; }
 
         public IApplicationContext Context { get; private set; }
 

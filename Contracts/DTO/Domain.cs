@@ -70,7 +70,6 @@ namespace Contracts.DTO.SchoolClass
         public string Text { get; set; }
         public ClassType ClassType { get; set; }
         public string Letter { get; set; }
-        public DtoWorker ClassMaster { get; set; }
     }
 
     [Serializable]

@@ -232,7 +232,7 @@ namespace DB.Dao
         public IList<ClassComplect> Get(long studyPlanId, ClassType min, ClassType max)
         {
             return Do(s => s.Query<ClassComplect>().Where(c => c.StudyPlan.Id == studyPlanId && c.ClassType >= min && c.ClassType <= max)
-                               .OrderBy(c => c.ClassType).ThenBy(c => c.Text).ToList());
+                               .OrderBy(c => c.ClassType).ThenBy(c => c.Text).FetchMany(c => c.Classes).ToList().Distinct().ToList());
         }
 
         public bool AllClassesUnboundOrFromComplect(IList<DtoSchoolClass> classes, long complectId)

@@ -1,5 +1,6 @@
 using System;
 using Contracts;
+using Contracts.DTO.Dictionaries;
 using Contracts.DTO.Reports;
 using DB.Mapping;
 using DB.Utils;
@@ -72,6 +73,30 @@ namespace Migrations.db.migrations
             AddDictionaryItem(ReportType.Ege, "ЕГЭ");
             AddDictionaryItem(ReportType.OtherTest, "Другие испытания");
             AddDictionaryItem(ReportType.Rik83, "РИК-83");
+        }
+    }
+
+    /// <summary>
+    /// Справочники параллелей и дисциплин.
+    /// </summary>
+    [Migration(2)]
+    public class ClassTypesMigration : IXMENEXMigration
+    {
+        public override void Up()
+        {
+            string[] numbers = { "1 (спец.)", "1", "2", "3", "4", "5", "6", "7", "8", "9", "10", "11", "12" };
+            foreach (ClassType type in Enum.GetValues(typeof(ClassType)))
+                AddDictionaryItem(type, numbers[(int)type] + " класс");
+
+            AddDictionaryItem(GroupSubject.РусскийЯзык, "Русский язык");
+            AddDictionaryItem(GroupSubject.Литература, "Литература");
+            AddDictionaryItem(GroupSubject.Математика, "Математика");
+            AddDictionaryItem(GroupSubject.ИностранныйЯзык, "Иностранный язык");
+            AddDictionaryItem(GroupSubject.Физика, "Физика");
+            AddDictionaryItem(GroupSubject.Химия, "Химия");
+            AddDictionaryItem(GroupSubject.Биология, "Биология");
+            AddDictionaryItem(GroupSubject.История, "История");
+            AddDictionaryItem(GroupSubject.Другое, "Другое");
         }
     }
 }

@@ -157,8 +157,7 @@ namespace DB.Objects
         {
             return new DtoSchoolClass
                        {
-                           SchoolClassId = Id, Text = Text, ClassType = ClassType, Letter = Letter,
-                           ClassMaster = ClassMaster == null ? null : ClassMaster.ToDtoWorker()
+                           SchoolClassId = Id, Text = Text, ClassType = ClassType, Letter = Letter
                        };
         }
     }

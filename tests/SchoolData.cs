@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using Contracts;
+using Contracts.DTO.Components;
+using Contracts.Utils;
+using DB.Objects;
+using DB.Utils;
+using NHibernate;
+
+namespace Server.Tests
+{
+    /// <summary>
+    /// A district (MUO1) with two schools (OU1, OU2) under the Central server, study years around today,
+    /// a study plan of OU1 for this year, a teacher who may only see the classes he leads.
+    /// </summary>
+    public class SchoolData
+    {
+        public SchoolData(ISessionFactory factory)
+        {
+            using (ISession s = factory.OpenSession())
+            using (ITransaction tx = s.BeginTransaction())
+            {
+                int year = Utils.CalcYearNumber(DateTime.Now);
+                for (int y = year - 1; y <= year + 1; y++)
+                {
+                    var studyYear = new StudyYear { YearNumber = y, Period = new Period(new DateTime(y, 9, 1), new DateTime(y + 1, 8, 31)) };
+                    s.Save(studyYear);
+                    if (y == year - 1) PreviousYear = studyYear;
+                    if (y == year) Year = studyYear;
+                    if (y == year + 1) NextYear = studyYear;
+                }
+                var center = s.QueryOver<ApplicationServer>().Where(a => a.Code == "CENTER").SingleOrDefault();
+                var region = new RegionAppServer { Code = "MUO1", Name = "Район", Parent = center };
+                s.Save(region);
+                Muo = new MuoPassport { IxmenexCode = "MUO1", MuoName = "Управление образования", ApplicationServer = region };
+                s.Save(Muo);
+                Ou = School(s, region, "OU1", "Школа №1");
+                Ou2 = School(s, region, "OU2", "Школа №2");
+                Plan = new StudyPlan { Ou = Ou, StudyYear = Year };
+                s.Save(Plan);
+                s.Save(new StudyPlan { Ou = Ou, StudyYear = PreviousYear });
+
+                Teacher = new Worker();
+                Teacher.Person.Fio.Family = "Учителев";
+                Teacher.Person.Fio.Name = "Иван";
+                s.Save(Teacher);
+                var teacherRole = new Role { Name = "Классный руководитель", Privileges = new List<Privilege> { Privilege.ViewClassByClassMaster } };
+                s.Save(teacherRole);
+                s.Save(new User
+                           {
+                               Name = "teacher", PasswordHash = RoleManagerService.GetPasswordHash("teacher"), Worker = Teacher,
+                               ApplicationServer = center, Roles = new List<Role> { teacherRole }
+                           });
+                tx.Commit();
+            }
+        }
+
+        private static Ou School(ISession s, RegionAppServer region, string code, string name)
+        {
+            var server = new SchoolAppServer { Code = code, Name = name, Parent = region };
+            s.Save(server);
+            var ou = new Ou { IxmenexCode = code, OuName = name, OuShortName = name, IsActive = true, ApplicationServer = server };
+            s.Save(ou);
+            return ou;
+        }
+
+        public StudyYear PreviousYear { get; private set; }
+        public StudyYear Year { get; private set; }
+        public StudyYear NextYear { get; private set; }
+        public MuoPassport Muo { get; private set; }
+        public Ou Ou { get; private set; }
+        public Ou Ou2 { get; private set; }
+        public StudyPlan Plan { get; private set; }
+        public Worker Teacher { get; private set; }
+    }
+}
