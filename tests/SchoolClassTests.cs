@@ -117,6 +117,24 @@ namespace Server.Tests
         }
 
         [Fact]
+        public void AFailedSaveLeavesNothingWritten()
+        {
+            LoginAdmin();
+            DtoSchoolClass created = NewClass(ClassType.VIкласс, "З");
+            DtoSchoolClassView view = classes.GetDtoSchoolClassView(created.SchoolClassId);
+            view.Groups.Groups.Add(new DtoStudentGroupWithStudents { GroupName = "6З.Группа", SchoolClass = created });
+            classes.SaveSchoolClass(view);
+            view = classes.GetDtoSchoolClassView(created.SchoolClassId);
+            Assert.Equal(2, view.Groups.Groups.Count);
+
+            view.Groups.Groups.Remove(view.Groups.Groups.Single(g => g.GroupName == "6З.Группа"));
+            view.Groups.Groups.Single().Students.Add(new DtoStudent { Id = 123456789 });
+            Assert.Throws<Contracts.Exceptions.ObjectDeletedException>(() => classes.SaveSchoolClass(view));
+
+            Assert.Contains(classes.GetDtoSchoolClassView(created.SchoolClassId).Groups.Groups, g => g.GroupName == "6З.Группа");
+        }
+
+        [Fact]
         public void OnlyAClassWithoutStudentsIsDeleted()
         {
             LoginAdmin();
