@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Remoting;
 using System.ServiceProcess;
+using DB.Database.Firebird;
 using Mono.Unix;
 using Mono.Unix.Native;
 
@@ -27,6 +28,8 @@ namespace Server.IxmenexServer
                     server.Start();
                     UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
                     server.Stop();
+                    // Open embedded Firebird connections would keep the process from exiting.
+                    FirebirdDatabase.CloseAllConnections();
                     return 0;
                 case "extract":
                     bool cycle = codes.Count > 0 && codes[codes.Count - 1].ToLowerInvariant() == "cycle";
@@ -66,6 +69,7 @@ namespace Server.IxmenexServer
         protected override void OnStop()
         {
             server.Stop();
+            FirebirdDatabase.CloseAllConnections();
         }
     }
 }
