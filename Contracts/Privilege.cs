@@ -50,5 +50,9 @@ namespace Contracts
         RP_ReportGos = 100001,
         RP_ReportOther = 100002,
         RtStatisticsView = 100003,
+        MuoPropertiesEdit = 100004,
+        MuoEdit = 100005,
+        MuoPassport = 100006,
+        MuoFilialEdit = 100007,
     }
 }

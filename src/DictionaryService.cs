@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Contracts.DTO.Dictionaries;
 using Contracts.Services;
 using DB.Dao.Interfaces;
@@ -14,6 +16,16 @@ namespace Server.Services
         public EnumDict<TEnum, TEx> GetEnum<TEnum, TEx>() where TEx : DtoEnumItem<TEnum>, new()
         {
             return new EnumDict<TEnum, TEx>(DictionaryDao.GetAll<TEnum, TEx>());
+        }
+
+        public MuoPropertyFolderEx GetRootMuoFolder()
+        {
+            return GetEnum<MuoPropertyFolder, MuoPropertyFolderEx>().Single(f => f.Key.Parent() == null);
+        }
+
+        public IList<MuoPropertyFolderEx> GetChildrenFolders(MuoPropertyFolder folder)
+        {
+            return GetEnum<MuoPropertyFolder, MuoPropertyFolderEx>().Where(f => f.Key.Parent() == folder).ToList();
         }
     }
 }

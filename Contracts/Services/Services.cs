@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using Contracts.DTO;
 using Contracts.DTO.Dictionaries;
+using Contracts.DTO.Dictionaries.Kladr;
+using Contracts.DTO.FilialHierarchy;
+using Contracts.DTO.Muo;
+using Contracts.DTO.Portal;
+using Contracts.DTO.Statistics;
 
 namespace Contracts.Services
 {
@@ -86,17 +91,66 @@ namespace Contracts.Services
         DtoOu GetCurrent();
         /// <summary>Переносит свойства ОУ на новый учебный год.</summary>
         void CopyProperties();
+        DtoOuPassport GetPassport(long ouId);
     }
 
     public interface IMuoService : IServerService
     {
-        DtoMuo GetOwner();
+        IList<DtoMuoProperty> GetPropertiesForFolder(long muoPassportId, DtoMuoPropertyFolder folder, long studyYearId);
+        void SaveProperties(IList<DtoMuoProperty> properties);
+        DtoMuoPropertyFolder GetRootPropertyFolder();
+        DtoMuoPassport GetPassport(long muoPassportId);
+        long SavePassport(DtoMuoPassport dto);
+        IList<MuoPropertyTypeEx> GetPropertyTypesForFolder(MuoPropertyFolder folder);
+        DtoFilialsHierarchy GetFilialsHierarchy();
+        void MakeOuFromFilial(long filialId);
+        void MakeFilialFromOu(long filialOuId, long ouId, DtoOuDocument filialDocument);
+        void MoveFilialToOtherOu(long filialId, long ouId);
+        DtoOuDocument GetFilialDocument(long ouId);
+        void SaveFilialDocument(DtoOuDocument doc);
         DtoMuo GetCurrent();
+        IList<DtoMuo> GetAll();
+        DtoMuo GetOwner();
+        IList<DtoOu> GetOuList(long muoId);
+        void TempMethod_CopyProperties();
+        void CopyProperties();
+    }
+
+    public interface IKladrService
+    {
+        IList<KladrRegion> GetRegions();
+        IList<KladrDistrict> GetDistricts(string regionName);
+        IList<KladrSettlement> GetSettlements(string regionName, string districtName);
+        IList<KladrStreet> GetStreets(string regionName, string districtName, string settlementName);
+    }
+
+    public interface IPortalService
+    {
+        DtoRequestedStudents FindStudents(string family, string name, string surname, string seria, string number);
+        KeyValuePair<string, byte[]> GetStudent(string family, string name, string surname, string seria, string number, long studentId);
+    }
+
+    public interface IStatisticsService
+    {
+        IList<DtoRegionWithCount> GetRegionAppServersStats(DateTime date);
+        IList<DtoOuWithCount> GetOuList(long regionAppServerId, DateTime date);
+        IList<DtoSchoolClassInfo> GetSchoolClassListInfo(long ouId, DateTime date);
+        DtoOuInfo GetOuInfo(long ouId);
+        IList<DtoRegionMovement> GetRegionAppServersMovement();
+        DtoRegionMovementInfo GetRegionMovementInfo(string regionId);
+    }
+
+    public interface IStudentService
+    {
+        /// <summary>Карточка учащегося в XML: имя файла и содержимое.</summary>
+        KeyValuePair<string, byte[]> SaveXmlStudentCard(long studentId);
     }
 
     public interface IDictionaryService
     {
         EnumDict<TEnum, TEx> GetEnum<TEnum, TEx>() where TEx : DtoEnumItem<TEnum>, new();
+        MuoPropertyFolderEx GetRootMuoFolder();
+        IList<MuoPropertyFolderEx> GetChildrenFolders(MuoPropertyFolder folder);
     }
 
     public interface IReplicationService

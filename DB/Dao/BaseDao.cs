@@ -49,8 +49,12 @@ namespace DB.Dao
             return Do(s => s.QueryOver<T>().List());
         }
 
+        /// <summary>Сохраняет объект; версия StuderObject при этом растёт.</summary>
         public virtual void Save(T entity)
         {
+            var versioned = entity as DB.Objects.StuderObject;
+            if (versioned != null)
+                versioned.Version++;
             Do(s => { s.SaveOrUpdate(entity); return entity; });
         }
 

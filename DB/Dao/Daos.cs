@@ -37,6 +37,20 @@ namespace DB.Dao
         {
             return Do(s => s.Query<Ou>().Where(o => o.ApplicationServer.Parent.Id == appServerId).ToList());
         }
+
+        public IList<Contracts.DTO.Statistics.DtoRegionWithCount> GetAllRegionsWithCount(DateTime date)
+        {
+            return Do(s =>
+                          {
+                              var counts = OuDao.StudentsOnDate(s, date).GroupBy(o => o.ApplicationServer.Parent.Id).ToDictionary(g => g.Key, g => g.Count());
+                              return s.Query<RegionAppServer>().OrderBy(r => r.Name).ToList()
+                                  .Select(r => new Contracts.DTO.Statistics.DtoRegionWithCount
+                                                   {
+                                                       RegionAppServerId = r.Id, Name = r.Name,
+                                                       StudentsCount = counts.ContainsKey(r.Id) ? counts[r.Id] : 0
+                                                   }).ToList();
+                          });
+        }
     }
 
     public class UserDao : BaseDao<User>, IUserDao
@@ -90,6 +104,38 @@ namespace DB.Dao
         public Ou Get(ApplicationServer schoolAppServer)
         {
             return Do(s => s.Query<Ou>().FirstOrDefault(o => o.ApplicationServer.Id == schoolAppServer.Id));
+        }
+
+        /// <summary>ОУ каждого учащегося, числящегося в нём на дату (по строке на учащегося).</summary>
+        internal static IList<Ou> StudentsOnDate(NHibernate.ISession s, DateTime date)
+        {
+            return s.Query<StudentInOu>()
+                .Where(x => (x.Period.BeginDate == null || x.Period.BeginDate <= date) && (x.Period.EndDate == null || x.Period.EndDate >= date))
+                .Select(x => x.Ou).ToList();
+        }
+
+        public IList<DtoOu> GetRegionOus(long muoId)
+        {
+            return Do(s =>
+                          {
+                              var muo = s.Get<MuoPassport>(muoId);
+                              long regionId = muo.ApplicationServer.Id;
+                              return s.Query<Ou>().Where(o => o.ApplicationServer.Parent.Id == regionId).OrderBy(o => o.OuName).ToList()
+                                  .Select(o => new DtoOu(o.Id, o.OuName, o.OuShortName, o.IxmenexCode, o.IsActive)).ToList();
+                          });
+        }
+
+        public IList<Contracts.DTO.Statistics.DtoOuWithCount> GetOuListWithStudentsCount(long regionAppServerId, DateTime date)
+        {
+            return Do(s =>
+                          {
+                              var counts = StudentsOnDate(s, date).GroupBy(o => o.Id).ToDictionary(g => g.Key, g => g.Count());
+                              return s.Query<Ou>().Where(o => o.ApplicationServer.Parent.Id == regionAppServerId).OrderBy(o => o.OuName).ToList()
+                                  .Select(o => new Contracts.DTO.Statistics.DtoOuWithCount
+                                                   {
+                                                       OuId = o.Id, Name = o.OuName, StudentsCount = counts.ContainsKey(o.Id) ? counts[o.Id] : 0
+                                                   }).ToList();
+                          });
         }
 
         public OuClass? GetOuClass(long ouId)
@@ -186,6 +232,11 @@ namespace DB.Dao
 
     public class DictionaryDao : BaseDao<DictionaryItem>, IDictionaryDao
     {
+        public IList<MuoPropertyTypeEx> GetMuoPropertyTypes(MuoPropertyFolder folder)
+        {
+            return GetAll<MuoPropertyType, MuoPropertyTypeEx>().Where(t => t.Key.Folder() == folder).ToList();
+        }
+
         public IList<TEx> GetAll<TEnum, TEx>() where TEx : DtoEnumItem<TEnum>, new()
         {
             string typeName = typeof(TEnum).Name;

@@ -210,6 +210,23 @@ namespace DB.Dao
                           });
         }
 
+        public IList<Contracts.DTO.Statistics.DtoSchoolClassInfo> GetSchoolClassListInfo(long ouId, DateTime date)
+        {
+            return Do(s =>
+                          {
+                              var classes = OnDate(s.Query<SchoolClass>().Where(c => c.StudyPlan.Ou.Id == ouId), date)
+                                  .OrderBy(c => c.ClassType).ThenBy(c => c.Letter).ToList();
+                              var students = StudentInClassDao.OnDate(s.Query<StudentInClass>().Where(sic => sic.SchoolClass.StudyPlan.Ou.Id == ouId), date)
+                                  .Select(sic => sic.SchoolClass.Id).ToList();
+                              return classes.Select(c => new Contracts.DTO.Statistics.DtoSchoolClassInfo
+                                                             {
+                                                                 SchoolClassId = c.Id, Text = c.Text,
+                                                                 ClassMaster = c.ClassMaster == null ? null : c.ClassMaster.ShortFio,
+                                                                 StudentsCount = students.Count(id => id == c.Id)
+                                                             }).ToList();
+                          });
+        }
+
         public IList<SchoolClass> GetDayClassesWithoutCorrection(long studyPlanId, ClassType min, ClassType max)
         {
             return Do(s => DayClasses(s.Query<SchoolClass>(), studyPlanId, min, max).Where(c => c.CorrectionType == null).ToList());
@@ -303,6 +320,16 @@ namespace DB.Dao
             return Do(s => StudentInClassDao.OnDate(s.Query<StudentInClass>().Where(sic => sic.SchoolClass.Id == schoolClassId), date)
                                .Select(sic => sic.Student).ToList())
                 .Distinct().OrderBy(st => st.Person.LongFio).ToList();
+        }
+
+        public IList<StudentDocument> GetDocuments(long studentId)
+        {
+            return Do(s => s.Query<StudentDocument>().Where(d => d.Student.Id == studentId).ToList());
+        }
+
+        public IList<StudentInOu> GetOus(long studentId)
+        {
+            return Do(s => s.Query<StudentInOu>().Where(x => x.Student.Id == studentId).Fetch(x => x.Ou).ToList());
         }
 
         public IList<StudentInClass> GetAllByClass(long schoolClassId)

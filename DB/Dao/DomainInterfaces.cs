@@ -72,6 +72,8 @@ namespace DB.Dao.Interfaces
         IList<SchoolClass> GetDayClassesWithoutCorrection(long studyPlanId, ClassType min, ClassType max);
         /// <summary>Дневные классы, в том числе коррекционные, в диапазоне параллелей.</summary>
         IList<SchoolClass> GetDayClassesWithCorrection(long studyPlanId, ClassType min, ClassType max);
+        /// <summary>Классы ОУ, действующие на дату, с классным руководителем и числом учащихся.</summary>
+        IList<Contracts.DTO.Statistics.DtoSchoolClassInfo> GetSchoolClassListInfo(long ouId, DateTime date);
     }
 
     public interface IClassComplectDao : IBaseDao<ClassComplect>
@@ -105,6 +107,8 @@ namespace DB.Dao.Interfaces
         IList<Student> GetByClass(long schoolClassId, DateTime date);
         /// <summary>Все записи о пребывании в классе.</summary>
         IList<StudentInClass> GetAllByClass(long schoolClassId);
+        IList<StudentDocument> GetDocuments(long studentId);
+        IList<StudentInOu> GetOus(long studentId);
     }
 
     public interface ILessonDao : IBaseDao<Lesson>

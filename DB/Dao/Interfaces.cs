@@ -27,6 +27,8 @@ namespace DB.Dao.Interfaces
         long GetByIxmenexCode(string code);
         /// <summary>ОУ школьных серверов, подчинённых серверу.</summary>
         IList<Ou> GetChildOus(long appServerId);
+        /// <summary>Серверы МУО с числом учащихся их ОУ на дату.</summary>
+        IList<Contracts.DTO.Statistics.DtoRegionWithCount> GetAllRegionsWithCount(DateTime date);
     }
 
     public interface IUserDao : IBaseDao<User>
@@ -59,6 +61,10 @@ namespace DB.Dao.Interfaces
         IList<Ou> GetOuList(long appServerId, ReportType reportType, bool excludeNonstate);
         /// <summary>Вид ОУ (школа, гимназия, лицей); null, если не указан.</summary>
         OuClass? GetOuClass(long ouId);
+        /// <summary>ОУ района МУО (паспорт muoId).</summary>
+        IList<DtoOu> GetRegionOus(long muoId);
+        /// <summary>ОУ района (сервер МУО) с числом учащихся на дату.</summary>
+        IList<Contracts.DTO.Statistics.DtoOuWithCount> GetOuListWithStudentsCount(long regionAppServerId, DateTime date);
     }
 
     public interface IMuoPassportDao : IBaseDao<MuoPassport>
@@ -92,5 +98,7 @@ namespace DB.Dao.Interfaces
     {
         /// <summary>Элементы справочника перечисления TEnum.</summary>
         IList<TEx> GetAll<TEnum, TEx>() where TEx : DtoEnumItem<TEnum>, new();
+        /// <summary>Характеристики МУО, лежащие в папке.</summary>
+        IList<MuoPropertyTypeEx> GetMuoPropertyTypes(MuoPropertyFolder folder);
     }
 }

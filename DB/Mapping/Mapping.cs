@@ -37,10 +37,11 @@ namespace DB.Mapping
                 typeof(StudyPlanForClass), typeof(SubjectHours), typeof(Lesson), typeof(MarkType), typeof(StudentMark),
                 typeof(Job), typeof(Stavka), typeof(TeacherCouncilDecision), typeof(StudentDocument), typeof(WorkerDocument),
                 typeof(MigrationMessage), typeof(EgeSubject), typeof(Test), typeof(Rik83DataHelper), typeof(OrderInfo),
-                typeof(DB.Objects.Orders.BaseOrder), typeof(FilialInfo)
+                typeof(DB.Objects.Orders.BaseOrder), typeof(FilialInfo), typeof(Address), typeof(MuoProperty),
+                typeof(OuProperty), typeof(StudentInOu), typeof(SummaryMovement), typeof(DetailedMovement)
             };
 
-        private static readonly Type[] components = { typeof(Period), typeof(Fio), typeof(Person), typeof(Deviation), typeof(OuDocument) };
+        private static readonly Type[] components = { typeof(Period), typeof(Fio), typeof(Person), typeof(Deviation), typeof(OuDocument), typeof(OuPassport) };
 
         public static string Name(string name)
         {
@@ -92,7 +93,7 @@ namespace DB.Mapping
                                             {
                                                 map.Column(Name(member.ToColumnName()));
                                                 if (member.LocalMember.GetPropertyOrFieldType() == typeof(string))
-                                                    map.Length(4000);
+                                                    map.Length(new[] { "Message", "Remark", "Errors" }.Contains(member.LocalMember.Name) ? 4000 : 255);
                                             };
             mapper.BeforeMapManyToOne += (insp, member, map) => map.Column(Name(member.LocalMember.Name + "Id"));
             mapper.BeforeMapBag += (insp, member, map) =>

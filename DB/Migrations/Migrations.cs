@@ -22,7 +22,10 @@ namespace Migrations.db.migrations
         /// <summary>Создаёт недостающие таблицы, колонки и генератор по отображению сущностей.</summary>
         protected void UpdateSchema()
         {
-            new SchemaUpdate(NHibernateMapping.Configure(Database.ConnectionString)).Execute(false, true);
+            var update = new SchemaUpdate(NHibernateMapping.Configure(Database.ConnectionString));
+            update.Execute(false, true);
+            if (update.Exceptions.Count > 0)
+                throw update.Exceptions[0];
         }
 
         protected void AddDictionaryItem<TEnum>(TEnum value, string text)
@@ -97,6 +100,29 @@ namespace Migrations.db.migrations
             AddDictionaryItem(GroupSubject.Биология, "Биология");
             AddDictionaryItem(GroupSubject.История, "История");
             AddDictionaryItem(GroupSubject.Другое, "Другое");
+        }
+    }
+
+    /// <summary>
+    /// Характеристики МУО и адресный классификатор КЛАДР (его данные загружаются из файлов КЛАДР).
+    /// </summary>
+    [Migration(3)]
+    public class RegionMigration : IXMENEXMigration
+    {
+        public override void Up()
+        {
+            UpdateSchema();
+            Database.ExecuteNonQuery("create table KLADR (NAME varchar(40) not null, SOCR varchar(10) not null, CODE varchar(13) not null, \"INDEX\" varchar(6))");
+            Database.ExecuteNonQuery("create table STREET (NAME varchar(40) not null, SOCR varchar(10) not null, CODE varchar(17) not null, \"INDEX\" varchar(6))");
+
+            AddDictionaryItem(MuoPropertyFolder.Root, "Характеристики МУО");
+            AddDictionaryItem(MuoPropertyFolder.Ous, "Образовательные учреждения");
+            AddDictionaryItem(MuoPropertyFolder.Staff, "Кадры");
+            AddDictionaryItem(MuoPropertyType.OuCount, "Число ОУ");
+            AddDictionaryItem(MuoPropertyType.StudentCount, "Число учащихся");
+            AddDictionaryItem(MuoPropertyType.TeacherCount, "Число учителей");
+            AddDictionaryItem(MuoPropertyType.HeadName, "Руководитель");
+            AddDictionaryItem(MuoPropertyType.FoundationDate, "Дата образования");
         }
     }
 }

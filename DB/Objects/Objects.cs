@@ -42,18 +42,19 @@ namespace DB.Objects
         public virtual string OuShortName { get; set; }
         public virtual bool IsActive { get; set; }
         public virtual Contracts.DTO.Dictionaries.OuClass? OuClass { get; set; }
+        public virtual OuPassport Passport { get; set; }
         public virtual SchoolAppServer ApplicationServer { get; set; }
     }
 
     /// <summary>
     /// Паспорт МУО.
     /// </summary>
-    public class MuoPassport
+    public class MuoPassport : StuderObject
     {
-        public virtual long Id { get; set; }
         public virtual string IxmenexCode { get; set; }
         public virtual string MuoName { get; set; }
         public virtual RegionAppServer ApplicationServer { get; set; }
+        public virtual Address Address { get; set; }
     }
 
     public class StudyYear
