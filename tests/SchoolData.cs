@@ -34,6 +34,7 @@ namespace Server.Tests
                 s.Save(region);
                 Muo = new MuoPassport { IxmenexCode = "MUO1", MuoName = "Управление образования", ApplicationServer = region };
                 s.Save(Muo);
+                Region = region;
                 Ou = School(s, region, "OU1", "Школа №1");
                 Ou2 = School(s, region, "OU2", "Школа №2");
                 Plan = new StudyPlan { Ou = Ou, StudyYear = Year };
@@ -51,6 +52,21 @@ namespace Server.Tests
                                Name = "teacher", PasswordHash = RoleManagerService.GetPasswordHash("teacher"), Worker = Teacher,
                                ApplicationServer = center, Roles = new List<Role> { teacherRole }
                            });
+                var adminRole = s.QueryOver<Role>().Where(r => r.Name == "Администратор").SingleOrDefault();
+                s.Save(new User { Name = "ouadmin", PasswordHash = RoleManagerService.GetPasswordHash("ouadmin"), ApplicationServer = Ou.ApplicationServer, Roles = new List<Role> { adminRole } });
+                s.Save(new User { Name = "muoadmin", PasswordHash = RoleManagerService.GetPasswordHash("muoadmin"), ApplicationServer = region, Roles = new List<Role> { adminRole } });
+                tx.Commit();
+            }
+        }
+
+        /// <summary>Makes the server with this code the owner of the database, as if it had been extracted for it.</summary>
+        public static void SetOwner(ISessionFactory factory, string code)
+        {
+            using (ISession s = factory.OpenSession())
+            using (ITransaction tx = s.BeginTransaction())
+            {
+                foreach (ApplicationServer server in s.QueryOver<ApplicationServer>().List())
+                    server.IsDbOwner = server.Code == code;
                 tx.Commit();
             }
         }
@@ -67,6 +83,7 @@ namespace Server.Tests
         public StudyYear PreviousYear { get; private set; }
         public StudyYear Year { get; private set; }
         public StudyYear NextYear { get; private set; }
+        public RegionAppServer Region { get; private set; }
         public MuoPassport Muo { get; private set; }
         public Ou Ou { get; private set; }
         public Ou Ou2 { get; private set; }

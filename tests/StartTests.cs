@@ -6,6 +6,12 @@ using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
+using System.Configuration;
+using Contracts.DTO.Dictionaries;
+using DB.Mapping;
+using Migrations.db.migrations;
+using NHibernate;
+using Spring.Data.Common;
 using Contracts.Exceptions;
 using Contracts.Services;
 using Xunit;
@@ -16,13 +22,18 @@ namespace Server.Tests
     /// Starts Server.exe as the README does, on a new database in a copy of the build, and calls it
     /// over remoting as the client does.
     /// </summary>
+    [Collection("server")]
     public class StartTests
     {
-        [Fact]
-        public void ServerStartsOnANewDatabaseAndAClientLogsInOverRemoting()
+        private string root;
+        private string exeDir;
+        private string url;
+
+        /// <summary>A copy of the build in root/a/b, so that its database is root/data/converted.fbd; a free port.</summary>
+        private void CopyServer()
         {
-            string root = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
-            string exeDir = Path.Combine(root, "a", "b");
+            root = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
+            exeDir = Path.Combine(root, "a", "b");
             Directory.CreateDirectory(exeDir);
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 File.Copy(file, Path.Combine(exeDir, Path.GetFileName(file)));
@@ -32,18 +43,41 @@ namespace Server.Tests
             listener.Stop();
             string config = Path.Combine(exeDir, "Server.exe.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("port=\"8085\"", "port=\"" + port + "\""));
+            url = "tcp://localhost:" + port + "/";
+            if (ChannelServices.GetChannel("tcp") == null)
+                ChannelServices.RegisterChannel(new TcpChannel(0), false);
+        }
 
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(exeDir, "Server.exe") + "\"") { UseShellExecute = false };
-            Process process = Process.Start(start);
+        private Process StartServer(string user)
+        {
+            Process process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(exeDir, "Server.exe") + "\"") { UseShellExecute = false });
+            var logon = Remote<ILogonService>("LogonService");
+            WaitFor(() => Assert.Null(logon.Login(user, "wrong")));
+            return process;
+        }
+
+        private T Remote<T>(string name)
+        {
+            return (T)Activator.GetObject(typeof(T), url + name);
+        }
+
+        private void Stop(Process process)
+        {
+            Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+            Assert.True(process.WaitForExit(20000));
+            Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void ServerStartsOnANewDatabaseAndAClientLogsInOverRemoting()
+        {
+            CopyServer();
+            var ping = Remote<IPingService>("PingService");
+            Process process = StartServer("admin");
             try
             {
-                string url = "tcp://localhost:" + port + "/";
-                if (ChannelServices.GetChannel("tcp") == null)
-                    ChannelServices.RegisterChannel(new TcpChannel(0), false);
-                var ping = (IPingService)Activator.GetObject(typeof(IPingService), url + "PingService");
-                WaitFor(ping.Ping);
-                var logon = (ILogonService)Activator.GetObject(typeof(ILogonService), url + "LogonService");
-                WaitFor(() => Assert.Null(logon.Login("admin", "wrong")));
+                ping.Ping();
+                var logon = Remote<ILogonService>("LogonService");
                 var context = (IContextService)Activator.GetObject(typeof(IContextService), url + "ContextService");
                 var audit = (IAuditService)Activator.GetObject(typeof(IAuditService), url + "AuditService");
                 var years = (IStudyYearService)Activator.GetObject(typeof(IStudyYearService), url + "StudyYearService");
@@ -60,9 +94,41 @@ namespace Server.Tests
             }
             finally
             {
-                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
-                Assert.True(process.WaitForExit(20000));
-                Directory.Delete(root, true);
+                Stop(process);
+            }
+        }
+
+        [Theory]
+        [InlineData("OU1", "ouadmin", ApplicationServerType.School, "Школа №1")]
+        [InlineData("MUO1", "muoadmin", ApplicationServerType.Region, "Район")]
+        public void SchoolAndDistrictServersStartOnTheirOwnDatabaseAndAuditUnderTheirCode(string code, string user, ApplicationServerType type, string owner)
+        {
+            CopyServer();
+            string connection = FirebirdDbProvider.ResolvePath(ConfigurationManager.ConnectionStrings["Main"].ConnectionString
+                                                                   .Replace(@"..\..\data", Path.Combine(root, "data")));
+            new Migrator.Migrator("NHibernate.Driver.FirebirdClientDriver", connection, typeof(IXMENEXMigration).Assembly, false).MigrateToLastVersion(0);
+            using (ISessionFactory factory = NHibernateMapping.Configure(connection).BuildSessionFactory())
+            {
+                new SchoolData(factory);
+                SchoolData.SetOwner(factory, code);
+            }
+
+            Process process = StartServer(user);
+            try
+            {
+                var context = Remote<IContextService>("ContextService");
+                Assert.Equal(type, context.ServerType);
+                string name = type == ApplicationServerType.School
+                                  ? Remote<IOuService>("OuService").GetOwner().ShortName
+                                  : Remote<IMuoService>("MuoService").GetOwner().Name;
+                Assert.Equal(owner, name);
+
+                Remote<ILogonService>("LogonService").Login(user, user);
+                Assert.Contains(Remote<IAuditService>("AuditService").GetLog(), l => l.EventType == AuditEventType.LogIn && l.ObjectCode == code);
+            }
+            finally
+            {
+                Stop(process);
             }
         }
 
