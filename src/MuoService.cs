@@ -215,8 +215,8 @@ namespace Server.Services
         [Transaction(ReadOnly = false)]
         public void MakeOuFromFilial(long filialId)
         {
-            var filialInfo = FilialInfoDao.Get(filialId);
-            FilialInfoDao.Delete(FilialInfoDao.GetForOu(filialId));
+            var filialInfo = FilialInfoDao.GetForOu(filialId);
+            FilialInfoDao.Delete(filialInfo);
             AuditService.Save(AuditEventType.DeleteFilial, String.Format("{0} {1}", filialInfo.ChildOu.OuName, filialInfo.ParentOu.OuName));
         }
 

@@ -15,7 +15,8 @@ namespace DB.Dao
     {
         public ApplicationServer GetDbOwner()
         {
-            return Do(s => s.Query<ApplicationServer>().Single(a => a.IsDbOwner));
+            // Unproxied, so that callers can tell its kind with "is".
+            return Do(s => (ApplicationServer)s.GetSessionImplementation().PersistenceContext.Unproxy(s.Query<ApplicationServer>().Single(a => a.IsDbOwner)));
         }
 
         public long GetDbOwnerId()

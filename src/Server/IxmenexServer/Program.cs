@@ -25,8 +25,11 @@ namespace Server.IxmenexServer
             switch (command)
             {
                 case "":
+                    // The handlers are set before the Firebird client loads, so that it leaves these
+                    // signals to the program and does not shut its engine down on its own.
+                    var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
                     server.Start();
-                    UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
+                    UnixSignal.WaitAny(signals);
                     server.Stop();
                     // Open embedded Firebird connections would keep the process from exiting.
                     FirebirdDatabase.CloseAllConnections();
