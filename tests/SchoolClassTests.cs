@@ -16,10 +16,11 @@ namespace Server.Tests
 {
     /// <summary>
     /// Classes of OU1's plan for this year, their complects, groups and lessons, through the wired
-    /// services, as the Central administrator (whose session works on OU1) and as a class master.
+    /// services, on OU1's school server (OU1 made the owner of the database), as its administrator
+    /// and as a class master.
     /// </summary>
     [Collection("server")]
-    public class SchoolClassTests
+    public class SchoolClassTests : IDisposable
     {
         private readonly ServerFixture server;
         private readonly ILogonService logon;
@@ -32,12 +33,18 @@ namespace Server.Tests
             logon = server.Get<ILogonService>("LogonService");
             classes = server.Get<ISchoolClassService>("SchoolClassService");
             context = server.Get<IContextService>("ContextService");
+            SchoolData.SetOwner(server.Get<ISessionFactory>("SessionFactory"), "OU1");
+        }
+
+        public void Dispose()
+        {
+            SchoolData.SetOwner(server.Get<ISessionFactory>("SessionFactory"), "CENTER");
         }
 
         /// <summary>Each test logs in itself: the session id lives in the test's own call context.</summary>
         private void LoginAdmin()
         {
-            logon.Login("admin", "admin");
+            logon.Login("ouadmin", "ouadmin");
             context.ResetNow();
         }
 

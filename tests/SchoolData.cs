@@ -11,7 +11,8 @@ namespace Server.Tests
 {
     /// <summary>
     /// A district (MUO1) with two schools (OU1, OU2) under the Central server, study years around today,
-    /// a study plan of OU1 for this year, a teacher who may only see the classes he leads.
+    /// a study plan of OU1 for this year and the last, the administrators of OU1 and MUO1, and a teacher
+    /// of OU1 who may only see the classes he leads.
     /// </summary>
     public class SchoolData
     {
@@ -50,7 +51,7 @@ namespace Server.Tests
                 s.Save(new User
                            {
                                Name = "teacher", PasswordHash = RoleManagerService.GetPasswordHash("teacher"), Worker = Teacher,
-                               ApplicationServer = center, Roles = new List<Role> { teacherRole }
+                               ApplicationServer = Ou.ApplicationServer, Roles = new List<Role> { teacherRole }
                            });
                 var adminRole = s.QueryOver<Role>().Where(r => r.Name == "Администратор").SingleOrDefault();
                 s.Save(new User { Name = "ouadmin", PasswordHash = RoleManagerService.GetPasswordHash("ouadmin"), ApplicationServer = Ou.ApplicationServer, Roles = new List<Role> { adminRole } });

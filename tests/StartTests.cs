@@ -8,6 +8,8 @@ using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using System.Configuration;
 using Contracts.DTO.Dictionaries;
+using Contracts.DTO.StudersPad;
+using System.Linq;
 using DB.Mapping;
 using Migrations.db.migrations;
 using NHibernate;
@@ -125,6 +127,12 @@ namespace Server.Tests
 
                 Remote<ILogonService>("LogonService").Login(user, user);
                 Assert.Contains(Remote<IAuditService>("AuditService").GetLog(), l => l.EventType == AuditEventType.LogIn && l.ObjectCode == code);
+                if (type == ApplicationServerType.School)
+                {
+                    var classes = Remote<ISchoolClassService>("SchoolClassService");
+                    classes.SaveNewSchoolClass(new DtoNewSchoolClass { ClassType = ClassType.Iкласс, Letter = "А", Properties = new DtoSchoolClassProperties() });
+                    Assert.Equal("1А", classes.GetSchoolClasses().Single().Text);
+                }
             }
             finally
             {
