@@ -41,9 +41,9 @@ namespace DB.Objects
         public virtual string Number { get; set; }
     }
 
-    public class StudentDocument : StuderObject
+    /// <summary>Документ человека (свидетельство, паспорт).</summary>
+    public abstract class PersonDocument : StuderObject
     {
-        public virtual Student Student { get; set; }
         public virtual string Number { get; set; }
         public virtual string Seria { get; set; }
         public virtual DocumentType DocType { get; set; }
@@ -52,15 +52,14 @@ namespace DB.Objects
         public virtual string OtherDocumentName { get; set; }
     }
 
-    public class WorkerDocument : StuderObject
+    public class StudentDocument : PersonDocument
+    {
+        public virtual Student Student { get; set; }
+    }
+
+    public class WorkerDocument : PersonDocument
     {
         public virtual Worker Worker { get; set; }
-        public virtual string Number { get; set; }
-        public virtual string Seria { get; set; }
-        public virtual DocumentType DocType { get; set; }
-        public virtual DateTime? GivenDate { get; set; }
-        public virtual string GivenBy { get; set; }
-        public virtual string OtherDocumentName { get; set; }
     }
 
     /// <summary>Сообщение миграции: тело - XML объекта типа Type из сборки Contracts.</summary>

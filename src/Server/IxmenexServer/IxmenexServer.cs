@@ -50,7 +50,7 @@ namespace Server.IxmenexServer
             {
                 // Relative data paths below resolve from the executable's folder, not from
                 // whatever directory the service was launched in.
-                string path = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 Directory.SetCurrentDirectory(path);
                 // A waiting new database is swapped in before migration so the schema update
                 // applies to the new file.

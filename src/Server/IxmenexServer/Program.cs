@@ -11,8 +11,8 @@ namespace Server.IxmenexServer
 {
     /// <summary>
     /// Запуск сервера. Без аргументов - работа до остановки процесса (Ctrl+C, SIGTERM);
-    /// "extract КОД... [cycle]" - выгрузка МУО; "extractall [КОД...]" - выгрузка школ МУО;
-    /// "service" - запуск как служба (mono-service).
+    /// "extract КОД... [cycle]" - выгрузка МУО; "extractall [КОД...]" - выгрузка школ МУО.
+    /// Как служба сервер запускает mono-service через IxmenexWindowsService.
     /// </summary>
     public static class Program
     {
@@ -41,11 +41,8 @@ namespace Server.IxmenexServer
                 case "extractall":
                     server.ExtractAllFromMuo(codes);
                     return 0;
-                case "service":
-                    ServiceBase.Run(new IxmenexWindowsService(server));
-                    return 0;
                 default:
-                    Console.WriteLine("Usage: Server.exe [extract CODE... [cycle] | extractall [CODE...] | service]");
+                    Console.WriteLine("Usage: Server.exe [extract CODE... [cycle] | extractall [CODE...]]");
                     return 1;
             }
         }
@@ -57,6 +54,11 @@ namespace Server.IxmenexServer
     public class IxmenexWindowsService : ServiceBase
     {
         private readonly IxmenexServer server;
+
+        public IxmenexWindowsService()
+            : this(new IxmenexServer())
+        {
+        }
 
         public IxmenexWindowsService(IxmenexServer server)
         {
