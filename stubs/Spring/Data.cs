@@ -76,7 +76,8 @@ namespace Spring.Remoting
 {
     /// <summary>
     /// Exports the target object (a MarshalByRefObject, e.g. an auto-proxy) over .NET Remoting under
-    /// ServiceName, on the channels that App.config registers.
+    /// ServiceName, on the channels that App.config registers, for as long as the program runs: its
+    /// lease is always renewed.
     /// </summary>
     public class SaoExporter : Objects.Factory.IInitializingObject
     {
@@ -85,7 +86,24 @@ namespace Spring.Remoting
 
         public void AfterPropertiesSet()
         {
-            System.Runtime.Remoting.RemotingServices.Marshal((MarshalByRefObject)TargetObject, ServiceName);
+            var target = (MarshalByRefObject)TargetObject;
+            System.Runtime.Remoting.RemotingServices.Marshal(target, ServiceName);
+            var lease = target.GetLifetimeService() as System.Runtime.Remoting.Lifetime.ILease;
+            if (lease != null)
+                lease.Register(new Sponsor());
+        }
+
+        private class Sponsor : MarshalByRefObject, System.Runtime.Remoting.Lifetime.ISponsor
+        {
+            public TimeSpan Renewal(System.Runtime.Remoting.Lifetime.ILease lease)
+            {
+                return lease.InitialLeaseTime;
+            }
+
+            public override object InitializeLifetimeService()
+            {
+                return null;
+            }
         }
     }
 }
