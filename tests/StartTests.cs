@@ -37,7 +37,7 @@ namespace Server.Tests
             root = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
             exeDir = Path.Combine(root, "a", "b");
             Directory.CreateDirectory(exeDir);
-            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => !f.EndsWith(".log")))
                 File.Copy(file, Path.Combine(exeDir, Path.GetFileName(file)));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -55,6 +55,8 @@ namespace Server.Tests
             Process process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(exeDir, "Server.exe") + "\"") { UseShellExecute = false });
             var logon = Remote<ILogonService>("LogonService");
             WaitFor(() => Assert.Null(logon.Login(user, "wrong")));
+            // Services answer before Start has finished; a stop signal then would race the start.
+            WaitFor(() => Assert.Contains("+++Сервер запущен+++", File.ReadAllText(Path.Combine(exeDir, "server.log"))));
             return process;
         }
 

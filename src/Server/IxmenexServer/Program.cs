@@ -25,14 +25,13 @@ namespace Server.IxmenexServer
             switch (command)
             {
                 case "":
-                    // The handlers are set before the Firebird client loads, so that it leaves these
-                    // signals to the program and does not shut its engine down on its own.
                     var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
                     server.Start();
                     UnixSignal.WaitAny(signals);
                     server.Stop();
-                    // Open embedded Firebird connections would keep the process from exiting.
-                    FirebirdDatabase.CloseAllConnections();
+                    // The embedded Firebird engine shuts itself down on these signals as well; the
+                    // process ends at once instead of waiting on it (committed work is on disk).
+                    Stdlib._Exit(0);
                     return 0;
                 case "extract":
                     bool cycle = codes.Count > 0 && codes[codes.Count - 1].ToLowerInvariant() == "cycle";
