@@ -197,9 +197,7 @@ namespace DB.Dao
                               if (workerId.HasValue)
                                   query = query.Where(c => c.ClassMaster.Id == workerId.Value);
                               var classes = query.OrderBy(c => c.ClassType).ThenBy(c => c.Letter).ToList();
-                              var students = s.Query<StudentInClass>()
-                                  .Where(sic => sic.SchoolClass.StudyPlan.Id == studyPlanId)
-                                  .Where(sic => (sic.Period.BeginDate == null || sic.Period.BeginDate <= date) && (sic.Period.EndDate == null || sic.Period.EndDate >= date))
+                              var students = StudentInClassDao.OnDate(s.Query<StudentInClass>().Where(sic => sic.SchoolClass.StudyPlan.Id == studyPlanId), date)
                                   .Select(sic => sic.SchoolClass.Id).ToList();
                               return classes.Select(c => new DtoSchoolClassPad
                                                              {
