@@ -63,16 +63,15 @@ namespace Server.Services
 			get { return SessionManager.CurrentSession.Muo.Id; }
 		}
 
-		private long studyPlanId;
 		public long StudyPlanId
 		{
 			get
 			{ 
-				if (studyPlanId == 0)
+				if (SessionManager.CurrentSession.StudyPlanId == 0)
 				{
 					setStudyPlan();
 				}
-				return studyPlanId;
+				return SessionManager.CurrentSession.StudyPlanId;
 			}
 		}
 
@@ -167,8 +166,7 @@ namespace Server.Services
 		private void setStudyPlan()
 		{
 			var studyPlan = StudyPlanService.Get(OuId, StudyYearId);
-			if (studyPlan != null)
-				studyPlanId = studyPlan.Id;
+			SessionManager.CurrentSession.StudyPlanId = studyPlan != null ? studyPlan.Id : 0;
 		}
 
 		public StudyYear StudyYear

@@ -552,6 +552,7 @@ namespace Server.Services
 		/// Получение занятия рамочного плана
 		/// </summary>
 		/// <param name="lessonId">занятие рамочного плана</param>
+		[Transaction(ReadOnly = true)]
 		public DtoLessonInStudyPlan GetLessonInStudyPlan(long lessonId)
 		{
 			Lesson lesson = LessonDao.Get(lessonId);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting.Messaging;
 using Contracts;
 using Contracts.DTO;
 using Contracts.DTO.Components;
@@ -146,6 +147,26 @@ namespace Server.Tests
             Assert.Equal(data.Ou2.Id, context.OuId);
             context.ChangeMuo(data.Muo.Id);
             Assert.Equal(data.Muo.Id, context.MuoId);
+            context.ChangeOu(data.Ou.Id);
+            logon.Logout();
+        }
+
+        [Fact]
+        public void EachSessionReadsThePlanOfItsOwnSchoolAndYear()
+        {
+            SchoolData data = server.Data;
+            logon.Login("admin", "admin");
+            object first = CallContext.LogicalGetData("SID");
+            Assert.Equal(data.Plan.Id, context.StudyPlanId);
+            logon.Login("admin", "admin");
+            context.Now = DateTime.Now.AddYears(1);
+            Assert.Equal(0, context.StudyPlanId);
+            logon.Logout();
+
+            CallContext.LogicalSetData("SID", first);
+            Assert.Equal(data.Plan.Id, context.StudyPlanId);
+            context.ChangeOu(data.Ou2.Id);
+            Assert.Equal(0, context.StudyPlanId);
             context.ChangeOu(data.Ou.Id);
             logon.Logout();
         }

@@ -94,7 +94,7 @@ namespace Server.Tests
             IList<DtoMuoProperty> properties = muo.GetPropertiesForFolder(data.Muo.Id, Folder(MuoPropertyFolder.Staff), data.Year.Id);
             properties.Single(p => p.MuoPropertyType == MuoPropertyType.TeacherCount).Data = "много";
             var error = Assert.Throws<ServerValidationException>(() => muo.SaveProperties(properties));
-            Assert.Contains("Ou_Property_Not_Valid", error.Message);
+            Assert.Contains("«Число учителей»: ожидается целое число", error.Message);
 
             properties.Single(p => p.MuoPropertyType == MuoPropertyType.TeacherCount).Data = "120";
             muo.SaveProperties(properties);

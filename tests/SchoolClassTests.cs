@@ -6,6 +6,7 @@ using Contracts.DTO.Components;
 using Contracts.DTO.Dictionaries;
 using Contracts.DTO.SchoolClass;
 using Contracts.DTO.StudersPad;
+using Contracts.DTO.StudyPlan;
 using Contracts.Exceptions;
 using Contracts.Services;
 using DB.Objects;
@@ -265,6 +266,43 @@ namespace Server.Tests
             Assert.True(lessons.LessonHasMarks(ids[0]));
             Assert.True(lessons.SubjectHoursHasMarks(ids[1]));
             Assert.True(lessons.StudyPlanHasMarks(ids[2]));
+        }
+
+        [Fact]
+        public void LessonsAddedToAndRemovedFromAPlanAreSavedAndReadBack()
+        {
+            LoginAdmin();
+            var plans = server.Get<IStudyPlanService>("StudyPlanService");
+            var lessons = server.Get<ILessonService>("LessonService");
+            long[] ids = Session(s =>
+                                     {
+                                         var federal = new ClassTypeInFederalPlan { ClassType = ClassType.VIIIкласс, MaxHours6Days = 36 };
+                                         s.Save(federal);
+                                         var plan = new StudyPlanForClass { Text = "8 класс", StudyPlan = s.Get<StudyPlan>(server.Data.Plan.Id), ClassType = ClassType.VIIIкласс, ClassTypeInFederalPlan = federal };
+                                         s.Save(plan);
+                                         var hours = new SubjectHours { StudyPlan = plan, GroupSubject = GroupSubject.Математика, HoursFederal = 4 };
+                                         s.Save(hours);
+                                         var subject = new Subject { Text = "Геометрия", ShortText = "Геом" };
+                                         s.Save(subject);
+                                         return new[] { plan.Id, hours.Id, subject.Id };
+                                     });
+
+            DtoStudyPlanForClass dto = plans.GetStudyPlanForClass(ids[0]);
+            dto.Hours.Single().Lessons.Add(new DtoLessonInStudyPlan
+                                               {
+                                                   Subject = new DtoSubject { Id = ids[2] }, LessonType = LessonType.Учебное,
+                                                   Teacher = server.Data.Teacher.ToDtoWorker()
+                                               });
+            plans.Save(dto);
+            Assert.True(lessons.SubjectHoursHasLessons(ids[1]));
+            dto = plans.GetStudyPlanForClass(ids[0]);
+            DtoLessonInStudyPlan saved = plans.GetLessonInStudyPlan(dto.Hours.Single().Lessons.Single().Id);
+            Assert.Equal("Учителев", saved.Teacher.Fio.Family);
+            Assert.Equal("Геом", saved.Subject.ShortText);
+
+            dto.Hours.Single().Lessons.Clear();
+            plans.Save(dto);
+            Assert.False(lessons.SubjectHoursHasLessons(ids[1]));
         }
     }
 }

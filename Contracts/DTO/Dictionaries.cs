@@ -14,6 +14,11 @@ namespace Contracts.DTO.Dictionaries
         public ulong Value { get; set; }
         public string Text { get; set; }
         public string ShortText { get; set; }
+
+        public override string ToString()
+        {
+            return Text;
+        }
     }
 
     /// <summary>

@@ -101,8 +101,8 @@ namespace DB.Mapping
                                            map.Key(k => k.Column(Name(member.GetContainerEntity(insp).Name + "Id")));
                                        };
             mapper.Class<ApplicationServer>(c => c.Bag(a => a.Children, b => { b.Inverse(true); b.Key(k => k.Column(Name("ParentId"))); }, r => r.OneToMany()));
-            mapper.Class<StudyPlanForClass>(c => c.Bag(p => p.SubjectHourses, b => { b.Inverse(true); b.Key(k => k.Column(Name("StudyPlanId"))); }, r => r.OneToMany()));
-            mapper.Class<SubjectHours>(c => c.Bag(h => h.Lessons, b => b.Inverse(true), r => r.OneToMany()));
+            mapper.Class<StudyPlanForClass>(c => c.Bag(p => p.SubjectHourses, b => { b.Inverse(true); b.Cascade(Cascade.All | Cascade.DeleteOrphans); b.Key(k => k.Column(Name("StudyPlanId"))); }, r => r.OneToMany()));
+            mapper.Class<SubjectHours>(c => c.Bag(h => h.Lessons, b => { b.Inverse(true); b.Cascade(Cascade.All | Cascade.DeleteOrphans); }, r => r.OneToMany()));
             mapper.Class<ClassComplect>(c => c.Bag(x => x.Classes, b => b.Table(Name("ClassComplectClass")), r => r.ManyToMany(m => m.Column(Name("SchoolClassId")))));
             mapper.Class<StudentGroup>(c => c.Bag(g => g.StudentInClasses, b => b.Table(Name("StudentInClassGroup")), r => r.ManyToMany(m => m.Column(Name("StudentInClassId")))));
             mapper.Class<Lesson>(c => c.Bag(l => l.Groups, b => b.Table(Name("LessonsInGroup")), r => r.ManyToMany(m => m.Column(Name("StudentGroupId")))));

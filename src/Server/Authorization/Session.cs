@@ -25,6 +25,7 @@ namespace Server.Authorization
         public MuoPassport Muo { get; set; } //MUO, which owns the given OU
 
         public StudyYear StudyYear { get; set; }
+        public long StudyPlanId { get; set; }
         public Session(DtoUser user)
         {
             User = user;

@@ -20,6 +20,12 @@ namespace Server.IxmenexServer
         {
             RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
             var server = new IxmenexServer();
+            // mono-service запускает сервер в своём домене приложения: службу ведёт ServiceBase.Run.
+            if (!AppDomain.CurrentDomain.IsDefaultAppDomain())
+            {
+                ServiceBase.Run(new IxmenexWindowsService(server));
+                return 0;
+            }
             string command = args.Length > 0 ? args[0].ToLowerInvariant() : "";
             var codes = args.Skip(1).ToList();
             switch (command)
