@@ -84,7 +84,10 @@ namespace DB.Database.Firebird
 
 namespace DB.Database.Oracle
 {
-    public class OracleDatabaseExtractor
+    /// <summary>
+    /// Выгрузка центра (по имени - для Oracle); работает на настроенном поставщике, схему берёт из образцовой базы.
+    /// </summary>
+    public class OracleDatabaseExtractor : Firebird.FirebirdDatabaseExtractor
     {
         /// <summary>
         /// Образцовая база центра (строка подключения "FbDatabaseSample" в App.config).
@@ -101,6 +104,15 @@ namespace DB.Extract
     public interface IDatabaseExtractor
     {
         void ExtractToFile(long appServerId, FileInfo file, bool createMigrationCycle);
+        /// <summary>Выгрузка в файл как задача: Result - байты выгруженной базы.</summary>
+        void ExtractToFileAsync(long appServerId, FileInfo file, Contracts.DTO.TaskAsyncResult asyncResult, bool createMigrationCycle);
+        /// <summary>Копия всей базы под новым guid: Result - guid, по нему ReadInfo читает копию.</summary>
+        void PrepareDbBackupAsync(Contracts.DTO.TaskAsyncResult asyncResult);
+        /// <summary>Следующие size байт копии (пусто - копия прочитана).</summary>
+        byte[] ReadInfo(string guid, int size);
+        Contracts.DTO.DbBackupInfo PrepareDbFromBackup();
+        /// <summary>Полученная база заменит текущую при следующем запуске (converted.new).</summary>
+        void MakeDbFromBackup(Contracts.DTO.DbBackupInfo dbBackupInfo);
     }
 }
 
