@@ -114,7 +114,7 @@ namespace Server.Tests
         }
 
         /// <summary>A district with its schools, and a student in the first school.</summary>
-        private static long District(ISession s, ApplicationServer center, string code, string school, string school2, string student)
+        internal static long District(ISession s, ApplicationServer center, string code, string school, string school2, string student)
         {
             var region = new RegionAppServer { Code = code, Name = code, Parent = center };
             s.Save(region);
