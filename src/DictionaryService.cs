@@ -27,5 +27,10 @@ namespace Server.Services
         {
             return GetEnum<MuoPropertyFolder, MuoPropertyFolderEx>().Where(f => f.Key.Parent() == folder).ToList();
         }
+
+        public IList<DtoEnumDict> GetUntyped(System.Type enumType)
+        {
+            return DictionaryDao.GetUntyped(enumType);
+        }
     }
 }

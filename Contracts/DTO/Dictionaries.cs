@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Contracts.Attributes;
 
 namespace Contracts.DTO.Dictionaries
 {
@@ -107,6 +108,8 @@ namespace Contracts.DTO.Components
     /// Период; незаданный конец - период открыт.
     /// </summary>
     [Serializable]
+    [Component]
+    [RussianNames("Период")]
     public class Period
     {
         public Period() { }
@@ -117,7 +120,9 @@ namespace Contracts.DTO.Components
             EndDate = endDate;
         }
 
+        [RussianNames("Начало")]
         public DateTime? BeginDate { get; set; }
+        [RussianNames("Конец")]
         public DateTime? EndDate { get; set; }
 
         /// <summary>Дата внутри периода, границы включительно; незаданная граница не ограничивает.</summary>
@@ -131,10 +136,15 @@ namespace Contracts.DTO.Components
     /// Фамилия, имя, отчество.
     /// </summary>
     [Serializable]
+    [Component]
+    [RussianNames("ФИО")]
     public class Fio
     {
+        [RussianNames("Фамилия")]
         public string Family { get; set; }
+        [RussianNames("Имя")]
         public string Name { get; set; }
+        [RussianNames("Отчество")]
         public string Surname { get; set; }
 
         public string LongFio

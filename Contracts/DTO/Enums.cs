@@ -1,8 +1,10 @@
 using System;
+using Contracts.Attributes;
 
 namespace Contracts.DTO.Dictionaries
 {
     /// <summary>Параллель; значения идут подряд в порядке классов.</summary>
+    [RussianNames("Параллель")]
     public enum ClassType : byte
     {
         IклассСпец = 0,
@@ -20,24 +22,29 @@ namespace Contracts.DTO.Dictionaries
         XIIкласс = 12,
     }
 
+    [RussianNames("Форма обучения")]
     public enum EducationFormType { Дневная = 0, Вечерняя = 1, СемейноеОбразование = 2, Экстернат = 3 }
 
+    [RussianNames("Тип занятия")]
     public enum LessonType { Учебное = 0, Консультация = 1, ПодготовкаКЭкзамену = 2, Факультатив = 3, Индивидуальное = 4, Кружок = 5 }
 
     public enum StudyPeriodType { NotSet = 0, Четверть = 1, Полугодие = 2, Триместр = 3 }
 
+    [RussianNames("Вид ОУ")]
     public enum OuClass { School = 0, Gymnasium = 1, Lyceum = 2 }
 
     public enum ClassMasterType { Штатный = 0, Совместитель = 1 }
 
     public enum CorrectionClassType { VII = 7, VIII = 8 }
 
+    [RussianNames("Смена")]
     public enum SmenaType { Первая = 1, Вторая = 2, Третья = 3 }
 
     public enum ClassProfileType { Общий = 0, Профильный = 1 }
 
     public enum ScheduleType { ПятиДневка = 5, ШестиДневка = 6 }
 
+    [RussianNames("Предметная область")]
     public enum GroupSubject { РусскийЯзык = 1, Литература = 2, Математика = 3, ИностранныйЯзык = 4, Физика = 5, Химия = 6, Биология = 7, История = 8, Другое = 99 }
 
     public enum DocumentType { Свидетельство = 1, Паспорт = 2, Другой = 99 }
@@ -46,12 +53,15 @@ namespace Contracts.DTO.Dictionaries
 
     public enum OrderType { Зачисление = 1, Выбытие = 2, Перевод = 3 }
 
+    [RussianNames("Участники тестирования")]
     public enum TestParticipantsType { IXкласс = 9, XIкласс = 11 }
 
     public enum DevelopmentDeviationType { None = 0, S = 1 }
 
+    [RussianNames("Вид обучения")]
     public enum StudyType { Очная = 0, Заочная = 1, Семейная = 2, Экстернат = 3, Индивидуальная = 4 }
 
+    [RussianNames("Тип оценки")]
     public enum StandardMarkType { None = 0 }
 
     [Serializable]

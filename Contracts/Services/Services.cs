@@ -151,6 +151,8 @@ namespace Contracts.Services
         EnumDict<TEnum, TEx> GetEnum<TEnum, TEx>() where TEx : DtoEnumItem<TEnum>, new();
         MuoPropertyFolderEx GetRootMuoFolder();
         IList<MuoPropertyFolderEx> GetChildrenFolders(MuoPropertyFolder folder);
+        /// <summary>Значения перечисления enumType с подписями из его справочника.</summary>
+        IList<DtoEnumDict> GetUntyped(Type enumType);
     }
 
     public interface IReplicationService

@@ -245,5 +245,13 @@ namespace DB.Dao
                 .Select(d => new TEx { Value = (ulong)d.Value, Text = d.Text, ShortText = d.ShortText })
                 .ToList();
         }
+
+        public IList<DtoEnumDict> GetUntyped(Type enumType)
+        {
+            string typeName = enumType.Name;
+            return Do(s => s.Query<DictionaryItem>().Where(d => d.TypeName == typeName).OrderBy(d => d.Value).ToList())
+                .Select(d => new DtoEnumDict(Enum.ToObject(enumType, d.Value), d.Text))
+                .ToList();
+        }
     }
 }

@@ -100,5 +100,7 @@ namespace DB.Dao.Interfaces
         IList<TEx> GetAll<TEnum, TEx>() where TEx : DtoEnumItem<TEnum>, new();
         /// <summary>Характеристики МУО, лежащие в папке.</summary>
         IList<MuoPropertyTypeEx> GetMuoPropertyTypes(MuoPropertyFolder folder);
+        /// <summary>Элементы справочника перечисления enumType.</summary>
+        IList<DtoEnumDict> GetUntyped(Type enumType);
     }
 }

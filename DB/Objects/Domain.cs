@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Contracts.Attributes;
 using Contracts.DTO;
 using Contracts.DTO.Components;
 using Contracts.DTO.Dictionaries;
@@ -21,6 +22,7 @@ namespace DB.Objects
             Id = -1;
         }
 
+        [RussianNames("Ид")]
         public virtual long Id { get; set; }
         public virtual long Version { get; set; }
 
@@ -39,6 +41,8 @@ namespace DB.Objects
     }
 
     /// <summary>Человек: ФИО и дата рождения (часть учащегося или сотрудника).</summary>
+    [Component]
+    [RussianNames("Человек")]
     public class Person
     {
         public Person()
@@ -46,7 +50,9 @@ namespace DB.Objects
             Fio = new Fio();
         }
 
+        [RussianNames("ФИО")]
         public virtual Fio Fio { get; set; }
+        [RussianNames("Дата рождения")]
         public virtual DateTime? BirthDate { get; set; }
 
         public virtual string LongFio
@@ -65,6 +71,7 @@ namespace DB.Objects
         public virtual DevelopmentDeviationType Development { get; set; }
     }
 
+    [RussianNames("Ученик")]
     public class Student : StuderObject
     {
         public Student()
@@ -72,7 +79,9 @@ namespace DB.Objects
             Person = new Person();
         }
 
+        [RussianNames("Человек")]
         public virtual Person Person { get; set; }
+        [RussianNames("Код")]
         public virtual string IxmenexCode { get; set; }
         public virtual ClassType? TempClassType { get; set; }
         public virtual Deviation Deviation { get; set; }
@@ -100,12 +109,16 @@ namespace DB.Objects
     }
 
     /// <summary>Рамочный учебный план ОУ на год.</summary>
+    [RussianNames("Учебный план")]
     public class StudyPlan : StuderObject
     {
+        [RussianNames("ОУ")]
         public virtual Ou Ou { get; set; }
+        [RussianNames("Учебный год")]
         public virtual StudyYear StudyYear { get; set; }
     }
 
+    [RussianNames("Класс")]
     public class SchoolClass : StuderObject
     {
         public SchoolClass()
@@ -113,18 +126,26 @@ namespace DB.Objects
             Period = new Period();
         }
 
+        [RussianNames("Параллель")]
         public virtual ClassType ClassType { get; set; }
+        [RussianNames("Буква")]
         public virtual string Letter { get; set; }
+        [RussianNames("Классный руководитель")]
         public virtual Worker ClassMaster { get; set; }
         public virtual ClassMasterType ClassMasterType { get; set; }
         public virtual Ukp Ukp { get; set; }
+        [RussianNames("Учебный план")]
         public virtual StudyPlan StudyPlan { get; set; }
+        [RussianNames("Период")]
         public virtual Period Period { get; set; }
         public virtual StudyPeriodType StudyPeriodType { get; set; }
         public virtual CorrectionClassType? CorrectionType { get; set; }
+        [RussianNames("Форма обучения")]
         public virtual EducationFormType EducationFormType { get; set; }
         public virtual bool Compensatory { get; set; }
+        [RussianNames("Язык обучения")]
         public virtual string Language { get; set; }
+        [RussianNames("Смена")]
         public virtual SmenaType Smena { get; set; }
         public virtual ClassProfileType ClassProfileType { get; set; }
         public virtual ScheduleType StudyingSchedule { get; set; }
@@ -192,6 +213,7 @@ namespace DB.Objects
     }
 
     /// <summary>Пребывание учащегося в классе (или в параллели без класса) за период.</summary>
+    [RussianNames("Ученик в классе")]
     public class StudentInClass : StuderObject
     {
         public StudentInClass()
@@ -199,10 +221,15 @@ namespace DB.Objects
             Period = new Period();
         }
 
+        [RussianNames("Ученик")]
         public virtual Student Student { get; set; }
+        [RussianNames("Класс")]
         public virtual SchoolClass SchoolClass { get; set; }
+        [RussianNames("Период")]
         public virtual Period Period { get; set; }
+        [RussianNames("Параллель")]
         public virtual ClassType ClassType { get; set; }
+        [RussianNames("Вид обучения")]
         public virtual StudyType StudyType { get; set; }
 
         public virtual string GetClassText()
@@ -211,6 +238,7 @@ namespace DB.Objects
         }
     }
 
+    [RussianNames("Группа")]
     public class StudentGroup : StuderObject
     {
         public StudentGroup()
@@ -218,9 +246,13 @@ namespace DB.Objects
             StudentInClasses = new List<StudentInClass>();
         }
 
+        [RussianNames("Название")]
         public virtual string Text { get; set; }
+        [RussianNames("Весь класс")]
         public virtual bool IsDefault { get; set; }
+        [RussianNames("Класс")]
         public virtual SchoolClass SchoolClass { get; set; }
+        [RussianNames("Ученики")]
         public virtual IList<StudentInClass> StudentInClasses { get; set; }
 
         public virtual DtoStudentGroup ToDtoStudentGroup(long schoolClassId)
@@ -233,10 +265,14 @@ namespace DB.Objects
         }
     }
 
+    [RussianNames("Дисциплина")]
     public class Subject : StuderObject
     {
+        [RussianNames("Название")]
         public virtual string Text { get; set; }
+        [RussianNames("Краткое название")]
         public virtual string ShortText { get; set; }
+        [RussianNames("Предметная область")]
         public virtual GroupSubject GroupSubject { get; set; }
 
         public virtual DtoSubject ToDtoSubject()
@@ -284,6 +320,7 @@ namespace DB.Objects
     }
 
     /// <summary>Учебный план класса (параллели).</summary>
+    [RussianNames("Учебный план класса")]
     public class StudyPlanForClass : StuderObject
     {
         public StudyPlanForClass()
@@ -291,16 +328,22 @@ namespace DB.Objects
             SubjectHourses = new List<SubjectHours>();
         }
 
+        [RussianNames("Название")]
         public virtual string Text { get; set; }
         public virtual string ShortText { get; set; }
+        [RussianNames("Учебный план")]
         public virtual StudyPlan StudyPlan { get; set; }
+        [RussianNames("Пятидневка")]
         public virtual bool IsFiveDaysWeek { get; set; }
+        [RussianNames("Параллель")]
         public virtual ClassType ClassType { get; set; }
         public virtual ClassTypeInFederalPlan ClassTypeInFederalPlan { get; set; }
+        [RussianNames("Часы дисциплин")]
         public virtual IList<SubjectHours> SubjectHourses { get; set; }
     }
 
     /// <summary>Часы дисциплины в плане класса.</summary>
+    [RussianNames("Часы дисциплины")]
     public class SubjectHours : StuderObject
     {
         public SubjectHours()
@@ -308,11 +351,17 @@ namespace DB.Objects
             Lessons = new List<Lesson>();
         }
 
+        [RussianNames("Учебный план класса")]
         public virtual StudyPlanForClass StudyPlan { get; set; }
+        [RussianNames("Предметная область")]
         public virtual GroupSubject GroupSubject { get; set; }
+        [RussianNames("Федеральные часы")]
         public virtual double HoursFederal { get; set; }
+        [RussianNames("Региональные часы")]
         public virtual double HoursRegional { get; set; }
+        [RussianNames("Часы ОУ")]
         public virtual double HoursOu { get; set; }
+        [RussianNames("Занятия")]
         public virtual IList<Lesson> Lessons { get; set; }
 
         public virtual void UpdateFromDto(DtoSubjectHours dto)
@@ -334,6 +383,7 @@ namespace DB.Objects
     }
 
     /// <summary>Занятие плана: дисциплина, учитель, группы учащихся.</summary>
+    [RussianNames("Занятие")]
     public class Lesson : StuderObject
     {
         public Lesson()
@@ -341,13 +391,19 @@ namespace DB.Objects
             Groups = new List<StudentGroup>();
         }
 
+        [RussianNames("Дисциплина")]
         public virtual Subject Subject { get; set; }
+        [RussianNames("Часы дисциплины")]
         public virtual SubjectHours SubjectHours { get; set; }
+        [RussianNames("Учитель")]
         public virtual Worker Teacher { get; set; }
+        [RussianNames("Тип занятия")]
         public virtual LessonType LessonType { get; set; }
         public virtual bool AdvancedLearning { get; set; }
         public virtual string AdvLearningType { get; set; }
+        [RussianNames("Тарификация")]
         public virtual double Tariff { get; set; }
+        [RussianNames("Группы")]
         public virtual IList<StudentGroup> Groups { get; set; }
 
         public virtual DtoLessonInStudyPlan ToDtoLessonInStudyPlan()
@@ -364,18 +420,27 @@ namespace DB.Objects
     }
 
     /// <summary>Вид оценки занятия.</summary>
+    [RussianNames("Вид оценки")]
     public class MarkType : StuderObject
     {
+        [RussianNames("Занятие")]
         public virtual Lesson Lesson { get; set; }
+        [RussianNames("Описание")]
         public virtual string Description { get; set; }
+        [RussianNames("Краткое название")]
         public virtual string ShortText { get; set; }
+        [RussianNames("Тип оценки")]
         public virtual StandardMarkType StandardMark { get; set; }
     }
 
+    [RussianNames("Оценка")]
     public class StudentMark : StuderObject
     {
+        [RussianNames("Ученик")]
         public virtual Student Student { get; set; }
+        [RussianNames("Вид оценки")]
         public virtual MarkType MarkType { get; set; }
+        [RussianNames("Отметка")]
         public virtual int? Mark { get; set; }
     }
 

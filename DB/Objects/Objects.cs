@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Contracts;
+using Contracts.Attributes;
 using Contracts.DTO;
 using Contracts.DTO.Components;
 using Contracts.DTO.Reports;
@@ -34,13 +35,20 @@ namespace DB.Objects
     /// <summary>
     /// Образовательное учреждение.
     /// </summary>
+    [RussianNames("ОУ")]
     public class Ou
     {
+        [RussianNames("Ид")]
         public virtual long Id { get; set; }
+        [RussianNames("Код")]
         public virtual string IxmenexCode { get; set; }
+        [RussianNames("Название")]
         public virtual string OuName { get; set; }
+        [RussianNames("Краткое название")]
         public virtual string OuShortName { get; set; }
+        [RussianNames("Действующее")]
         public virtual bool IsActive { get; set; }
+        [RussianNames("Вид ОУ")]
         public virtual Contracts.DTO.Dictionaries.OuClass? OuClass { get; set; }
         public virtual OuPassport Passport { get; set; }
         public virtual SchoolAppServer ApplicationServer { get; set; }
@@ -57,6 +65,7 @@ namespace DB.Objects
         public virtual Address Address { get; set; }
     }
 
+    [RussianNames("Учебный год")]
     public class StudyYear
     {
         public StudyYear()
@@ -64,8 +73,11 @@ namespace DB.Objects
             Period = new Period();
         }
 
+        [RussianNames("Ид")]
         public virtual long Id { get; set; }
+        [RussianNames("Год")]
         public virtual int YearNumber { get; set; }
+        [RussianNames("Период")]
         public virtual Period Period { get; set; }
 
         public virtual DtoStudyYear ToDto()
@@ -80,6 +92,7 @@ namespace DB.Objects
         }
     }
 
+    [RussianNames("Сотрудник")]
     public class Worker : StuderObject
     {
         public Worker()
@@ -87,6 +100,7 @@ namespace DB.Objects
             Person = new Person();
         }
 
+        [RussianNames("Человек")]
         public virtual Person Person { get; set; }
 
         public virtual string ShortFio

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Contracts.Attributes;
 using Contracts.DTO.Components;
 using Contracts.DTO.Dictionaries;
 
@@ -70,14 +71,19 @@ namespace DB.Objects
         public virtual byte[] Body { get; set; }
     }
 
+    [RussianNames("Дисциплина ЕГЭ")]
     public class EgeSubject : StuderObject
     {
+        [RussianNames("Дисциплина")]
         public virtual Subject Subject { get; set; }
+        [RussianNames("Название")]
         public virtual string Text { get; set; }
+        [RussianNames("Год")]
         public virtual int Year { get; set; }
     }
 
     /// <summary>Испытание (ЕГЭ и другие) с его дисциплинами.</summary>
+    [RussianNames("Тестирование")]
     public class Test : StuderObject
     {
         public Test()
@@ -85,12 +91,18 @@ namespace DB.Objects
             Subjects = new List<EgeSubject>();
         }
 
+        [RussianNames("Код")]
         public virtual string Code { get; set; }
+        [RussianNames("Название")]
         public virtual string Text { get; set; }
+        [RussianNames("Краткое название")]
         public virtual string ShortText { get; set; }
+        [RussianNames("Участники")]
         public virtual TestParticipantsType ParticipantsType { get; set; }
+        [RussianNames("Период")]
         public virtual Period Period { get; set; }
         public virtual ApplicationServer Organizer { get; set; }
+        [RussianNames("Дисциплины")]
         public virtual IList<EgeSubject> Subjects { get; set; }
     }
 
