@@ -259,7 +259,7 @@ namespace Server.Tests
                             s.Save(markType);
                             var student = new Student();
                             s.Save(student);
-                            s.Save(new StudentMark { MarkType = markType, Student = student, Mark = 5 });
+                            s.Save(new StudentMark { MarkType = markType, Student = student, Mark = MarkValue.Five });
                             return markType;
                         });
             Assert.True(lessons.LessonHasMarks(ids[0]));

@@ -52,7 +52,32 @@ namespace Contracts.DTO.Dictionaries
 
     public enum StudyType { Очная = 0, Заочная = 1, Семейная = 2, Экстернат = 3, Индивидуальная = 4 }
 
-    public enum StandardMarkType { None = 0 }
+    /// <summary>
+    /// Стандартный вид оценки урока: за учебный период (четверть, полугодие, триместр), годовая,
+    /// экзаменационная, итоговая; None - вид, заведённый учителем. Годовая и итоговая носят по
+    /// нескольку имён (разные версии кода), это одни и те же значения.
+    /// </summary>
+    public enum StandardMarkType
+    {
+        None = 0,
+        Quarter1 = 1,
+        Quarter2 = 2,
+        Quarter3 = 3,
+        Quarter4 = 4,
+        Half1 = 11,
+        Half2 = 12,
+        Trimester1 = 21,
+        Trimester2 = 22,
+        Trimester3 = 23,
+        YearMark = 31,
+        AnnualOnly = YearMark,
+        Exam = 32,
+        Itog = 33,
+        Final = Itog,
+        FinalYearMark = Itog,
+        TotalMarkOut = Itog,
+        TotalAttestation = Itog,
+    }
 
     [Serializable]
     public class ClassTypeEx : DtoEnumItem<ClassType>

@@ -110,6 +110,64 @@ namespace DB.Dao
                    ? now < begin
                    : true;
         }
+
+        public bool TestParticipantsEditable(long testId, DateTime now)
+        {
+            return Do(s => s.Query<Test>().Where(t => t.Id == testId).Select(t => t.Period.EndDate).ToList())
+                .Any(end => end == null || now.Date <= end.Value);
+        }
+
+        public bool TestMarksEditable(long testId, DateTime now)
+        {
+            return Do(s => s.Query<Test>().Where(t => t.Id == testId).Select(t => t.Period.BeginDate).ToList())
+                .Any(begin => begin != null && begin.Value <= now);
+        }
+
+        private static IList<long> Ancestors(ApplicationServer appServer)
+        {
+            var ids = new List<long>();
+            for (ApplicationServer a = appServer; a != null; a = a.Parent)
+                ids.Add(a.Id);
+            return ids;
+        }
+
+        private static void AddDescendants(ApplicationServer appServer, IList<long> ids)
+        {
+            foreach (ApplicationServer child in appServer.Children)
+            {
+                ids.Add(child.Id);
+                AddDescendants(child, ids);
+            }
+        }
+
+        public IList<Test> GetAll(ApplicationServer appServer)
+        {
+            IList<long> ids = Ancestors(appServer);
+            return Do(s => s.Query<Test>().Where(t => ids.Contains(t.Organizer.Id)).OrderBy(t => t.Code).ToList());
+        }
+
+        public IList<Test> GetAllForReport(ApplicationServer appServer)
+        {
+            IList<long> ids = Ancestors(appServer);
+            AddDescendants(appServer, ids);
+            return Do(s => s.Query<Test>().Where(t => ids.Contains(t.Organizer.Id)).OrderBy(t => t.Code).ToList());
+        }
+
+        public void Delete(long testId)
+        {
+            Do(s =>
+                   {
+                       var test = s.Get<Test>(testId);
+                       if (test != null)
+                           s.Delete(test);
+                       return testId;
+                   });
+        }
+
+        public bool CheckParticipantInSubject(long testId, long subjectId)
+        {
+            return Do(s => s.Query<TestParticipant>().Any(p => p.Test.Id == testId && p.Subject.Id == subjectId));
+        }
     }
 
     public class SchoolClassDao : BaseDao<SchoolClass>, ISchoolClassDao
@@ -334,6 +392,13 @@ namespace DB.Dao
         {
             return Do(s => s.Query<StudentInClass>().Where(sic => sic.SchoolClass.Id == schoolClassId).Fetch(sic => sic.Student).ToList());
         }
+
+        public IList<Student> GetByClassAndLesson(long schoolClassId, long lessonId, DateTime date)
+        {
+            return Do(s => s.Get<Lesson>(lessonId).Groups.SelectMany(g => g.StudentInClasses)
+                               .Where(sic => sic.SchoolClass.Id == schoolClassId && (sic.Period.BeginDate == null || sic.Period.BeginDate <= date))
+                               .Select(sic => sic.Student).Distinct().ToList());
+        }
     }
 
     public class LessonDao : BaseDao<Lesson>, ILessonDao
@@ -400,6 +465,18 @@ namespace DB.Dao
         public bool StudyPlanHasMarks(long studyPlanId)
         {
             return Do(s => s.Query<StudentMark>().Any(m => m.MarkType.Lesson.SubjectHours.StudyPlan.Id == studyPlanId));
+        }
+
+        public IList<Contracts.DTO.ProverimCom.ProverimComStat> GetMarksStat(StandardMarkType standardMarkType, DateTime date)
+        {
+            return Do(s => s.Query<StudentMark>()
+                               .Where(m => m.MarkType.StandardMark == standardMarkType && m.Mark != MarkValue.Unset
+                                           && m.MarkType.Lesson.SubjectHours.StudyPlan.StudyPlan.StudyYear.Period.BeginDate <= date
+                                           && m.MarkType.Lesson.SubjectHours.StudyPlan.StudyPlan.StudyYear.Period.EndDate >= date)
+                               .Select(m => new { Subject = m.MarkType.Lesson.Subject.Text, m.Mark }).ToList())
+                .GroupBy(m => m)
+                .Select(g => new Contracts.DTO.ProverimCom.ProverimComStat { Subject = g.Key.Subject, Mark = g.Key.Mark, Count = g.Count() })
+                .OrderBy(x => x.Subject).ThenBy(x => x.Mark).ToList();
         }
     }
 }

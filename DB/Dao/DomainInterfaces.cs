@@ -51,6 +51,18 @@ namespace DB.Dao.Interfaces
     {
         /// <summary>Испытание можно править, пока оно не началось; новое (-1) - всегда.</summary>
         bool TestEditable(long testId, DateTime now);
+        /// <summary>Участников можно менять, пока испытание не закончилось.</summary>
+        bool TestParticipantsEditable(long testId, DateTime now);
+        /// <summary>Оценки можно ставить, когда испытание началось.</summary>
+        bool TestMarksEditable(long testId, DateTime now);
+        /// <summary>Испытания, проводимые сервером и серверами над ним.</summary>
+        IList<Test> GetAll(ApplicationServer appServer);
+        /// <summary>Испытания для отчётов: ещё и проводимые серверами под ним.</summary>
+        IList<Test> GetAllForReport(ApplicationServer appServer);
+        /// <summary>Удаляет испытание вместе с его связями с дисциплинами.</summary>
+        void Delete(long testId);
+        /// <summary>Есть ли участники у дисциплины испытания.</summary>
+        bool CheckParticipantInSubject(long testId, long subjectId);
     }
 
     public interface ISchoolClassDao : IBaseDao<SchoolClass>
@@ -109,6 +121,8 @@ namespace DB.Dao.Interfaces
         IList<StudentInClass> GetAllByClass(long schoolClassId);
         IList<StudentDocument> GetDocuments(long studentId);
         IList<StudentInOu> GetOus(long studentId);
+        /// <summary>Учащиеся класса в группах урока, пришедшие в класс к дате (и выбывшие из него после).</summary>
+        IList<Student> GetByClassAndLesson(long schoolClassId, long lessonId, DateTime date);
     }
 
     public interface ILessonDao : IBaseDao<Lesson>
@@ -123,6 +137,8 @@ namespace DB.Dao.Interfaces
         bool SubjectHoursHasLessons(long subjectHoursId);
         bool StudyPlanHasLessons(long studyPlanId);
         bool StudyPlanHasMarks(long studyPlanId);
+        /// <summary>Число оценок стандартного вида по дисциплинам и значениям в учебном году даты.</summary>
+        IList<Contracts.DTO.ProverimCom.ProverimComStat> GetMarksStat(StandardMarkType standardMarkType, DateTime date);
     }
 }
 

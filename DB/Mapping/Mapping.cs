@@ -36,7 +36,7 @@ namespace DB.Mapping
                 typeof(ClassTypeInFederalPlan), typeof(AreaInFederalPlan), typeof(GroupInFederalPlan),
                 typeof(StudyPlanForClass), typeof(SubjectHours), typeof(Lesson), typeof(MarkType), typeof(StudentMark),
                 typeof(Job), typeof(Stavka), typeof(TeacherCouncilDecision), typeof(StudentDocument), typeof(WorkerDocument),
-                typeof(MigrationMessage), typeof(EgeSubject), typeof(Test), typeof(Rik83DataHelper), typeof(OrderInfo),
+                typeof(MigrationMessage), typeof(EgeSubject), typeof(Test), typeof(TestParticipant), typeof(Rik83DataHelper), typeof(OrderInfo),
                 typeof(DB.Objects.Orders.BaseOrder), typeof(FilialInfo), typeof(Address), typeof(MuoProperty),
                 typeof(OuProperty), typeof(StudentInOu), typeof(SummaryMovement), typeof(DetailedMovement)
             };

@@ -376,7 +376,25 @@ namespace DB.Objects
     {
         public virtual Student Student { get; set; }
         public virtual MarkType MarkType { get; set; }
-        public virtual int? Mark { get; set; }
+        public virtual MarkValue Mark { get; set; }
+        /// <summary>Пропуски по болезни, без причины и по уважительной причине.</summary>
+        public virtual int AbsenceSickness { get; set; }
+        public virtual int AbsenceWithoutReason { get; set; }
+        public virtual int AbsenceWithReason { get; set; }
+
+        public virtual DtoStudentMark ToDtoStudentMark()
+        {
+            return new DtoStudentMark
+                       {
+                           Id = Id,
+                           Value = Mark,
+                           DtoMarkType = new DtoMarkType
+                                             {
+                                                 Id = MarkType.Id, Description = MarkType.Description,
+                                                 ShortText = MarkType.ShortText, StandardMarkType = MarkType.StandardMark
+                                             }
+                       };
+        }
     }
 
     public static class StudentInClassExtensions

@@ -68,6 +68,8 @@ namespace DB.Objects
         public virtual bool Delivered { get; set; }
         public virtual string Type { get; set; }
         public virtual byte[] Body { get; set; }
+        /// <summary>Сервер, которому адресовано сообщение.</summary>
+        public virtual ApplicationServer Receiver { get; set; }
     }
 
     public class EgeSubject : StuderObject
