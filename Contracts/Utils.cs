@@ -107,6 +107,12 @@ namespace Contracts.Utils
                 items.Add(get(dto));
         }
 
+        /// <summary>Переносит в объект значения DTO.</summary>
+        public static void UpdateObject<T, TDto>(T item, TDto dto, Action<T, TDto> update)
+        {
+            update(item, dto);
+        }
+
         private static bool SameId<T, TDto>(T item, TDto dto)
         {
             return Equals(Id(item), Id(dto)) && !Equals(Id(dto), -1L);

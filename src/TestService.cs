@@ -475,7 +475,7 @@ namespace Server.Services
                     // saves the marks.
                     if (appServerDb is SchoolAppServer)
                     {
-                        var toSave = new List<TestParticipant>();
+                        var toSave = new Dictionary<TestParticipant, XmlTestMark>();
                         // By this point ousMarks holds at most one school, because more would have
                         // produced errors above. An empty table gives no group, and then nothing
                         // is saved.
@@ -485,9 +485,7 @@ namespace Server.Services
                                 testId, subjectId, testMark.DocSeria, testMark.DocNumber);
                             if (testParticipant != null)
                             {
-                                testParticipant.Mark5 = testMark.Mark5;
-                                testParticipant.Mark100 = testMark.Mark100;
-                                toSave.Add(testParticipant);
+                                toSave[testParticipant] = testMark;
                             }
                             else
                             {
@@ -497,10 +495,17 @@ namespace Server.Services
                                 result.Add(testMark, "Ученик не найден в тестировании");
                             }
                         }
-                        // Marks are saved only if every row matched, which keeps the all or
-                        // nothing rule.
+                        // Marks are set and saved only if every row matched, which keeps the all or
+                        // nothing rule (a participant changed earlier would be flushed at commit).
                         if (result.Count == 0)
-                            TestParticipantDao.SaveAll(toSave);
+                        {
+                            foreach (KeyValuePair<TestParticipant, XmlTestMark> pair in toSave)
+                            {
+                                pair.Key.Mark5 = pair.Value.Mark5;
+                                pair.Key.Mark100 = pair.Value.Mark100;
+                            }
+                            TestParticipantDao.SaveAll(toSave.Keys);
+                        }
                     }
                     else
                     {

@@ -126,3 +126,20 @@ namespace Migrations.db.migrations
         }
     }
 }
+
+namespace Migrations.db.migrations
+{
+    /// <summary>
+    /// Участники испытаний, адресат сообщений миграции и справочник участников испытаний.
+    /// </summary>
+    [Migration(9)]
+    public class TestParticipantMigration : IXMENEXMigration
+    {
+        public override void Up()
+        {
+            UpdateSchema();
+            AddDictionaryItem(TestParticipantsType.IXкласс, "9 класс");
+            AddDictionaryItem(TestParticipantsType.XIкласс, "11 класс");
+        }
+    }
+}
