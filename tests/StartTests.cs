@@ -25,7 +25,7 @@ namespace Server.Tests
     /// over remoting as the client does.
     /// </summary>
     [Collection("server")]
-    public class StartTests
+    public partial class StartTests
     {
         private string root;
         private string exeDir;
