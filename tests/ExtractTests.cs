@@ -36,7 +36,7 @@ namespace Server.Tests
 
         private DtoTask Wait(long taskId)
         {
-            for (int i = 0; i < 1200 && Tasks.GetTask(taskId).Status == TaskStatus.Started; i++)
+            for (int i = 0; i < 1200 && Tasks.GetStartedTasks().Any(t => t.Id == taskId); i++)
                 Thread.Sleep(100);
             return Tasks.GetTask(taskId);
         }

@@ -97,7 +97,7 @@ namespace Server.Tests
         public void EnumValuesComeWithTheirCaptions()
         {
             Assert.Equal("5 класс", designer.GetEnum(typeof(ClassType)).Single(e => e.Value == (ulong)ClassType.Vкласс).Text);
-            Assert.Equal(new[] { "1", "2", "3", "4", "5" }, designer.GetEnum(typeof(MarkValue)).Select(e => e.Text).ToArray());
+            Assert.Equal(new[] { "1", "2", "3", "4", "5", "зач", "незач", "н/а", "осв" }, designer.GetEnum(typeof(MarkValue)).Select(e => e.Text).ToArray());
         }
 
         [Fact]

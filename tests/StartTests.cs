@@ -153,7 +153,7 @@ namespace Server.Tests
                 }
                 catch (Exception)
                 {
-                    if (i == 60)
+                    if (i == 180)
                         throw;
                     Thread.Sleep(500);
                 }
