@@ -18,6 +18,24 @@ namespace Server.Services
     {
         public IStudentDao StudentDao { private get; set; }
 
+        public IStudentInClassDao StudentInClassDao { private get; set; }
+
+        public IContextService ContextService { private get; set; }
+
+        /// <summary>Класс учащегося на текущую дату ("5А", для параллели без класса - её номер); пусто, если его нет.</summary>
+        [Transaction(ReadOnly = true)]
+        public string GetSchoolClassName(long studentId)
+        {
+            StudentInClass sic = StudentInClassDao.GetForStudent(studentId, ContextService.Now);
+            return sic == null ? "" : sic.GetClassText();
+        }
+
+        /// <summary>Сообщение аудита о выгрузке учащихся: их число и ФИО.</summary>
+        public static string GetStudentAuditMessage(IList<Student> students)
+        {
+            return string.Format("Учащихся: {0} ({1})", students.Count, string.Join(", ", students.Select(s => s.Person.ShortFio).ToArray()));
+        }
+
         /// <summary>Карточка (учащийся, документы, ОУ) в XML, UTF-8; имя файла - код учащегося.</summary>
         [Transaction(ReadOnly = true)]
         public KeyValuePair<string, byte[]> SaveXmlStudentCard(long studentId)

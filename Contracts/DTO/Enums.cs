@@ -40,7 +40,7 @@ namespace Contracts.DTO.Dictionaries
 
     public enum GroupSubject { РусскийЯзык = 1, Литература = 2, Математика = 3, ИностранныйЯзык = 4, Физика = 5, Химия = 6, Биология = 7, История = 8, Другое = 99 }
 
-    public enum DocumentType { Свидетельство = 1, Паспорт = 2, Другой = 99 }
+    public enum DocumentType { Свидетельство = 1, Паспорт = 2, Другой = 99, BirthCertificate = Свидетельство, Passport = Паспорт, IdentityDocument = Паспорт }
 
     public enum JobType { Основная = 0, Совместительство = 1 }
 

@@ -144,6 +144,8 @@ namespace Contracts.Services
     {
         /// <summary>Карточка учащегося в XML: имя файла и содержимое.</summary>
         KeyValuePair<string, byte[]> SaveXmlStudentCard(long studentId);
+        /// <summary>Класс учащегося на текущую дату ("5А", для параллели без класса - её номер); пусто, если его нет.</summary>
+        string GetSchoolClassName(long studentId);
     }
 
     public interface IDictionaryService

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Contracts;
 using Contracts.DTO;
+using Contracts.DTO.Components;
 using Contracts.DTO.Dictionaries;
 using Contracts.DTO.Reports;
 using DB.Dao.Interfaces;
@@ -142,6 +143,39 @@ namespace DB.Dao
         public OuClass? GetOuClass(long ouId)
         {
             return Do(s => s.Query<Ou>().Where(o => o.Id == ouId).Select(o => o.OuClass).FirstOrDefault());
+        }
+
+        public IList<object[]> GetDataForProverimExport(long ouId, DateTime date)
+        {
+            return Do(s =>
+                          {
+                              var rows = new List<object[]>();
+                              var sics = StudentInClassDao.OnDate(s.Query<StudentInClass>().Where(sic => sic.SchoolClass.StudyPlan.Ou.Id == ouId), date)
+                                  .Fetch(sic => sic.Student).Fetch(sic => sic.SchoolClass).ToList()
+                                  .OrderBy(sic => sic.SchoolClass.ClassType).ThenBy(sic => sic.SchoolClass.Letter).ThenBy(sic => sic.Student.Person.LongFio);
+                              foreach (StudentInClass sic in sics)
+                              {
+                                  long studentId = sic.Student.Id;
+                                  Fio fio = sic.Student.Person.Fio;
+                                  foreach (var lg in IntegrationDao.LessonsOf(s, sic))
+                                  {
+                                      long lessonId = lg.Key.Id;
+                                      var marks = s.Query<StudentMark>().Where(m => m.Student.Id == studentId && m.MarkType.Lesson.Id == lessonId
+                                                                                    && m.MarkType.StandardMark != StandardMarkType.None)
+                                          .Select(m => new object[] { (int)m.MarkType.StandardMark, (int)m.Mark }).ToList();
+                                      if (marks.Count == 0)
+                                          marks.Add(new object[] { null, null });
+                                      foreach (object[] mark in marks)
+                                          rows.Add(new object[]
+                                                       {
+                                                           studentId, fio.Family, fio.Name, fio.Surname, (int)sic.SchoolClass.ClassType, sic.SchoolClass.Letter,
+                                                           lessonId, lg.Key.Subject.Text, lg.Value.Text, lg.Key.Teacher != null ? lg.Key.Teacher.ShortFio : null,
+                                                           mark[0], mark[1]
+                                                       });
+                                  }
+                              }
+                              return (IList<object[]>)rows;
+                          });
         }
 
         public IList<Ou> GetOuList(long appServerId, ReportType reportType, bool excludeNonstate)

@@ -96,7 +96,21 @@ namespace DB.Dao
 
     public class UkpDao : BaseDao<Ukp>, IUkpDao { }
 
-    public class WorkerDao : BaseDao<Worker>, IWorkerDao { }
+    public class WorkerDao : BaseDao<Worker>, IWorkerDao
+    {
+        public IList<Worker> GetCurrentWorkers(long ouId, DateTime date)
+        {
+            return Do(s => s.Query<Stavka>().Where(st => st.Worker.Ou.Id == ouId && (st.Period.BeginDate == null || st.Period.BeginDate <= date)
+                                                         && (st.Period.EndDate == null || st.Period.EndDate >= date))
+                               .Select(st => st.Worker).ToList())
+                .Distinct().OrderBy(w => w.Person.LongFio).ToList();
+        }
+
+        public IList<Stavka> GetStavkas(long workerId)
+        {
+            return Do(s => s.Query<Stavka>().Where(st => st.Worker.Id == workerId).OrderByDescending(st => st.Period.BeginDate).Fetch(st => st.Job).ToList());
+        }
+    }
 
     public class EgeSubjectDao : BaseDao<EgeSubject>, IEgeSubjectDao { }
 
@@ -328,6 +342,12 @@ namespace DB.Dao
         public IList<StudentInOu> GetOus(long studentId)
         {
             return Do(s => s.Query<StudentInOu>().Where(x => x.Student.Id == studentId).Fetch(x => x.Ou).ToList());
+        }
+
+        public IList<Student> GetAllForDate(DateTime date)
+        {
+            return Do(s => StudentInClassDao.OnDate(s.Query<StudentInClass>(), date).Select(sic => sic.Student).ToList())
+                .Distinct().OrderBy(st => st.Person.LongFio).ToList();
         }
 
         public IList<StudentInClass> GetAllByClass(long schoolClassId)

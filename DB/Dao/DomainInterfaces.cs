@@ -43,7 +43,13 @@ namespace DB.Dao.Interfaces
 
     public interface IUkpDao : IBaseDao<Ukp> { }
 
-    public interface IWorkerDao : IBaseDao<Worker> { }
+    public interface IWorkerDao : IBaseDao<Worker>
+    {
+        /// <summary>Сотрудники ОУ, у которых есть ставка на дату.</summary>
+        IList<Worker> GetCurrentWorkers(long ouId, DateTime date);
+        /// <summary>Ставки сотрудника, последняя по началу - первой.</summary>
+        IList<Stavka> GetStavkas(long workerId);
+    }
 
     public interface IEgeSubjectDao : IBaseDao<EgeSubject> { }
 
@@ -109,6 +115,8 @@ namespace DB.Dao.Interfaces
         IList<StudentInClass> GetAllByClass(long schoolClassId);
         IList<StudentDocument> GetDocuments(long studentId);
         IList<StudentInOu> GetOus(long studentId);
+        /// <summary>Учащиеся, числящиеся в классе (параллели) на дату.</summary>
+        IList<Student> GetAllForDate(DateTime date);
     }
 
     public interface ILessonDao : IBaseDao<Lesson>

@@ -65,6 +65,12 @@ namespace DB.Dao.Interfaces
         IList<DtoOu> GetRegionOus(long muoId);
         /// <summary>ОУ района (сервер МУО) с числом учащихся на дату.</summary>
         IList<Contracts.DTO.Statistics.DtoOuWithCount> GetOuListWithStudentsCount(long regionAppServerId, DateTime date);
+        /// <summary>
+        /// Данные для Проверим: по строке на учащегося класса ОУ на дату, его занятие (группа) и стандартную оценку
+        /// (без оценок - одна строка с пустой оценкой): Id учащегося, фамилия, имя, отчество, параллель, буква,
+        /// Id занятия, дисциплина, группа, учитель, вид оценки, оценка.
+        /// </summary>
+        IList<object[]> GetDataForProverimExport(long ouId, DateTime date);
     }
 
     public interface IMuoPassportDao : IBaseDao<MuoPassport>

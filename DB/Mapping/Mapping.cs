@@ -38,10 +38,13 @@ namespace DB.Mapping
                 typeof(Job), typeof(Stavka), typeof(TeacherCouncilDecision), typeof(StudentDocument), typeof(WorkerDocument),
                 typeof(MigrationMessage), typeof(EgeSubject), typeof(Test), typeof(Rik83DataHelper), typeof(OrderInfo),
                 typeof(DB.Objects.Orders.BaseOrder), typeof(FilialInfo), typeof(Address), typeof(MuoProperty),
-                typeof(OuProperty), typeof(StudentInOu), typeof(SummaryMovement), typeof(DetailedMovement)
+                typeof(OuProperty), typeof(StudentInOu), typeof(SummaryMovement), typeof(DetailedMovement),
+                typeof(PhysicalData), typeof(StudentContact), typeof(WorkerContact), typeof(Parent), typeof(EducationDocument),
+                typeof(MilitaryRegistration), typeof(Stazh)
             };
 
-        private static readonly Type[] components = { typeof(Period), typeof(Fio), typeof(Person), typeof(Deviation), typeof(OuDocument), typeof(OuPassport) };
+        private static readonly Type[] components = { typeof(Period), typeof(Fio), typeof(Person), typeof(Deviation), typeof(OuDocument), typeof(OuPassport),
+                                                         typeof(MedicalInsurance), typeof(EducationDocumentData), typeof(StazhRecord) };
 
         public static string Name(string name)
         {
@@ -107,6 +110,19 @@ namespace DB.Mapping
             mapper.Class<StudentGroup>(c => c.Bag(g => g.StudentInClasses, b => b.Table(Name("StudentInClassGroup")), r => r.ManyToMany(m => m.Column(Name("StudentInClassId")))));
             mapper.Class<Lesson>(c => c.Bag(l => l.Groups, b => b.Table(Name("LessonsInGroup")), r => r.ManyToMany(m => m.Column(Name("StudentGroupId")))));
             mapper.Class<Test>(c => c.Bag(t => t.Subjects, b => b.Table(Name("TestSubject")), r => r.ManyToMany(m => m.Column(Name("EgeSubjectId")))));
+            mapper.Class<Student>(c =>
+                                      {
+                                          c.Bag(x => x.PhysicalData, b => { b.Inverse(true); b.OrderBy(p => p.InspectionDate); }, r => r.OneToMany());
+                                          c.Bag(x => x.Contacts, b => b.Inverse(true), r => r.OneToMany());
+                                          c.Map(x => x.Parents, m => { m.Inverse(true); m.Key(k => k.Column(Name("StudentId"))); }, k => k.Element(e => e.Column(Name("ParentType"))), r => r.OneToMany());
+                                          c.Map(x => x.Documents, m => { m.Inverse(true); m.Key(k => k.Column(Name("StudentId"))); }, k => k.Element(e => e.Column(Name("DocType"))), r => r.OneToMany());
+                                      });
+            mapper.Class<Worker>(c =>
+                                     {
+                                         c.Bag(x => x.EducationDocuments, b => b.Inverse(true), r => r.OneToMany());
+                                         c.Bag(x => x.Contacts, b => b.Inverse(true), r => r.OneToMany());
+                                         c.Map(x => x.Documents, m => { m.Inverse(true); m.Key(k => k.Column(Name("WorkerId"))); }, k => k.Element(e => e.Column(Name("DocType"))), r => r.OneToMany());
+                                     });
             mapper.Class<Role>(c => c.Bag(r => r.Privileges, b => b.Table(Name("RolePrivilege")), r => r.Element(e => e.Column(Name("Privilege")))));
             mapper.Class<User>(c =>
                                    {

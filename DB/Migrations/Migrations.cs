@@ -30,8 +30,13 @@ namespace Migrations.db.migrations
 
         protected void AddDictionaryItem<TEnum>(TEnum value, string text)
         {
+            AddDictionaryItem(value, text, text);
+        }
+
+        protected void AddDictionaryItem<TEnum>(TEnum value, string text, string shortText)
+        {
             Database.Insert("DICTIONARY_ITEM", new[] { "ID", "TYPE_NAME", "\"VALUE\"", "TEXT", "SHORT_TEXT" },
-                            new object[] { NextId(), typeof(TEnum).Name, Convert.ToInt64(value), text, text });
+                            new object[] { NextId(), typeof(TEnum).Name, Convert.ToInt64(value), text, shortText });
         }
     }
 
@@ -123,6 +128,33 @@ namespace Migrations.db.migrations
             AddDictionaryItem(MuoPropertyType.TeacherCount, "Число учителей");
             AddDictionaryItem(MuoPropertyType.HeadName, "Руководитель");
             AddDictionaryItem(MuoPropertyType.FoundationDate, "Дата образования");
+        }
+    }
+}
+
+namespace Migrations.db.migrations
+{
+    /// <summary>
+    /// Справочники, которые читает выгрузка в Хронограф: пол, виды контактов, образование, вид работы.
+    /// </summary>
+    [Migration(10)]
+    public class ChronoExportMigration : IXMENEXMigration
+    {
+        public override void Up()
+        {
+            UpdateSchema();
+            AddDictionaryItem(Sex.Мужской, "Мужской", "М");
+            AddDictionaryItem(Sex.Женский, "Женский", "Ж");
+            AddDictionaryItem(ContactType.Home, "Домашний");
+            AddDictionaryItem(ContactType.Mobile, "Мобильный");
+            AddDictionaryItem(ContactType.Work, "Рабочий");
+            AddDictionaryItem(ContactType.Email, "Электронная почта");
+            AddDictionaryItem(EducationType.Среднее, "Среднее");
+            AddDictionaryItem(EducationType.СреднееПрофессиональное, "Среднее профессиональное");
+            AddDictionaryItem(EducationType.НеполноеВысшее, "Неполное высшее");
+            AddDictionaryItem(EducationType.Высшее, "Высшее");
+            AddDictionaryItem(JobType.Основная, "Основная");
+            AddDictionaryItem(JobType.Совместительство, "Совместительство");
         }
     }
 }

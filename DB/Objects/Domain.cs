@@ -48,6 +48,8 @@ namespace DB.Objects
 
         public virtual Fio Fio { get; set; }
         public virtual DateTime? BirthDate { get; set; }
+        public virtual string BirthPlace { get; set; }
+        public virtual Sex? Sex { get; set; }
 
         public virtual string LongFio
         {
@@ -70,12 +72,24 @@ namespace DB.Objects
         public Student()
         {
             Person = new Person();
+            PhysicalData = new List<PhysicalData>();
+            Contacts = new List<StudentContact>();
+            Parents = new Dictionary<ParentType, Parent>();
+            Documents = new Dictionary<DocumentType, StudentDocument>();
         }
 
         public virtual Person Person { get; set; }
         public virtual string IxmenexCode { get; set; }
         public virtual ClassType? TempClassType { get; set; }
         public virtual Deviation Deviation { get; set; }
+        /// <summary>Медосмотры в порядке их дат.</summary>
+        public virtual IList<PhysicalData> PhysicalData { get; set; }
+        public virtual IList<StudentContact> Contacts { get; set; }
+        public virtual MedicalInsurance MedicalInsurance { get; set; }
+        public virtual IDictionary<ParentType, Parent> Parents { get; set; }
+        public virtual IDictionary<DocumentType, StudentDocument> Documents { get; set; }
+        public virtual Address LiveAddress { get; set; }
+        public virtual Address RegAddress { get; set; }
 
         public virtual DtoStudent ToDtoStudent()
         {

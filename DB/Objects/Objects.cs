@@ -85,9 +85,21 @@ namespace DB.Objects
         public Worker()
         {
             Person = new Person();
+            EducationDocuments = new List<EducationDocument>();
+            Documents = new Dictionary<Contracts.DTO.Dictionaries.DocumentType, WorkerDocument>();
+            Contacts = new List<WorkerContact>();
         }
 
         public virtual Person Person { get; set; }
+        public virtual Ou Ou { get; set; }
+        public virtual string RegistryNumber { get; set; }
+        public virtual string INN { get; set; }
+        public virtual Contracts.DTO.Dictionaries.EducationType? Education { get; set; }
+        public virtual DictionaryItem MaritalStatus { get; set; }
+        public virtual IList<EducationDocument> EducationDocuments { get; set; }
+        public virtual IDictionary<Contracts.DTO.Dictionaries.DocumentType, WorkerDocument> Documents { get; set; }
+        public virtual IList<WorkerContact> Contacts { get; set; }
+        public virtual Address LiveAddress { get; set; }
 
         public virtual string ShortFio
         {

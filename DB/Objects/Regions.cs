@@ -14,6 +14,7 @@ namespace DB.Objects
         public virtual string Settlement { get; set; }
         public virtual string Street { get; set; }
         public virtual string House { get; set; }
+        public virtual string Building { get; set; }
         public virtual string Flat { get; set; }
     }
 

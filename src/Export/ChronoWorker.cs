@@ -510,7 +510,7 @@ namespace Server.Services.Export
                 var stavka = stavki[0];
                 JobTitle = stavka.Job.Position;
                 JobType = stavka.JobType != null ? stavka.JobType.Text : "";
-                Rating = stavka.Rating != null ? stavka.Rating.Text : "";
+                Rating = stavka.Rating ?? "";
                 PedRating = "";
             }
 
