@@ -30,10 +30,10 @@ namespace Server.Services
             return sic == null ? "" : sic.GetClassText();
         }
 
-        /// <summary>Сообщение аудита о выгрузке учащихся: их число и ФИО.</summary>
+        /// <summary>Сообщение аудита о выгрузке учащихся: их число.</summary>
         public static string GetStudentAuditMessage(IList<Student> students)
         {
-            return string.Format("Учащихся: {0} ({1})", students.Count, string.Join(", ", students.Select(s => s.Person.ShortFio).ToArray()));
+            return string.Format("Выгружено учащихся: {0}", students.Count);
         }
 
         /// <summary>Карточка (учащийся, документы, ОУ) в XML, UTF-8; имя файла - код учащегося.</summary>

@@ -24,10 +24,10 @@ namespace Server.Services
             return WorkerDao.GetStavkas(workerId).Select(s => ConverterService.ToDto(s)).ToList();
         }
 
-        /// <summary>Сообщение аудита о выгрузке сотрудников: их число и ФИО.</summary>
+        /// <summary>Сообщение аудита о выгрузке сотрудников: их число.</summary>
         public static string GetWorkerAuditMessage(IList<Worker> workers)
         {
-            return string.Format("Сотрудников: {0} ({1})", workers.Count, string.Join(", ", workers.Select(w => w.ShortFio).ToArray()));
+            return string.Format("Выгружено сотрудников: {0}", workers.Count);
         }
     }
 }
