@@ -112,7 +112,7 @@ namespace DB.Mapping
             mapper.Class<Test>(c => c.Bag(t => t.Subjects, b => b.Table(Name("TestSubject")), r => r.ManyToMany(m => m.Column(Name("EgeSubjectId")))));
             mapper.Class<Student>(c =>
                                       {
-                                          c.Bag(x => x.PhysicalData, b => { b.Inverse(true); b.OrderBy(p => p.InspectionDate); }, r => r.OneToMany());
+                                          c.Bag(x => x.PhysicalData, b => { b.Inverse(true); b.OrderBy("INSPECTION_DATE"); }, r => r.OneToMany());
                                           c.Bag(x => x.Contacts, b => b.Inverse(true), r => r.OneToMany());
                                           c.Map(x => x.Parents, m => { m.Inverse(true); m.Key(k => k.Column(Name("StudentId"))); }, k => k.Element(e => e.Column(Name("ParentType"))), r => r.OneToMany());
                                           c.Map(x => x.Documents, m => { m.Inverse(true); m.Key(k => k.Column(Name("StudentId"))); }, k => k.Element(e => e.Column(Name("DocType"))), r => r.OneToMany());
