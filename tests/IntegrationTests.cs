@@ -65,6 +65,7 @@ namespace Server.Tests
             var sic = new StudentInClass { Student = student, SchoolClass = group.SchoolClass, ClassType = group.SchoolClass.ClassType, Period = new Period(DateTime.Now.AddDays(-30), null) };
             s.Save(sic);
             group.StudentInClasses.Add(sic);
+            s.Save(new StudentInOu { Student = student, Ou = group.SchoolClass.StudyPlan.Ou, Period = sic.Period });
             return student;
         }
 
@@ -82,10 +83,13 @@ namespace Server.Tests
                                                                           return g;
                                                                       }).ToArray();
                             var teacher = s.Get<Worker>(server.Data.Teacher.Id);
-                            var lesson = new Lesson { Subject = new Subject { Text = "Алгебра-Пр" }, Teacher = teacher, Groups = { groups[0] } };
+                            var hours = new SubjectHours { StudyPlan = new StudyPlanForClass { StudyPlan = plan, ClassType = ClassType.VIIкласс, Text = "7-Пр" } };
+                            s.Save(hours.StudyPlan);
+                            s.Save(hours);
+                            var lesson = new Lesson { Subject = new Subject { Text = "Алгебра-Пр" }, SubjectHours = hours, Teacher = teacher, Groups = { groups[0] } };
                             s.Save(lesson.Subject);
                             s.Save(lesson);
-                            var other = new Lesson { Subject = new Subject { Text = "Химия-Пр" }, Teacher = teacher, Groups = { groups[0] } };
+                            var other = new Lesson { Subject = new Subject { Text = "Химия-Пр" }, SubjectHours = hours, Teacher = teacher, Groups = { groups[0] } };
                             s.Save(other.Subject);
                             s.Save(other);
                             Student pupil = Pupil(s, groups[0], "Проверкин", "Пётр");

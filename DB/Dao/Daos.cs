@@ -151,12 +151,14 @@ namespace DB.Dao
                           {
                               var rows = new List<object[]>();
                               var sics = StudentInClassDao.OnDate(s.Query<StudentInClass>().Where(sic => sic.SchoolClass.StudyPlan.Ou.Id == ouId), date)
-                                  .Fetch(sic => sic.Student).Fetch(sic => sic.SchoolClass).ToList()
-                                  .OrderBy(sic => sic.SchoolClass.ClassType).ThenBy(sic => sic.SchoolClass.Letter).ThenBy(sic => sic.Student.Person.LongFio);
+                                  .OrderBy(sic => sic.SchoolClass.ClassType).ThenBy(sic => sic.SchoolClass.Letter)
+                                  .ThenBy(sic => sic.Student.Person.Fio.Family).ThenBy(sic => sic.Student.Person.Fio.Name)
+                                  .Fetch(sic => sic.Student).Fetch(sic => sic.SchoolClass).ToList();
                               foreach (StudentInClass sic in sics)
                               {
                                   long studentId = sic.Student.Id;
-                                  Fio fio = sic.Student.Person.Fio;
+                                  // Person без единого заполненного поля NHibernate читает как null
+                                  Fio fio = (sic.Student.Person ?? new Person()).Fio;
                                   foreach (var lg in IntegrationDao.LessonsOf(s, sic))
                                   {
                                       long lessonId = lg.Key.Id;

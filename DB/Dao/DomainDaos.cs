@@ -404,7 +404,8 @@ namespace DB.Dao
 
         public IList<Student> GetAllForDate(DateTime date)
         {
-            return Do(s => StudentInClassDao.OnDate(s.Query<StudentInClass>(), date).Select(sic => sic.Student).ToList())
+            return Do(s => s.Query<StudentInOu>().Where(x => (x.Period.BeginDate == null || x.Period.BeginDate <= date) && (x.Period.EndDate == null || x.Period.EndDate >= date))
+                               .Select(x => x.Student).ToList())
                 .Distinct().OrderBy(st => st.Person.LongFio).ToList();
         }
 

@@ -127,7 +127,7 @@ namespace DB.Dao.Interfaces
         IList<StudentInClass> GetAllByClass(long schoolClassId);
         IList<StudentDocument> GetDocuments(long studentId);
         IList<StudentInOu> GetOus(long studentId);
-        /// <summary>Учащиеся, числящиеся в классе (параллели) на дату.</summary>
+        /// <summary>Учащиеся, числящиеся в ОУ на дату.</summary>
         IList<Student> GetAllForDate(DateTime date);
         /// <summary>Учащиеся класса в группах урока, пришедшие в класс к дате (и выбывшие из него после).</summary>
         IList<Student> GetByClassAndLesson(long schoolClassId, long lessonId, DateTime date);
