@@ -10,6 +10,8 @@ using Contracts.Exceptions;
 using Contracts.Services;
 using DB.Dao.Interfaces;
 using DB.Objects;
+using MarkType = DB.Objects.MarkType;
+using Student = DB.Objects.Student;
 
 namespace Server.Services
 {

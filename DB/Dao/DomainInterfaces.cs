@@ -43,7 +43,13 @@ namespace DB.Dao.Interfaces
 
     public interface IUkpDao : IBaseDao<Ukp> { }
 
-    public interface IWorkerDao : IBaseDao<Worker> { }
+    public interface IWorkerDao : IBaseDao<Worker>
+    {
+        /// <summary>Сотрудники ОУ, у которых есть ставка на дату.</summary>
+        IList<Worker> GetCurrentWorkers(long ouId, DateTime date);
+        /// <summary>Ставки сотрудника, последняя по началу - первой.</summary>
+        IList<Stavka> GetStavkas(long workerId);
+    }
 
     public interface IEgeSubjectDao : IBaseDao<EgeSubject> { }
 
@@ -121,6 +127,8 @@ namespace DB.Dao.Interfaces
         IList<StudentInClass> GetAllByClass(long schoolClassId);
         IList<StudentDocument> GetDocuments(long studentId);
         IList<StudentInOu> GetOus(long studentId);
+        /// <summary>Учащиеся, числящиеся в ОУ на дату.</summary>
+        IList<Student> GetAllForDate(DateTime date);
         /// <summary>Учащиеся класса в группах урока, пришедшие в класс к дате (и выбывшие из него после).</summary>
         IList<Student> GetByClassAndLesson(long schoolClassId, long lessonId, DateTime date);
     }
