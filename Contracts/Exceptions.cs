@@ -9,6 +9,7 @@ namespace Contracts.Exceptions
     public class IxmenexException : Exception
     {
         public IxmenexException(string message) : base(message) { }
+        public IxmenexException(string message, Exception inner) : base(message, inner) { }
         protected IxmenexException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 

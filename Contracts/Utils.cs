@@ -7,6 +7,13 @@ namespace Contracts.Utils
 {
     public static class Utils
     {
+        /// <summary>ArgumentNullException с именем аргумента, если значение - null.</summary>
+        public static void CheckArgumentNull(this object value, string name)
+        {
+            if (value == null)
+                throw new ArgumentNullException(name);
+        }
+
         /// <summary>
         /// Номер учебного года, в который попадает дата: год начинается 1 сентября
         /// (15.10.2009 и 15.03.2010 - 2009 год).
@@ -141,6 +148,11 @@ namespace Contracts.Validation
     [Serializable]
     public class ErrorList : List<string>
     {
+        public void AddError(string error)
+        {
+            Add(error);
+        }
+
         public bool HasErrors
         {
             get { return Count > 0; }

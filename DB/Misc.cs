@@ -73,7 +73,7 @@ namespace DB.Utils
 
 namespace DB.Database.Firebird
 {
-    public static class FirebirdDatabase
+    public partial class FirebirdDatabase
     {
         public static void CloseAllConnections()
         {

@@ -44,3 +44,16 @@ namespace DB.Services.Interfaces
         DtoNewSchoolClass ToDtoNewSchoolClass(SchoolClass schoolClass);
     }
 }
+
+namespace DB.Services.Interfaces
+{
+    /// <summary>Шифрование пакетов обмена ключами из SECURITY_KEY.</summary>
+    public interface ICryptoService
+    {
+        bool IsCrypted(byte[] data);
+        byte[] Decrypt(byte[] data);
+        byte[] Encrypt(byte[] data, long forServerId);
+        void GenerateKey(DB.Objects.SecurityKey key);
+        void Save(DB.Objects.SecurityKey key);
+    }
+}

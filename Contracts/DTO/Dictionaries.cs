@@ -133,6 +133,15 @@ namespace Contracts.DTO.Components
     [Serializable]
     public class Fio
     {
+        public Fio() { }
+
+        public Fio(string family, string name, string surname)
+        {
+            Family = family;
+            Name = name;
+            Surname = surname;
+        }
+
         public string Family { get; set; }
         public string Name { get; set; }
         public string Surname { get; set; }

@@ -44,7 +44,7 @@ namespace Contracts.DTO.Dictionaries
 
     public enum JobType { Основная = 0, Совместительство = 1 }
 
-    public enum OrderType { Зачисление = 1, Выбытие = 2, Перевод = 3 }
+    public enum OrderType { Зачисление = 1, Выбытие = 2, Перевод = 3, DtoEnter = Зачисление, DtoLeave = Выбытие, DtoTransferredIn = Перевод }
 
     public enum TestParticipantsType { IXкласс = 9, XIкласс = 11 }
 

@@ -153,7 +153,22 @@ namespace Contracts.Services
         IList<MuoPropertyFolderEx> GetChildrenFolders(MuoPropertyFolder folder);
     }
 
+    /// <summary>
+    /// Обмен обновлениями (репликация) между центром, МУО и ОУ: пакеты переносятся клиентом.
+    /// </summary>
     public interface IReplicationService
     {
+        bool CanExtract { get; }
+        byte[] GenerateUpdate(long forServerId);
+        KeyValuePair<Contracts.DTO.Migration.DtoMigrationRecord, byte[]> GetGeneratedContent(long generatedId);
+        void EnqueueReplica(string fromCode, byte[] data);
+        void ReReceiveUpdate(long queueItemId);
+        IList<UpdateQueueItem> GetLastQueuedMigrationsList(int count);
+        IList<UpdateQueueItem> GetQueuedMigrationList(string ixmenexCode, int first, int max);
+        IList<Contracts.DTO.Migration.DtoMigrationRecord> GetMigrationList(long appServerId);
+        IList<Contracts.DTO.Migration.DtoAppServerForMigration> GetMigrationAppServerList();
+        int GetProgress(long thisServer, long forServer);
+        string GetApplicationServerCode(long id);
+        Contracts.DTO.Replication.DtoReplicaInfo GetReplicaInfo(byte[] bytes);
     }
 }

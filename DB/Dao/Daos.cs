@@ -11,7 +11,7 @@ using NHibernate.Linq;
 
 namespace DB.Dao
 {
-    public class ApplicationServerDao : BaseDao<ApplicationServer>, IApplicationServerDao
+    public partial class ApplicationServerDao : BaseDao<ApplicationServer>, IApplicationServerDao
     {
         public ApplicationServer GetDbOwner()
         {
@@ -206,7 +206,7 @@ namespace DB.Dao
         }
     }
 
-    public class UpdateQueueItemDao : BaseDao<UpdateQueueItem>, IUpdateQueueItemDao
+    public partial class UpdateQueueItemDao : BaseDao<UpdateQueueItem>, IUpdateQueueItemDao
     {
         public IList<UpdateQueueItem> GetQueued()
         {

@@ -18,7 +18,7 @@ namespace DB.Dao.Interfaces
         IDisposable InitializeDbContext(bool open = true);
     }
 
-    public interface IApplicationServerDao : IBaseDao<ApplicationServer>
+    public partial interface IApplicationServerDao : IBaseDao<ApplicationServer>
     {
         ApplicationServer GetDbOwner();
         long GetDbOwnerId();
@@ -84,7 +84,7 @@ namespace DB.Dao.Interfaces
         void Clear(DateTime upTo);
     }
 
-    public interface IUpdateQueueItemDao : IBaseDao<UpdateQueueItem>
+    public partial interface IUpdateQueueItemDao : IBaseDao<UpdateQueueItem>
     {
         IList<UpdateQueueItem> GetQueued();
     }

@@ -38,7 +38,8 @@ namespace DB.Mapping
                 typeof(Job), typeof(Stavka), typeof(TeacherCouncilDecision), typeof(StudentDocument), typeof(WorkerDocument),
                 typeof(MigrationMessage), typeof(EgeSubject), typeof(Test), typeof(Rik83DataHelper), typeof(OrderInfo),
                 typeof(DB.Objects.Orders.BaseOrder), typeof(FilialInfo), typeof(Address), typeof(MuoProperty),
-                typeof(OuProperty), typeof(StudentInOu), typeof(SummaryMovement), typeof(DetailedMovement)
+                typeof(OuProperty), typeof(StudentInOu), typeof(SummaryMovement), typeof(DetailedMovement),
+                typeof(GeneratedUpdate), typeof(ReceivedUpdate), typeof(SecurityKey), typeof(ReasonToPlaceType)
             };
 
         private static readonly Type[] components = { typeof(Period), typeof(Fio), typeof(Person), typeof(Deviation), typeof(OuDocument), typeof(OuPassport) };
@@ -103,17 +104,32 @@ namespace DB.Mapping
             mapper.Class<ApplicationServer>(c => c.Bag(a => a.Children, b => { b.Inverse(true); b.Key(k => k.Column(Name("ParentId"))); }, r => r.OneToMany()));
             mapper.Class<StudyPlanForClass>(c => c.Bag(p => p.SubjectHourses, b => { b.Inverse(true); b.Key(k => k.Column(Name("StudyPlanId"))); }, r => r.OneToMany()));
             mapper.Class<SubjectHours>(c => c.Bag(h => h.Lessons, b => b.Inverse(true), r => r.OneToMany()));
-            mapper.Class<ClassComplect>(c => c.Bag(x => x.Classes, b => b.Table(Name("ClassComplectClass")), r => r.ManyToMany(m => m.Column(Name("SchoolClassId")))));
-            mapper.Class<StudentGroup>(c => c.Bag(g => g.StudentInClasses, b => b.Table(Name("StudentInClassGroup")), r => r.ManyToMany(m => m.Column(Name("StudentInClassId")))));
-            mapper.Class<Lesson>(c => c.Bag(l => l.Groups, b => b.Table(Name("LessonsInGroup")), r => r.ManyToMany(m => m.Column(Name("StudentGroupId")))));
-            mapper.Class<Test>(c => c.Bag(t => t.Subjects, b => b.Table(Name("TestSubject")), r => r.ManyToMany(m => m.Column(Name("EgeSubjectId")))));
+            // Таблицы связей несут ID: репликация переносит строки по ID.
+            mapper.Class<ClassComplect>(c => c.IdBag(x => x.Classes, b => { b.Table(Name("ClassComplectClass")); b.Id(LinkId); }, r => r.ManyToMany(m => m.Column(Name("SchoolClassId")))));
+            mapper.Class<StudentGroup>(c => c.IdBag(g => g.StudentInClasses, b => { b.Table(Name("StudentInClassGroup")); b.Id(LinkId); }, r => r.ManyToMany(m => m.Column(Name("StudentInClassId")))));
+            mapper.Class<Lesson>(c => c.IdBag(l => l.Groups, b => { b.Table(Name("LessonsInGroup")); b.Id(LinkId); }, r => r.ManyToMany(m => m.Column(Name("StudentGroupId")))));
+            mapper.Class<Test>(c => c.IdBag(t => t.Subjects, b => { b.Table(Name("TestSubject")); b.Id(LinkId); }, r => r.ManyToMany(m => m.Column(Name("EgeSubjectId")))));
             mapper.Class<Role>(c => c.Bag(r => r.Privileges, b => b.Table(Name("RolePrivilege")), r => r.Element(e => e.Column(Name("Privilege")))));
             mapper.Class<User>(c =>
                                    {
                                        c.Table(Name("Users"));
                                        c.Bag(u => u.Roles, b => b.Table(Name("UserRole")), r => r.ManyToMany(m => m.Column(Name("RoleId"))));
                                    });
+            mapper.Class<GeneratedUpdate>(c => c.ManyToOne(u => u.GeneratedFor, m => m.Column("APPLICATION_SERVER_ID")));
+            mapper.Class<ReceivedUpdate>(c => c.ManyToOne(u => u.ReceivedFrom, m => m.Column("APPLICATION_SERVER_ID")));
+            mapper.Class<SecurityKey>(c =>
+                                          {
+                                              c.ManyToOne(k => k.AppServer, m => m.Column("APPLICATION_SERVER_ID"));
+                                              c.Property(k => k.PublicKey, p => p.Length(4000));
+                                              c.Property(k => k.PrivateKey, p => p.Length(4000));
+                                          });
             return mapper;
+        }
+
+        private static void LinkId(ICollectionIdMapper id)
+        {
+            id.Column("ID");
+            id.Generator(Generators.Sequence, g => g.Params(new { sequence = "HIBERNATE_SEQUENCE" }));
         }
     }
 

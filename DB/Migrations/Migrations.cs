@@ -12,7 +12,7 @@ namespace Migrations.db.migrations
     /// <summary>
     /// Миграция базы сервера.
     /// </summary>
-    public abstract class IXMENEXMigration : Migration
+    public abstract partial class IXMENEXMigration : Migration
     {
         protected long NextId()
         {

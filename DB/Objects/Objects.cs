@@ -19,6 +19,33 @@ namespace DB.Objects
         public virtual bool IsDbOwner { get; set; }
         public virtual ApplicationServer Parent { get; set; }
         public virtual IList<ApplicationServer> Children { get; set; }
+        public virtual string GroupCode { get; set; }
+        public virtual bool IsGroupMaster { get; set; }
+        /// <summary>База сервера требует новой выгрузки: обмен обновлениями с ней запрещён.</summary>
+        public virtual bool NeedExtract { get; set; }
+        /// <summary>Последний номер последовательности, принятый от подчинённого сервера.</summary>
+        public virtual long? CurrentId { get; set; }
+
+        /// <summary>Id всех подчинённых серверов (по всему поддереву), без самого сервера.</summary>
+        public virtual IList<long> GetChildServerIds()
+        {
+            var result = new List<long>();
+            foreach (var child in Children ?? new List<ApplicationServer>())
+            {
+                result.Add(child.Id);
+                result.AddRange(child.GetChildServerIds());
+            }
+            return result;
+        }
+
+        /// <summary>Id сервера и всех вышестоящих.</summary>
+        public virtual IList<long> GetUpperServerIds()
+        {
+            var result = new List<long>();
+            for (var server = this; server != null; server = server.Parent)
+                result.Add(server.Id);
+            return result;
+        }
     }
 
     public class CentralAppServer : ApplicationServer { }
@@ -27,8 +54,6 @@ namespace DB.Objects
 
     public class SchoolAppServer : ApplicationServer
     {
-        public virtual string GroupCode { get; set; }
-        public virtual bool IsGroupMaster { get; set; }
     }
 
     /// <summary>

@@ -12,7 +12,6 @@ using Contracts.DTO;
 using Contracts.DTO.Migration;
 using Contracts.DTO.Dictionaries;
 using Contracts.DTO.Replication;
-using Contracts.DTO.UserData;
 using Contracts.Exceptions;
 using Contracts.Services;
 using Contracts.Validation;
@@ -340,7 +339,7 @@ namespace Server.Services.Replication
                         filter = string.Format("ID={0}", orderId);
                         var orderEnterRows = replica.inserts.Tables["ORD_Enter_Old"].Select(filter);
                         var orderEnterRow = orderEnterRows[0];
-                        info = string.Format("{0}, откуда: {1}", types[OrderType.DtoEnter], orderEnterRow["Where_From"]);
+                        info = string.Format("{0}, откуда: {1}", types[OrderType.DtoEnter].Text, orderEnterRow["Where_From"]);
                         break;
                 }
 
@@ -973,8 +972,8 @@ CURRENT_TIMESTAMP,
                 }
 
                 // xml нельзя делать потоковую передачу данных без довольно муторной работы, поэтому используем доп. поток                
-                var date = lastReceivedUpdate.CreationDate.Value;
-                if (lastConfirmedUpdate != null && lastConfirmedUpdate.GenerationDate.Value < lastReceivedUpdate.CreationDate.Value)
+                var date = lastReceivedUpdate != null ? lastReceivedUpdate.CreationDate.Value : DateTime.Now;
+                if (lastConfirmedUpdate != null && lastConfirmedUpdate.GenerationDate.Value < date)
                     date = lastConfirmedUpdate.GenerationDate.Value;
                 ApplicationServerDao.RefreshObjects(date, replica.GeneratedByAppServerId, replica.GeneratedForAppServerId);
 
@@ -983,7 +982,7 @@ CURRENT_TIMESTAMP,
                 // the other side accepts either form.
                 var rawData = memory.ToArray();
                 var sKeyForServer = SecurityKeyDao.GetForAppServer(forServerId);
-                if (sKeyForServer.HasValidPublicKey)
+                if (sKeyForServer != null && sKeyForServer.HasValidPublicKey)
                 {
                     var sendData = CryptoService.Encrypt(rawData, forServerId);
                     return new GeneratedUpdateExt(sendData, replica.GUID);

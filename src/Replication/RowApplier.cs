@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Migrator.Providers;
 using NHibernate.Util;
 using Spring.Data.Common;
 using System.Text;
-using Spring.Core.IO.Support;
 using IDbProvider = Spring.Data.Common.IDbProvider;
 
 namespace Server.Services.Replication

@@ -37,6 +37,31 @@ namespace Iesi.Collections.Generic
     }
 }
 
+namespace Iesi.Collections.Generic
+{
+    public class SortedSet<T> : System.Collections.Generic.SortedSet<T>, ISet<T>
+    {
+        public bool AddAll(IEnumerable<T> items)
+        {
+            int count = Count;
+            UnionWith(items);
+            return Count != count;
+        }
+
+        public bool ContainsAll(IEnumerable<T> items)
+        {
+            return IsSupersetOf(items);
+        }
+
+        public ISet<T> Minus(ISet<T> other)
+        {
+            var result = new SortedSet<T>();
+            result.UnionWith(this.Except(other));
+            return result;
+        }
+    }
+}
+
 namespace Iesi.Collections
 {
     public interface ISet : ICollection

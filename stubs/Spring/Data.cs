@@ -21,6 +21,11 @@ namespace Spring.Data.Common
         string ConnectionString { get; }
         IDbConnection CreateConnection();
         IDbCommand CreateCommand();
+        IDbDataAdapter CreateDataAdapter();
+        /// <summary>Имя параметра, как оно пишется в тексте команды.</summary>
+        string CreateParameterName(string name);
+        /// <summary>Имя параметра в коллекции параметров команды.</summary>
+        string CreateParameterNameForCollection(string name);
     }
 
     public class FirebirdDbProvider : IDbProvider, IDbMetadata
@@ -68,6 +73,21 @@ namespace Spring.Data.Common
         public IDbCommand CreateCommand()
         {
             return new FbCommand();
+        }
+
+        public IDbDataAdapter CreateDataAdapter()
+        {
+            return new FbDataAdapter();
+        }
+
+        public string CreateParameterName(string name)
+        {
+            return ParameterNamePrefix + name;
+        }
+
+        public string CreateParameterNameForCollection(string name)
+        {
+            return ParameterNamePrefix + name;
         }
     }
 }

@@ -2,16 +2,12 @@ using System;
 using System.Collections;
 using Server.Services.Replication.Dependencies.QuickGraph.Concepts;
 using Server.Services.Replication.Dependencies.QuickGraph.Representations;
-using Server.Services.Replication.Dependencies.QuickGraph.Graphviz;
 using Server.Services.Replication.Dependencies.QuickGraph.Algorithms;
 using Server.Services.Replication.Dependencies.QuickGraph.Algorithms.Search;
 using Server.Services.Replication.Dependencies.QuickGraph.Algorithms.Visitors;
-using Server.Services.Replication.Dependencies.QuickGraph.Algorithms.ConnectedComponents;
-using Server.Services.Replication.Dependencies.QuickGraph.Exceptions;
 using Server.Services.Replication.Dependencies.QuickGraph.Concepts.Providers;
 using Server.Services.Replication.Dependencies.QuickGraph.Concepts.Traversals;
 using Server.Services.Replication.Dependencies.QuickGraph.Concepts.Modifications;
-using Server.Services.Replication.Dependencies.QuickGraph.Collections;
 
 namespace Server.Services.Replication.Dependencies{
 	public class DatabaseGraph : AdjacencyGraph{	

@@ -1,7 +1,6 @@
 using System.Collections;
 using Server.Services.Replication.Dependencies.QuickGraph.Concepts;
 using Server.Services.Replication.Dependencies.QuickGraph.Concepts.Visitors;
-using Server.Services.Replication.Dependencies.QuickGraph.Concepts.Visitors.Buffers;
 
 namespace Server.Services.Replication.Dependencies.QuickGraph.Concepts.Traversals
 {
