@@ -91,7 +91,10 @@ namespace DB.Dao
         {
             // Пакет пишется мимо сессии (ADO), поэтому привязанная сессия забывает прочитанное.
             if (CurrentSessionContext.HasBind(SessionFactory))
+            {
+                SessionFactory.GetCurrentSession().Flush();
                 SessionFactory.GetCurrentSession().Clear();
+            }
         }
     }
 

@@ -101,6 +101,7 @@ namespace DB.Mapping
                                        {
                                            map.Key(k => k.Column(Name(member.GetContainerEntity(insp).Name + "Id")));
                                        };
+            mapper.BeforeMapIdBag += (insp, member, map) => map.Key(k => k.Column(Name(member.GetContainerEntity(insp).Name + "Id")));
             mapper.Class<ApplicationServer>(c => c.Bag(a => a.Children, b => { b.Inverse(true); b.Key(k => k.Column(Name("ParentId"))); }, r => r.OneToMany()));
             mapper.Class<StudyPlanForClass>(c => c.Bag(p => p.SubjectHourses, b => { b.Inverse(true); b.Key(k => k.Column(Name("StudyPlanId"))); }, r => r.OneToMany()));
             mapper.Class<SubjectHours>(c => c.Bag(h => h.Lessons, b => b.Inverse(true), r => r.OneToMany()));

@@ -17,6 +17,10 @@ namespace Migrations.db.migrations
         public override void Up()
         {
             UpdateSchema();
+            // Новые флаги сервера не должны быть NULL: иначе NHibernate видит загруженный сервер
+            // изменённым и пишет его при каждом сбросе сессии (блокируя строку).
+            Database.ExecuteNonQuery("update APPLICATION_SERVER set NEED_EXTRACT = 0 where NEED_EXTRACT is null");
+            Database.ExecuteNonQuery("update APPLICATION_SERVER set IS_GROUP_MASTER = 0 where IS_GROUP_MASTER is null");
             Database.ExecuteNonQuery(@"create table MIGRATION_RECORD (ID bigint not null primary key, RECORD_TABLE varchar(63) not null,
 RECORD_ID bigint not null, ACTION_TYPE varchar(10) not null, ACTOR_ID bigint, RECEIVER_ID bigint)");
             Database.ExecuteNonQuery("create index IDX_MIGRATION_RECORD_RECEIVER on MIGRATION_RECORD (RECEIVER_ID)");

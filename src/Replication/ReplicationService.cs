@@ -192,6 +192,7 @@ namespace Server.Services.Replication
         }
 
         [RequireAnyPrivilege("", Privilege.Administration_ReplicationIn)]
+        [TransactionAttribute(ReadOnly = true)]
         public IList<DtoAppServerForMigration> GetMigrationAppServerList()
         {
             var thisServer = ApplicationServerDao.GetDbOwner();
