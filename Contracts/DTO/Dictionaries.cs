@@ -145,6 +145,15 @@ namespace Contracts.DTO.Components
     [RussianNames("ФИО")]
     public class Fio
     {
+        public Fio() { }
+
+        public Fio(string family, string name, string surname)
+        {
+            Family = family;
+            Name = name;
+            Surname = surname;
+        }
+
         [RussianNames("Фамилия")]
         public string Family { get; set; }
         [RussianNames("Имя")]
