@@ -106,8 +106,16 @@ namespace Server.Tests
                 Assert.NotEmpty(s.QueryOver<DictionaryItem>().List());
                 long next = Convert.ToInt64(s.CreateSQLQuery("select gen_id(HIBERNATE_SEQUENCE, 1) from RDB$DATABASE").UniqueResult());
                 Assert.True(next > lastId);
+                Assert.Empty(s.QueryOver<GeneratedUpdate>().List());
+                ReceivedUpdate received = s.QueryOver<ReceivedUpdate>().List().Single();
+                Assert.Equal("CENTER", received.ReceivedFrom.Code);
                 using (ISession parent = factory.OpenSession())
+                {
                     Assert.True(Convert.ToInt64(parent.CreateSQLQuery("select gen_id(HIBERNATE_SEQUENCE, 1) from RDB$DATABASE").UniqueResult()) > next + 1000000);
+                    GeneratedUpdate cycle = parent.QueryOver<GeneratedUpdate>().Where(u => u.GeneratedFor.Id == districtId).List().Single();
+                    Assert.Equal(received.GUID, cycle.GUID);
+                    Assert.False(cycle.Confirmed);
+                }
             }
             FbConnection.ClearAllPools();
             File.Delete(file);

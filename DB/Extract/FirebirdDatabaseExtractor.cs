@@ -24,7 +24,8 @@ namespace DB.Database.Firebird
     {
         private const string Servers = "APPLICATION_SERVER";
         private static readonly string[] Pulled = { "STUDENT", "WORKER", "ADDRESS" };
-        private static readonly string[] Local = { "DTO_AUDIT_LOG", "UPDATE_QUEUE_ITEM", "JOB_LOG", "REPORT_JOB", "CALCULATED_REPORT" };
+        private static readonly string[] Local = { "DTO_AUDIT_LOG", "UPDATE_QUEUE_ITEM", "JOB_LOG", "REPORT_JOB", "CALCULATED_REPORT",
+                                                    "MIGRATION_RECORD", "GENERATED_UPDATE", "RECEIVED_UPDATE", "SECURITY_KEY" };
         private static readonly Dictionary<string, FileStream> backups = new Dictionary<string, FileStream>();
 
         public IDbProvider DbProvider { private get; set; }
@@ -127,6 +128,8 @@ namespace DB.Database.Firebird
                     progress.SetStep("%dyn");
                 }
                 long sequence = Convert.ToInt64(Command(src, read, "select gen_id(HIBERNATE_SEQUENCE, 0) from RDB$DATABASE").ExecuteScalar());
+                object parentId = null;
+                string guid = Guid.NewGuid().ToString();
                 if (appServerId != null)
                 {
                     // Свой диапазон id новой базы: родитель пропускает его у себя
@@ -134,19 +137,48 @@ namespace DB.Database.Firebird
                     long range = region ? 1000000000000L : 1000000000L;
                     sequence = Convert.ToInt64(Command(src, read, "select gen_id(HIBERNATE_SEQUENCE, cast(@p0 as bigint)) from RDB$DATABASE", range).ExecuteScalar()) - range;
                     Command(dst, write, "update APPLICATION_SERVER set IS_DB_OWNER = case when ID = cast(@p0 as bigint) then 1 else 0 end", appServerId).ExecuteNonQuery();
+                    // Журнал изменений новой базы пуст: всё записанное при копировании в ней уже есть
+                    Command(dst, write, "delete from MIGRATION_RECORD").ExecuteNonQuery();
                     if (createMigrationCycle)
+                    {
                         progress.SetStep("Генерация цикла миграции");
+                        parentId = Cycle(DbProvider.ConnectionString, appServerId.Value, guid, sequence + range);
+                    }
                 }
                 read.Commit();
                 progress.SetStep("Формирование новой базы");
                 long current = Convert.ToInt64(Command(dst, write, "select gen_id(HIBERNATE_SEQUENCE, 0) from RDB$DATABASE").ExecuteScalar());
                 Command(dst, write, "select gen_id(HIBERNATE_SEQUENCE, cast(@p0 as bigint)) from RDB$DATABASE", sequence - current).ExecuteScalar();
+                if (parentId != null)
+                    Command(dst, write, @"insert into RECEIVED_UPDATE (ID, GUID, GENERATION, RECEIVE_DATE, CREATION_DATE, LAST_SEQUENCE_NUMBER, RECEIVED_BY_ID, APPLICATION_SERVER_ID)
+values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timestamp, 0, @p1, @p2)", guid, appServerId, parentId).ExecuteNonQuery();
                 write.Commit();
                 foreach (ForeignKey key in dstKeys)
                     Command(dst, null, string.Format("alter table \"{0}\" add constraint \"{1}\" foreign key (\"{2}\") references \"{3}\" (\"{4}\")",
                                                      key.Table, key.Name, key.Column, key.RefTable, key.RefColumn)).ExecuteNonQuery();
             }
             FbConnection.ClearAllPools();
+        }
+
+        /// <summary>
+        /// Первый обмен репликации: у родителя - неподтверждённый пакет для выгруженного сервера (его журнал
+        /// изменений читается с lastSequenceNumber), в новой базе - полученный пакет с тем же GUID; первым
+        /// отвечает выгруженный сервер. Возвращает id родителя.
+        /// </summary>
+        private static object Cycle(string connectionString, long appServerId, string guid, long lastSequenceNumber)
+        {
+            using (FbConnection src = Open(connectionString))
+            {
+                FbTransaction parent = src.BeginTransaction();
+                object parentId = Command(src, parent, "select ID from APPLICATION_SERVER where IS_DB_OWNER = 1").ExecuteScalar();
+                foreach (string table in new[] { "GENERATED_UPDATE", "RECEIVED_UPDATE", "SECURITY_KEY" })
+                    Command(src, parent, string.Format("delete from {0} where APPLICATION_SERVER_ID = @p0", table), appServerId).ExecuteNonQuery();
+                Command(src, parent, @"insert into GENERATED_UPDATE (ID, GUID, GENERATION, CONFIRMED, GENERATION_DATE, REPLY_TO, GENERATED_BY_ID, APPLICATION_SERVER_ID, LAST_SEQUENCE_NUMBER)
+values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, 0, current_timestamp, 'EMPTY', @p1, @p2, @p3)", guid, parentId, appServerId, lastSequenceNumber).ExecuteNonQuery();
+                Command(src, parent, "update APPLICATION_SERVER set NEED_EXTRACT = 0 where ID = @p0", appServerId).ExecuteNonQuery();
+                parent.Commit();
+                return parentId;
+            }
         }
 
         /// <summary>Выгружаемые id таблиц, зависящих от серверов, учащихся, сотрудников и адресов.</summary>
