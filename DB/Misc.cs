@@ -119,9 +119,10 @@ namespace DB.Extract
 namespace DB.Reports
 {
     /// <summary>
-    /// Генератор отчёта по списку ОУ за учебный год.
+    /// Чтение базы для отчёта: в сессии, привязанной к потоку, или в своей на время чтения;
+    /// отчёт - таблица (заголовок, колонки, строки ячеек).
     /// </summary>
-    public abstract class ReportGenerator
+    public abstract class ReportReader
     {
         public NHibernate.ISessionFactory SessionFactory { get; set; }
 
@@ -130,13 +131,100 @@ namespace DB.Reports
             return open ? new Spring.Data.NHibernate.SessionScope(SessionFactory, true) : null;
         }
 
+        protected T Do<T>(Func<NHibernate.ISession, T> work)
+        {
+            using (InitializeDbContext())
+                return work(SessionFactory.GetCurrentSession());
+        }
+
+        /// <summary>Дата отчёта за учебный год: сегодня, если оно в году, иначе конец года.</summary>
+        protected static DateTime DateIn(StudyYear year)
+        {
+            return year.Period.Contains(DateTime.Today) ? DateTime.Today : year.Period.EndDate ?? DateTime.Today;
+        }
+
+        protected static DtoReport NewReport(ReportType reportType, string caption, params string[] columns)
+        {
+            return new DtoReport { ReportType = reportType, Caption = caption, Columns = columns.ToList() };
+        }
+
+        /// <summary>Ячейки строкой: дата - короткой датой, дробное - до сотых, null - пусто.</summary>
+        protected static void AddRow(DtoReport report, params object[] cells)
+        {
+            report.Rows.Add(new DtoReportRow { Cells = cells.Select(c => c == null ? "" : c is DateTime ? ((DateTime)c).ToShortDateString()
+                                                                               : c is double ? ((double)c).ToString("0.##") : c.ToString()).ToList() });
+        }
+    }
+
+    /// <summary>
+    /// Генератор отчёта по списку ОУ за учебный год.
+    /// </summary>
+    public abstract class ReportGenerator : ReportReader
+    {
+        public virtual DtoReport Generate(IList<Ou> ous, StudyYear studyYear)
+        {
+            return DoGenerate(ous, studyYear.Id);
+        }
+
         public abstract DtoReport DoGenerate(IList<Ou> ous, long studyYearId);
+
+        /// <summary>
+        /// Сумма отчётов одного вида: строки с равными нечисловыми ячейками складываются по числовым,
+        /// остальные добавляются.
+        /// </summary>
+        public virtual DtoReport Sum(IList<DtoReport> reports)
+        {
+            DtoReport result = NewReport(reports[0].ReportType, reports[0].Caption, reports[0].Columns.ToArray());
+            foreach (DtoReportRow row in reports.SelectMany(r => r.Rows))
+            {
+                DtoReportRow same = result.Rows.FirstOrDefault(r => Key(r) == Key(row));
+                if (same == null)
+                    result.Rows.Add(new DtoReportRow { Cells = row.Cells.ToList() });
+                else
+                    for (int i = 0; i < same.Cells.Count && i < row.Cells.Count; i++)
+                        if (IsNumber(same.Cells[i]) && IsNumber(row.Cells[i]))
+                            same.Cells[i] = (double.Parse(same.Cells[i]) + double.Parse(row.Cells[i])).ToString("0.##");
+            }
+            return result;
+        }
+
+        private static bool IsNumber(string cell)
+        {
+            double value;
+            return double.TryParse(cell, out value);
+        }
+
+        private static string Key(DtoReportRow row)
+        {
+            return string.Join("|", row.Cells.Select(c => IsNumber(c) ? "" : c).ToArray());
+        }
+    }
+
+    /// <summary>Отчёт за период.</summary>
+    public interface IPeriodReportGenerator
+    {
+        DtoReport Generate(IList<Ou> ous, DateTime beginDate, DateTime endDate);
+    }
+
+    /// <summary>Отчёт на дату.</summary>
+    public interface IDateReportGenerator
+    {
+        DtoReport Generate(IList<Ou> ous, DateTime date);
     }
 }
 
 namespace DB.Reports2009
 {
+    /// <summary>Государственная форма 2009 года: отчёт на дату внутри учебного года.</summary>
     public abstract class Report2009Generator : Reports.ReportGenerator
     {
+        public abstract DtoReport Generate(IList<Ou> ous, StudyYear studyYear, DateTime date);
+
+        /// <summary>В задании даты нет: берётся дата внутри учебного года (DateIn).</summary>
+        public override DtoReport DoGenerate(IList<Ou> ous, long studyYearId)
+        {
+            StudyYear year = Do(s => s.Get<StudyYear>(studyYearId));
+            return Generate(ous, year, DateIn(year));
+        }
     }
 }

@@ -1,8 +1,18 @@
 using System.Collections.Generic;
+using System.Linq;
 using Contracts;
 using Contracts.DTO.Reports;
 using DB.Reports;
+using DB.Reports.ClassMaster;
+using DB.Reports.ClassRuk;
+using DB.Reports.Ege;
+using DB.Reports.Movement;
+using DB.Reports.OtherTest;
+using DB.Reports.StudentsInClass;
+using DB.Reports.StudyPeriodResult;
+using DB.Reports.SubjectTeacher;
 using DB.Reports2009;
+using DB.Reports2009.Rik83;
 
 namespace Server.Services
 {
@@ -22,12 +32,28 @@ namespace Server.Services
 
         static ReportServiceHelper()
         {
-            // Генераторы отчётов ещё не входят в сборку: таблицы пусты, и ReportJobExecutor
-            // отмечает задания на такие отчёты как неподдерживаемые.
-            reportPrivileges = new Dictionary<Privilege, ReportType[]>();
+            // Государственных отчётов до 2009 года код не называет: их таблица пуста.
             gosGenerators = new Dictionary<ReportType, ReportGenerator>();
-            gosGenerators2009 = new Dictionary<ReportType, Report2009Generator>();
-            otherGenerators = new Dictionary<ReportType, ReportGenerator>();
+            gosGenerators2009 = new Dictionary<ReportType, Report2009Generator>
+                                    {
+                                        { ReportType.Rik83, new Rik83ReportGenerator() },
+                                    };
+            otherGenerators = new Dictionary<ReportType, ReportGenerator>
+                                  {
+                                      { ReportType.Movemet, new MovementReportGenerator() },
+                                      { ReportType.SubjectTeacher, new SubjectTeacherReportGenerator() },
+                                      { ReportType.ClassRuk, new ClassRukReportGenerator() },
+                                      { ReportType.StudentInClass, new StudentsInClassReportGenerator() },
+                                      { ReportType.ClassMaster, new ClassMasterReportGenerator() },
+                                      { ReportType.StudyPeriodResult, new StudyPeriodResultReportGenerator() },
+                                      { ReportType.Ege, new EgeReportGenerator() },
+                                      { ReportType.OtherTest, new OtherTestReportGenerator() },
+                                  };
+            reportPrivileges = new Dictionary<Privilege, ReportType[]>
+                                   {
+                                       { Privilege.RP_ReportGos, gosGenerators.Keys.Concat(gosGenerators2009.Keys).ToArray() },
+                                       { Privilege.RP_ReportOther, otherGenerators.Keys.ToArray() },
+                                   };
         }
     }
 }

@@ -192,6 +192,16 @@ namespace Contracts.DTO.Reports
     [Serializable]
     public class DtoReport
     {
+        public DtoReport()
+        {
+            Columns = new List<string>();
+            Rows = new List<DtoReportRow>();
+        }
+
         public ReportType ReportType { get; set; }
+        public string Caption { get; set; }
+        /// <summary>Заголовки колонок таблицы.</summary>
+        public List<string> Columns { get; set; }
+        public List<DtoReportRow> Rows { get; set; }
     }
 }

@@ -44,6 +44,11 @@ namespace DB.Dao
             return Do(s => s.Get<T>(id));
         }
 
+        public virtual T Load(long id)
+        {
+            return Do(s => s.Load<T>(id));
+        }
+
         public virtual IList<T> GetAll()
         {
             return Do(s => s.QueryOver<T>().List());

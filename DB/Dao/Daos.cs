@@ -94,6 +94,11 @@ namespace DB.Dao
             return Do(s => s.Query<StudyYear>().OrderByDescending(y => y.YearNumber).FirstOrDefault());
         }
 
+        public StudyYear GetByDate(DateTime date)
+        {
+            return Do(s => s.Query<StudyYear>().FirstOrDefault(y => y.Period.BeginDate <= date && y.Period.EndDate >= date));
+        }
+
         public override IList<StudyYear> GetAll()
         {
             return Do(s => s.Query<StudyYear>().OrderBy(y => y.YearNumber).ToList());
@@ -148,6 +153,12 @@ namespace DB.Dao
         {
             return Do(s => s.Query<Ou>().Where(o => o.ApplicationServer.Id == appServerId
                                                     || o.ApplicationServer.Parent.Id == appServerId).ToList());
+        }
+
+        public IList<Ou> GetOuList(IList<DtoOu> ous, ReportType reportType, bool excludeNonstate)
+        {
+            List<long> ids = ous.Select(o => o.Id).ToList();
+            return Do(s => s.Query<Ou>().Where(o => ids.Contains(o.Id)).OrderBy(o => o.OuName).ToList());
         }
     }
 

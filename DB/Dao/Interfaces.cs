@@ -11,6 +11,8 @@ namespace DB.Dao.Interfaces
     public interface IBaseDao<T>
     {
         T Get(long id);
+        /// <summary>Ссылка на объект без чтения из базы.</summary>
+        T Load(long id);
         IList<T> GetAll();
         void Save(T entity);
         T Merge(T entity);
@@ -52,6 +54,8 @@ namespace DB.Dao.Interfaces
     {
         StudyYear GetYearForNumber(int yearNumber);
         StudyYear GetLastExistingYear();
+        /// <summary>Учебный год, в который входит дата; null, если такого нет.</summary>
+        StudyYear GetByDate(DateTime date);
     }
 
     public interface IOuDao : IBaseDao<Ou>
@@ -59,6 +63,8 @@ namespace DB.Dao.Interfaces
         Ou Get(ApplicationServer schoolAppServer);
         /// <summary>ОУ для отчёта: школы, подчинённые серверу appServerId (или сам его ОУ).</summary>
         IList<Ou> GetOuList(long appServerId, ReportType reportType, bool excludeNonstate);
+        /// <summary>ОУ для отчёта из выбранных клиентом.</summary>
+        IList<Ou> GetOuList(IList<DtoOu> ous, ReportType reportType, bool excludeNonstate);
         /// <summary>Вид ОУ (школа, гимназия, лицей); null, если не указан.</summary>
         OuClass? GetOuClass(long ouId);
         /// <summary>ОУ района МУО (паспорт muoId).</summary>

@@ -48,6 +48,7 @@ namespace DB.Objects
 
         public virtual Fio Fio { get; set; }
         public virtual DateTime? BirthDate { get; set; }
+        public virtual Sex? Sex { get; set; }
 
         public virtual string LongFio
         {
