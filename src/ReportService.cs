@@ -194,7 +194,7 @@ namespace Server.Services
 
         public DtoReport GenerateSubjectTeacherReport(long workerId, StandardMarkType standardMarkType, DateTime date)
         {
-            return ((SubjectTeacherReportGenerator)ReportServiceHelper.otherGenerators[ReportType.SubjectTeacher]).Generate(workerId, standardMarkType, ContextService.Now);
+            return ((SubjectTeacherReportGenerator)ReportServiceHelper.otherGenerators[ReportType.SubjectTeacher]).Generate(workerId, standardMarkType, date);
         }
 
         public DtoReport GenerateClassRukReport(bool group, long? signerStavkaId, DateTime date)
