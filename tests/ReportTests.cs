@@ -18,13 +18,14 @@ namespace Server.Tests
 {
     /// <summary>
     /// Reports through the wired ReportService on the district server MUO1 (its administrator), over a school
-    /// OU13 of its own: class 5Р with two students now and one who left, their teacher (a lesson with year
+    /// OU13 of a district MUO13 of their own: class 5Р with two students now and one who left, their teacher (a lesson with year
     /// marks 5 and 4, class master), an EGE test with both; and the report jobs of the Central server.
     /// </summary>
     [Collection("server")]
     public class ReportTests : IDisposable
     {
         private static readonly object dataLock = new object();
+        private static RegionAppServer region;
         private static Ou ou;
         private static SchoolClass schoolClass;
         private static Worker teacher;
@@ -89,7 +90,9 @@ namespace Server.Tests
         private object MakeData(ISession s)
         {
             StudyYear year = server.Data.Year;
-            var appServer = new SchoolAppServer { Code = "OU13", Name = "Школа №13", Parent = s.Get<ApplicationServer>(server.Data.Region.Id) };
+            region = new RegionAppServer { Code = "MUO13", Name = "Район 13", Parent = s.QueryOver<ApplicationServer>().Where(a => a.Code == "CENTER").SingleOrDefault() };
+            s.Save(region);
+            var appServer = new SchoolAppServer { Code = "OU13", Name = "Школа №13", Parent = region };
             s.Save(appServer);
             ou = new Ou { IxmenexCode = "OU13", OuName = "Школа №13", OuShortName = "Школа №13", IsActive = true, ApplicationServer = appServer };
             s.Save(ou);
@@ -226,7 +229,7 @@ namespace Server.Tests
             Func<ReportType, long> job = type => Session(s => (long)s.Save(new ReportJob
                                                                                {
                                                                                    ReportType = type, StatusType = StatusType.CREATED, QueryDate = DateTime.Now,
-                                                                                   AppServerId = server.Data.Region.Id, StudyYearId = server.Data.Year.Id
+                                                                                   AppServerId = region.Id, StudyYearId = server.Data.Year.Id
                                                                                }));
             long rik83 = job(ReportType.Rik83), movement = job(ReportType.Movemet);
             ReportJobExecutor executor = ReportJobExecutor.Instance;
