@@ -891,6 +891,7 @@ CURRENT_TIMESTAMP,
         /// <param name="forServerId"></param>
         /// <returns></returns>
         [RequireAnyPrivilege("", Privilege.Administration_ReplicationIn)]
+        [TransactionAttribute]
         public byte[] GenerateUpdate(long forServerId)
         {
             var server = ApplicationServerDao.Get(forServerId);
