@@ -46,17 +46,6 @@ namespace Server.Tests
             SchoolData.SetOwner(server.Get<ISessionFactory>("SessionFactory"), "CENTER");
         }
 
-        private T Session<T>(Func<ISession, T> work)
-        {
-            using (ISession s = server.Get<ISessionFactory>("SessionFactory").OpenSession())
-            using (ITransaction tx = s.BeginTransaction())
-            {
-                T result = work(s);
-                tx.Commit();
-                return result;
-            }
-        }
-
         private static Student Pupil(ISession s, StudentGroup group, string family, string name)
         {
             var student = new Student();
@@ -71,7 +60,7 @@ namespace Server.Tests
 
         private void MakeData()
         {
-            Session(s =>
+            server.Session(s =>
                         {
                             var plan = s.Get<StudyPlan>(server.Data.Plan.Id);
                             var groups = new[] { "Ъ", "Ы" }.Select(letter =>
@@ -213,7 +202,7 @@ namespace Server.Tests
             Assert.Equal(MarkValue.Four, changed.OldMarkValue);
             Assert.Equal(MarkValue.Three, changed.MarkValue.Mark);
             Assert.Equal("Учителев И.", changed.Teacher);
-            Func<long, Dictionary<StandardMarkType, MarkValue>> marks = id => Session(s => s.QueryOver<StudentMark>().Where(m => m.Student.Id == pupilId).List()
+            Func<long, Dictionary<StandardMarkType, MarkValue>> marks = id => server.Session(s => s.QueryOver<StudentMark>().Where(m => m.Student.Id == pupilId).List()
                                                                                        .Where(m => m.MarkType.Lesson.Id == id).ToDictionary(m => m.MarkType.StandardMark, m => m.Mark));
             Assert.Equal(new Dictionary<StandardMarkType, MarkValue> { { StandardMarkType.Quarter1, MarkValue.Four }, { StandardMarkType.Quarter2, MarkValue.Five } }, marks(lessonId));
             Assert.Empty(marks(otherLessonId));

@@ -43,24 +43,13 @@ namespace Server.Tests
             SchoolData.SetOwner(server.Get<ISessionFactory>("SessionFactory"), "CENTER");
         }
 
-        private T Session<T>(Func<ISession, T> work)
-        {
-            using (ISession s = server.Get<ISessionFactory>("SessionFactory").OpenSession())
-            using (ITransaction tx = s.BeginTransaction())
-            {
-                T result = work(s);
-                tx.Commit();
-                return result;
-            }
-        }
-
         /// <summary>A class of OU1 divided into quarters, its students (with a document each, in OU1) and a lesson of its whole class.</summary>
         private long[] ClassWithLesson(ClassType type, string letter, params string[] families)
         {
             var classes = server.Get<ISchoolClassService>("SchoolClassService");
             classes.SaveNewSchoolClass(new DtoNewSchoolClass { ClassType = type, Letter = letter, Properties = new DtoSchoolClassProperties() });
             long classId = classes.GetSchoolClasses(type).Single(c => c.Letter == letter).SchoolClassId;
-            return Session(s =>
+            return server.Session(s =>
                                {
                                    var schoolClass = s.Get<SchoolClass>(classId);
                                    schoolClass.StudyPeriodType = StudyPeriodType.Четверть;
@@ -168,7 +157,7 @@ namespace Server.Tests
             Assert.DoesNotContain(tests.GetAll(server.Data.Ou.ApplicationServer.Id), t => t.Code == "T9-E");
 
             DtoTest begun = NewTest("T9-B", ids[2], DateTime.Today.AddDays(10));
-            Session(s => s.Get<Test>(begun.Id).Period = new Period(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(5)));
+            server.Session(s => s.Get<Test>(begun.Id).Period = new Period(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(5)));
             begun = tests.Get(begun.Id);
             Assert.False(begun.Editable);
             begun.Text = "Другое";
@@ -204,7 +193,7 @@ namespace Server.Tests
 
             // marks only once the test has begun
             Assert.Throws<TestNotEditableException>(() => tests.SaveMarks(tests.GetTestMarks(test.Id, ids[2])));
-            Session(s => s.Get<Test>(test.Id).Period = new Period(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(5)));
+            server.Session(s => s.Get<Test>(test.Id).Period = new Period(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(5)));
             DtoTestMarks testMarks = tests.GetTestMarks(test.Id, ids[2]);
             testMarks.Marks[0].Mark5 = 5;
             testMarks.Marks[0].Mark100 = 90;
@@ -241,7 +230,7 @@ namespace Server.Tests
             server.Get<ILogonService>("LogonService").Login("muoadmin", "muoadmin");
 
             Assert.Empty(tests.ImportMarks(test.Id, ids[2], MarksTable(new[] { "Р", "Жуков", "5", "99" })));
-            MigrationMessage message = Session(s => s.QueryOver<MigrationMessage>().List().Single(m => m.Receiver != null && m.Receiver.Id == server.Data.Ou.ApplicationServer.Id));
+            MigrationMessage message = server.Session(s => s.QueryOver<MigrationMessage>().List().Single(m => m.Receiver != null && m.Receiver.Id == server.Data.Ou.ApplicationServer.Id));
             var dto = server.Get<IConverterService>("ConverterService").ToDtoMigrationMessage(message);
             Assert.Equal("Испытание T9-R", dto.Title);
             var sent = (Contracts.DTO.MigrationMessages.TestMarksMessage)dto.Message;

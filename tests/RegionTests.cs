@@ -34,17 +34,6 @@ namespace Server.Tests
             muo = server.Get<IMuoService>("MuoService");
         }
 
-        private T Session<T>(Func<ISession, T> work)
-        {
-            using (ISession s = server.Get<ISessionFactory>("SessionFactory").OpenSession())
-            using (ITransaction tx = s.BeginTransaction())
-            {
-                T result = work(s);
-                tx.Commit();
-                return result;
-            }
-        }
-
         private void Login(string user)
         {
             server.Get<ILogonService>("LogonService").Login(user, user);
@@ -154,7 +143,7 @@ namespace Server.Tests
         [Fact]
         public void KladrGivesRegionsDistrictsSettlementsAndStreets()
         {
-            Session(s =>
+            server.Session(s =>
                         {
                             foreach (var row in new[] { new[] { "Красноярский", "край", "2400000000000" }, new[] { "Емельяновский", "р-н", "2401000000000" },
                                                         new[] { "Емельяново", "пгт", "2401000000100" }, new[] { "Красноярск", "г", "2400000100000" } })
@@ -186,7 +175,7 @@ namespace Server.Tests
         public void ThePortalFindsStudentsAndGivesTheCardOfOneWhoLeft()
         {
             Login("admin");
-            long[] ids = Session(s => new[] { Pupil(s, "Иванова", "111", null).Id, Pupil(s, "Петрова", "222", DateTime.Now.AddDays(-1)).Id });
+            long[] ids = server.Session(s => new[] { Pupil(s, "Иванова", "111", null).Id, Pupil(s, "Петрова", "222", DateTime.Now.AddDays(-1)).Id });
             var portal = server.Get<IPortalService>("PortalService");
 
             var found = portal.FindStudents("Иванова", "Анна", null, "II-БА", "111").Students.Single();
@@ -204,7 +193,7 @@ namespace Server.Tests
         public void StatisticsCountStudentsOfDistrictsSchoolsAndClassesAndShowMovement()
         {
             Login("admin");
-            long classId = Session(s =>
+            long classId = server.Session(s =>
                                        {
                                            Pupil(s, "Сидорова", "333", null);
                                            var schoolClass = new SchoolClass { ClassType = ClassType.IVкласс, Letter = "Ю", StudyPlan = s.Get<StudyPlan>(data.Plan.Id), Period = new Period(DateTime.Now.AddDays(-10), null) };

@@ -95,6 +95,7 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timest
             provider.Elements().Single().SetAttributeValue("value", builder.ToString());
             string file = Path.Combine(Path.GetDirectoryName(builder.Database), d.Code + ".xml");
             objects.Save(file);
+            ServerFixture.Keep(builder.ToString());
             d.Context = new XmlApplicationContext(file);
             return d;
         }
@@ -158,6 +159,14 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timest
             return central.GetGeneratedContent(reply.Id).Value;
         }
 
+        /// <summary>The district's queue thread applies a package from the Central.</summary>
+        private static void ReceiveDown(District d, byte[] down)
+        {
+            StartQueue(d.Context);
+            Replication(d.Context).EnqueueReplica("CENTER", down);
+            Assert.Null(Applied(d.Context, "CENTER").Errors);
+        }
+
         private static long Save(IApplicationContext context, object entity)
         {
             using (ISession s = Dao<ISessionFactory>(context, "SessionFactory").OpenSession())
@@ -182,6 +191,9 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timest
             var worker = new Worker();
             worker.Person.Fio.Family = "Районов";
             long id = Save(d.Context, worker);
+            var teacher = new Worker();
+            teacher.Person.Fio.Family = "Центров";
+            long teacherId = Save(server.Context, teacher);
 
             byte[] down = SendUp(d);
             Assert.Equal("Районов", Load<Worker>(server.Context, id).Person.Fio.Family);
@@ -198,6 +210,9 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timest
             Assert.Single(replication.GetQueuedMigrationList(d.Code, 0, 10));
             Assert.False(replication.CanExtract);
             Assert.Equal(d.CentralId, Replication(d.Context).GetMigrationAppServerList().Single().Id);
+
+            ReceiveDown(d, down);
+            Assert.Equal("Центров", Load<Worker>(d.Context, teacherId).Person.Fio.Family);
         }
 
         [Fact]
@@ -226,14 +241,30 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timest
         }
 
         [Fact]
-        public void RowsOfAPackageComeInParentFirst()
+        public void RowsOfAPackageComeInParentFirstAndGoChildFirst()
         {
             District d = NewDistrict();
             var year = new StudyYear { YearNumber = 1990 };
             long yearId = Save(d.Context, year);
             long planId = Save(d.Context, new StudyPlan { StudyYear = year });
-            SendUp(d);
+            ReceiveDown(d, SendUp(d));
             Assert.Equal(yearId, Load<StudyPlan>(server.Context, planId).StudyYear.Id);
+
+            // The year's delete is logged before the plan's, which still refers to it on the Central.
+            using (ISession s = Dao<ISessionFactory>(d.Context, "SessionFactory").OpenSession())
+            using (ITransaction tx = s.BeginTransaction())
+            {
+                var plan = s.Get<StudyPlan>(planId);
+                plan.StudyYear = null;
+                s.Flush();
+                s.Delete(s.Get<StudyYear>(yearId));
+                s.Flush();
+                s.Delete(plan);
+                tx.Commit();
+            }
+            SendUp(d);
+            Assert.Null(Load<StudyPlan>(server.Context, planId));
+            Assert.Null(Load<StudyYear>(server.Context, yearId));
         }
 
         [Fact]

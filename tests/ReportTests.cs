@@ -44,7 +44,7 @@ namespace Server.Tests
             reports = server.Get<IReportService>("ReportService");
             lock (dataLock)
                 if (ou == null)
-                    Session(MakeData);
+                    server.Session(MakeData);
             ous = new List<DtoOu> { new DtoOu { Id = ou.Id } };
             begin = server.Data.Year.Period.BeginDate.Value;
             end = server.Data.Year.Period.EndDate.Value;
@@ -61,17 +61,6 @@ namespace Server.Tests
             SchoolData.SetOwner(server.Get<ISessionFactory>("SessionFactory"), owner);
             server.Get<ILogonService>("LogonService").Login(user, user);
             server.Get<IContextService>("ContextService").ResetNow();
-        }
-
-        private T Session<T>(Func<ISession, T> work)
-        {
-            using (ISession s = server.Get<ISessionFactory>("SessionFactory").OpenSession())
-            using (ITransaction tx = s.BeginTransaction())
-            {
-                T result = work(s);
-                tx.Commit();
-                return result;
-            }
         }
 
         private static Student NewStudent(ISession s, string family, Sex sex, DateTime from, DateTime? to)
@@ -226,7 +215,7 @@ namespace Server.Tests
         public void ReportJobsOnCentralAreCalculatedAndReadBack()
         {
             Login("CENTER", "admin");
-            Func<ReportType, long> job = type => Session(s => (long)s.Save(new ReportJob
+            Func<ReportType, long> job = type => server.Session(s => (long)s.Save(new ReportJob
                                                                                {
                                                                                    ReportType = type, StatusType = StatusType.CREATED, QueryDate = DateTime.Now,
                                                                                    AppServerId = region.Id, StudyYearId = server.Data.Year.Id
@@ -235,10 +224,10 @@ namespace Server.Tests
             ReportJobExecutor executor = ReportJobExecutor.Instance;
             executor.ApplicationContext = server.Context;
             executor.Tick();
-            for (int i = 0; i < 100 && Session(s => s.Get<ReportJob>(rik83).StatusType) != StatusType.CALCULATED; i++)
+            for (int i = 0; i < 100 && server.Session(s => s.Get<ReportJob>(rik83).StatusType) != StatusType.CALCULATED; i++)
                 Thread.Sleep(100);
 
-            Session(s =>
+            server.Session(s =>
                         {
                             var calculated = s.Get<ReportJob>(rik83);
                             Assert.Equal(StatusType.CALCULATED, calculated.StatusType);

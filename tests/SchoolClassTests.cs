@@ -63,20 +63,9 @@ namespace Server.Tests
             return classes.GetSchoolClasses(type).Single(c => c.Letter == letter);
         }
 
-        private T Session<T>(Func<ISession, T> work)
-        {
-            using (ISession s = server.Get<ISessionFactory>("SessionFactory").OpenSession())
-            using (ITransaction tx = s.BeginTransaction())
-            {
-                T result = work(s);
-                tx.Commit();
-                return result;
-            }
-        }
-
         private void Enrol(long schoolClassId, string family)
         {
-            Session(s =>
+            server.Session(s =>
                         {
                             var student = new Student { IxmenexCode = family };
                             student.Person.Fio.Family = family;
@@ -234,7 +223,7 @@ namespace Server.Tests
             Assert.Contains(groups.GetForClassType(ClassType.IXкласс), g => g.Id == whole.Id);
             Assert.Empty(groups.GetForClassType(null));
 
-            long[] ids = Session(s =>
+            long[] ids = server.Session(s =>
                                      {
                                          var plan = new StudyPlanForClass { Text = "9 класс", StudyPlan = s.Get<StudyPlan>(server.Data.Plan.Id), ClassType = ClassType.IXкласс };
                                          s.Save(plan);
@@ -254,7 +243,7 @@ namespace Server.Tests
             Assert.False(lessons.SubjectHoursHasMarks(ids[1]));
             Assert.False(lessons.StudyPlanHasMarks(ids[2]));
 
-            Session(s =>
+            server.Session(s =>
                         {
                             var markType = new MarkType { Lesson = s.Get<Lesson>(ids[0]), ShortText = "Ч1" };
                             s.Save(markType);
@@ -274,7 +263,7 @@ namespace Server.Tests
             LoginAdmin();
             var plans = server.Get<IStudyPlanService>("StudyPlanService");
             var lessons = server.Get<ILessonService>("LessonService");
-            long[] ids = Session(s =>
+            long[] ids = server.Session(s =>
                                      {
                                          var federal = new ClassTypeInFederalPlan { ClassType = ClassType.VIIIкласс, MaxHours6Days = 36 };
                                          s.Save(federal);

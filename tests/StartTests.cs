@@ -52,12 +52,20 @@ namespace Server.Tests
 
         private Process StartServer(string user)
         {
+            int started = Started();
             Process process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(exeDir, "Server.exe") + "\"") { UseShellExecute = false });
             var logon = Remote<ILogonService>("LogonService");
             WaitFor(() => Assert.Null(logon.Login(user, "wrong")));
             // Services answer before Start has finished; a stop signal then would race the start.
-            WaitFor(() => Assert.Contains("+++Сервер запущен+++", File.ReadAllText(Path.Combine(exeDir, "server.log"))));
+            // The log keeps the lines of earlier starts in the same folder.
+            WaitFor(() => Assert.True(Started() > started));
             return process;
+        }
+
+        private int Started()
+        {
+            string log = Path.Combine(exeDir, "server.log");
+            return File.Exists(log) ? File.ReadAllLines(log).Count(l => l.Contains("+++Сервер запущен+++")) : 0;
         }
 
         private T Remote<T>(string name)

@@ -119,7 +119,15 @@ namespace DB.Mapping
                                           c.Bag(x => x.Contacts, b => b.Inverse(true), r => r.OneToMany());
                                           c.Map(x => x.Parents, m => { m.Inverse(true); m.Key(k => k.Column(Name("StudentId"))); }, k => k.Element(e => e.Column(Name("ParentType"))), r => r.OneToMany());
                                           c.Map(x => x.Documents, m => { m.Inverse(true); m.Key(k => k.Column(Name("StudentId"))); }, k => k.Element(e => e.Column(Name("DocType"))), r => r.OneToMany());
+                                          // Репликация читает ФИО ученика из пакета как FIO_*.
+                                          c.Component(x => x.Person, p => p.Component(x => x.Fio, f =>
+                                                                                                      {
+                                                                                                          f.Property(x => x.Family, m => m.Column("FIO_FAMILY"));
+                                                                                                          f.Property(x => x.Name, m => m.Column("FIO_NAME"));
+                                                                                                          f.Property(x => x.Surname, m => m.Column("FIO_SURNAME"));
+                                                                                                      }));
                                       });
+            mapper.Class<OrderInfo>(c => c.Property(o => o.Number, m => m.Column("NUMBER_")));
             mapper.Class<Worker>(c =>
                                      {
                                          c.Bag(x => x.EducationDocuments, b => b.Inverse(true), r => r.OneToMany());

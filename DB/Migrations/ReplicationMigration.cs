@@ -35,6 +35,9 @@ RECORD_ID bigint, ACTION_TYPE varchar(10), ACTOR_ID bigint, RECEIVER_ID bigint) 
 RECORD_ID bigint, ACTION_TYPE varchar(10)) on commit delete rows");
             Database.ExecuteNonQuery("alter table LESSONS_IN_GROUP add constraint UNQ1_LESSON_IN_GROUP unique (LESSON_ID, STUDENT_GROUP_ID)");
             Database.ExecuteNonQuery("alter table STUDENT_IN_CLASS_GROUP add constraint UNQ1_ST_IN_CLASS_GR unique (STUDENT_IN_CLASS_ID, STUDENT_GROUP_ID)");
+            // Связь учителя с предметом: своей сущности нет, таблица держит третий снимаемый ключ.
+            Database.ExecuteNonQuery(@"create table WORKER_TO_SUBJECT (ID bigint not null primary key, WORKER_ID bigint not null references WORKER (ID),
+SUBJECT_ID bigint not null references SUBJECT (ID), constraint UNQ1_WORKER_TO_SUBJ unique (SUBJECT_ID, WORKER_ID))");
 
             // Запись изменения: строка без получателя (для подчинённых серверов, вниз по дереву) и по
             // строке на каждый вышестоящий сервер владельца базы (вверх) - см. выборку пакета
