@@ -1,4 +1,3 @@
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,9 +7,7 @@ using Contracts.DTO.Dictionaries;
 using Contracts.Services;
 using DB.Mapping;
 using DB.Objects;
-using Migrations.db.migrations;
 using NHibernate;
-using Spring.Data.Common;
 using Xunit;
 
 namespace Server.Tests
@@ -23,8 +20,7 @@ namespace Server.Tests
         {
             CopyServer();
             string data = Path.Combine(root, "data");
-            string connection = FirebirdDbProvider.ResolvePath(ConfigurationManager.ConnectionStrings["Main"].ConnectionString.Replace(@"..\..\data", data));
-            new Migrator.Migrator("NHibernate.Driver.FirebirdClientDriver", connection, typeof(IXMENEXMigration).Assembly, false).MigrateToLastVersion(0);
+            string connection = NewDatabase();
             using (ISessionFactory factory = NHibernateMapping.Configure(connection).BuildSessionFactory())
             using (ISession s = factory.OpenSession())
             {

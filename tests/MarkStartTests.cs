@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
@@ -11,9 +10,7 @@ using Contracts.DTO.Test;
 using Contracts.Services;
 using DB.Mapping;
 using DB.Objects;
-using Migrations.db.migrations;
 using NHibernate;
-using Spring.Data.Common;
 using Xunit;
 
 namespace Server.Tests
@@ -64,9 +61,7 @@ namespace Server.Tests
         public void OnASchoolServerAClientKeepsMarksAndTestsOverRemoting()
         {
             CopyServer();
-            string connection = FirebirdDbProvider.ResolvePath(ConfigurationManager.ConnectionStrings["Main"].ConnectionString
-                                                                   .Replace(@"..\..\data", System.IO.Path.Combine(root, "data")));
-            new Migrator.Migrator("NHibernate.Driver.FirebirdClientDriver", connection, typeof(IXMENEXMigration).Assembly, false).MigrateToLastVersion(0);
+            string connection = NewDatabase();
             long[] ids;
             long ouServerId;
             using (ISessionFactory factory = NHibernateMapping.Configure(connection).BuildSessionFactory())

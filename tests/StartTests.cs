@@ -50,6 +50,15 @@ namespace Server.Tests
                 ChannelServices.RegisterChannel(new TcpChannel(0), false);
         }
 
+        /// <summary>The copy's database, made and migrated here; its connection string.</summary>
+        private string NewDatabase()
+        {
+            string connection = FirebirdDbProvider.ResolvePath(ConfigurationManager.ConnectionStrings["Main"].ConnectionString
+                                                                   .Replace(@"..\..\data", Path.Combine(root, "data")));
+            new Migrator.Migrator("NHibernate.Driver.FirebirdClientDriver", connection, typeof(IXMENEXMigration).Assembly, false).MigrateToLastVersion(0);
+            return connection;
+        }
+
         private Process StartServer(string user)
         {
             int started = Started();
@@ -116,9 +125,7 @@ namespace Server.Tests
         public void SchoolAndDistrictServersStartOnTheirOwnDatabaseAndAuditUnderTheirCode(string code, string user, ApplicationServerType type, string owner)
         {
             CopyServer();
-            string connection = FirebirdDbProvider.ResolvePath(ConfigurationManager.ConnectionStrings["Main"].ConnectionString
-                                                                   .Replace(@"..\..\data", Path.Combine(root, "data")));
-            new Migrator.Migrator("NHibernate.Driver.FirebirdClientDriver", connection, typeof(IXMENEXMigration).Assembly, false).MigrateToLastVersion(0);
+            string connection = NewDatabase();
             using (ISessionFactory factory = NHibernateMapping.Configure(connection).BuildSessionFactory())
             {
                 new SchoolData(factory);
