@@ -7,6 +7,7 @@ using Contracts.DTO.Dictionaries;
 using Contracts.Services;
 using DB.Mapping;
 using DB.Objects;
+using FirebirdSql.Data.FirebirdClient;
 using NHibernate;
 using Xunit;
 
@@ -53,6 +54,7 @@ namespace Server.Tests
             info.Data = backup.ToArray();
             extract.MakeDbFromBackup(info);
             Kill(process);
+            Assert.Equal(ChangeLog(connection, Path.Combine(data, "converted.fbd")), ChangeLog(connection, Path.Combine(data, "converted.new")));
 
             process = StartServer("muoadmin");
             logon.Login("muoadmin", "muoadmin");
@@ -67,6 +69,17 @@ namespace Server.Tests
             Assert.Equal("Школа №1", Remote<IOuService>("OuService").GetOwner().ShortName);
             Assert.True(File.Exists(Path.Combine(exeDir, "OU2", "converted.fbd")));
             Stop(process);
+        }
+
+        private static string[] ChangeLog(string connection, string file)
+        {
+            using (var c = new FbConnection(new FbConnectionStringBuilder(connection) { Database = file }.ToString()))
+            using (var cmd = new FbCommand("select ID, RECORD_TABLE, RECORD_ID, ACTION_TYPE, ACTOR_ID, RECEIVER_ID from MIGRATION_RECORD order by ID", c))
+            {
+                c.Open();
+                using (FbDataReader reader = cmd.ExecuteReader())
+                    return reader.Cast<System.Data.IDataRecord>().Select(r => string.Join(" ", Enumerable.Range(0, r.FieldCount).Select(r.GetValue))).ToArray();
+            }
         }
 
         private void Run(string arguments)

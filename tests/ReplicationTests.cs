@@ -95,7 +95,6 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timest
             provider.Elements().Single().SetAttributeValue("value", builder.ToString());
             string file = Path.Combine(Path.GetDirectoryName(builder.Database), d.Code + ".xml");
             objects.Save(file);
-            ServerFixture.Keep(builder.ToString());
             d.Context = new XmlApplicationContext(file);
             return d;
         }

@@ -23,22 +23,7 @@ namespace Server.Tests
             Context = ContextRegistry.GetContext();
             Get<IAuditDao>("AuditDao").Init();
             Data = new SchoolData(Get<NHibernate.ISessionFactory>("SessionFactory"));
-            Keep(Get<Spring.Data.Common.IDbProvider>("DbProvider").ConnectionString);
         }
-
-        /// <summary>
-        /// Keeps an attachment to the database open for the whole run. Firebird 3.0.11 sets up a database's shared
-        /// files anew whenever a process attaches it after its last detach, and that setup can loop for ever on an
-        /// errno left at EINTR (seen with the replication threads); held open, it is set up once.
-        /// </summary>
-        public static void Keep(string connectionString)
-        {
-            var connection = new FirebirdSql.Data.FirebirdClient.FbConnection(connectionString);
-            connection.Open();
-            kept.Add(connection);
-        }
-
-        private static readonly System.Collections.Generic.List<IDisposable> kept = new System.Collections.Generic.List<IDisposable>();
 
         public SchoolData Data { get; private set; }
 

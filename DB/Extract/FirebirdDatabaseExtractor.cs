@@ -115,7 +115,7 @@ namespace DB.Database.Firebird
                 foreach (string table in tables.Keys)
                     Command(dst, write, string.Format("delete from \"{0}\"", table)).ExecuteNonQuery();
                 progress.SetStep("Выгрузка справочников");
-                var copied = tables.Keys.Where(t => appServerId == null || !Local.Contains(t)).ToList();
+                var copied = tables.Keys.Where(t => appServerId == null ? t != "MIGRATION_RECORD" : !Local.Contains(t)).ToList();
                 foreach (string table in copied.Where(t => !keys.Any(k => k.Table == t && kept.ContainsKey(k.RefTable))))
                 {
                     Copy(src, read, dst, write, table, tables[table], keys, kept);
@@ -127,6 +127,10 @@ namespace DB.Database.Firebird
                     Copy(src, read, dst, write, table, tables[table], keys, kept);
                     progress.SetStep("%dyn");
                 }
+                // Журнал изменений новой базы пуст, копии - журнал источника: записанное триггерами при копировании в ней уже есть
+                Command(dst, write, "delete from MIGRATION_RECORD").ExecuteNonQuery();
+                if (appServerId == null)
+                    Copy(src, read, dst, write, "MIGRATION_RECORD", tables["MIGRATION_RECORD"], keys, kept);
                 long sequence = Convert.ToInt64(Command(src, read, "select gen_id(HIBERNATE_SEQUENCE, 0) from RDB$DATABASE").ExecuteScalar());
                 object parentId = null;
                 string guid = Guid.NewGuid().ToString();
@@ -137,8 +141,6 @@ namespace DB.Database.Firebird
                     long range = region ? 1000000000000L : 1000000000L;
                     sequence = Convert.ToInt64(Command(src, read, "select gen_id(HIBERNATE_SEQUENCE, cast(@p0 as bigint)) from RDB$DATABASE", range).ExecuteScalar()) - range;
                     Command(dst, write, "update APPLICATION_SERVER set IS_DB_OWNER = case when ID = cast(@p0 as bigint) then 1 else 0 end", appServerId).ExecuteNonQuery();
-                    // Журнал изменений новой базы пуст: всё записанное при копировании в ней уже есть
-                    Command(dst, write, "delete from MIGRATION_RECORD").ExecuteNonQuery();
                     if (createMigrationCycle)
                     {
                         progress.SetStep("Генерация цикла миграции");
