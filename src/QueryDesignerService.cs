@@ -286,7 +286,8 @@ namespace Server.Services
             {
                 if (replaceRussianRx == null)
                 {
-                    string pattern = string.Format(@"\b({0})\b", string.Join("|", keywords.Keys.ToArray()));
+                    // Строки в кавычках совпадают целиком, и RusReplacer оставляет их как есть
+                    string pattern = string.Format(@"'[^']*'|\b({0})\b", string.Join("|", keywords.Keys.ToArray()));
                     replaceRussianRx = new Regex(pattern, RegexOptions.IgnoreCase);
                 }
 
@@ -300,6 +301,8 @@ namespace Server.Services
         /// </summary>
         private string RusReplacer(Match match)
         {
+            if (!match.Groups[1].Success)
+                return match.Value;
             if (keywords.ContainsKey(match.Value))
                 return keywords[match.Value];
 

@@ -230,6 +230,9 @@ namespace Server.Tests
             Assert.Equal(new[] { "Учитель химии", "высшая", "", "Основная", "", "12", "3", "0", "", "5" }, worker.Skip(12).Take(10));
             Assert.Equal(new[] { "0405", "654321" }, worker.Skip(37).Take(2));
             Assert.Equal("Высшее", worker[50]);
+            var audit = server.Get<IAuditService>("AuditService");
+            Assert.NotEmpty(audit.GetLog(new Contracts.DTO.DtoAuditFilter { EventType = AuditEventType.ExportStudents }));
+            Assert.NotEmpty(audit.GetLog(new Contracts.DTO.DtoAuditFilter { EventType = AuditEventType.ExportWorkers }));
         }
     }
 }

@@ -98,20 +98,24 @@ namespace Server.Tests
         {
             Assert.Equal("5 класс", designer.GetEnum(typeof(ClassType)).Single(e => e.Value == (ulong)ClassType.Vкласс).Text);
             Assert.Equal(new[] { "1", "2", "3", "4", "5", "зач", "незач", "н/а", "осв" }, designer.GetEnum(typeof(MarkValue)).Select(e => e.Text).ToArray());
+            Assert.Equal("Гимназия", designer.GetEnum(typeof(OuClass)).Single(e => e.Value == (ulong)OuClass.Gymnasium).Text);
         }
 
         [Fact]
         public void QueryRowsAndCountsComeBackThroughTheTask()
         {
-            Students("Ф", "QD-Алексеев", "QD-Борисов");
+            Students("В", "QD-Алексеев", "QD-Борисов");
 
-            var rows = Rows(Run("выбрать у.Человек.ФИО.Фамилия, у.Человек.Дата_рождения из Ученик у " +
-                                "где у.Код в ('QD-Алексеев', 'QD-Борисов') и у.Человек.Дата_рождения > #01.01.2009#"));
+            const string query = "выбрать у.Человек.ФИО.Фамилия, у.Человек.Дата_рождения из Ученик у " +
+                                 "где у.Код в ('QD-Алексеев', 'QD-Борисов') и у.Человек.Дата_рождения > #01.01.2009#";
+            var rows = Rows(Run(query));
+            Assert.Contains(server.Get<IAuditService>("AuditService").GetLog(new DtoAuditFilter { EventType = AuditEventType.QueryDesignerQuery }), l => l.Message == query);
             Assert.Equal(new[] { "QD-Алексеев", "QD-Борисов" }, rows.Select(r => (string)r[0]).OrderBy(f => f).ToArray());
             Assert.Equal(new DateTime(2010, 5, 1), rows[0][1]);
 
             Assert.Equal(2L, Rows(Run("выбрать колво(у.Ид) из Ученик у где у.Код в ('QD-Алексеев', 'QD-Борисов')")).Single()[0]);
-            Assert.Equal("Ф", Rows(Run("выбрать к.Буква из Ученик_в_классе у соединить с у.Класс к где у.Ученик.Код = 'QD-Борисов'")).Single()[0]);
+            // 'В' in quotes is the class's letter, not the keyword "в"
+            Assert.Equal("В", Rows(Run("выбрать к.Буква из Ученик_в_классе у соединить с у.Класс к где у.Ученик.Код = 'QD-Борисов' и к.Буква = 'В'")).Single()[0]);
         }
 
         [Fact]
@@ -127,6 +131,11 @@ namespace Server.Tests
 
             Assert.Equal(TaskStatus.Failed, task.Status);
             Assert.Contains("Непонятно", task.Error);
+
+            task = Run("select u.Name, u.PasswordHash from User u");
+            Assert.Equal(TaskStatus.Failed, task.Status);
+            Assert.Contains("Неизвестный класс 'User'", task.Error);
+            Assert.Contains("Неизвестный класс 'User'", Run("select о.Код from ОУ о left join User u with 1 = 1").Error);
         }
 
         [Fact]

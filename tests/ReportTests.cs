@@ -238,6 +238,8 @@ namespace Server.Tests
                             Assert.Contains("не поддерживает", unsupported.Remark);
                             return unsupported;
                         });
+            Assert.Contains(server.Get<Server.Services.Interfaces.IJobLogger>("JobLogger").Get(null, null, null),
+                            l => l.Message.StartsWith("Завершена генерация отчета 'РИК-83'") && l.Message.EndsWith("со статусом 'Сформировано'"));
         }
     }
 }

@@ -63,6 +63,20 @@ namespace DB.Dao
             Do(s => { s.SaveOrUpdate(entity); return entity; });
         }
 
+        /// <summary>
+        /// Сохраняет объект в своей сессии и транзакции: запись не присоединяется к сессии вызывающего
+        /// и не откатывается с ней (сессия только для чтения не сбрасывается и откатывается).
+        /// </summary>
+        protected void SaveInOwnSession(T entity)
+        {
+            using (ISession session = SessionFactory.OpenSession())
+            using (ITransaction transaction = session.BeginTransaction())
+            {
+                session.Save(entity);
+                transaction.Commit();
+            }
+        }
+
         public virtual T Merge(T entity)
         {
             return Do(s => s.Merge(entity));

@@ -218,7 +218,7 @@ namespace DB.Dao
         public void Save(AuditEventType eventType, string serverCode, string objectCode, DateTime saveTime,
                          DateTime eventTime, string user, string message)
         {
-            Save(new DtoAuditLog
+            SaveInOwnSession(new DtoAuditLog
                      {
                          EventType = eventType, ServerCode = serverCode, ObjectCode = objectCode, SaveTime = saveTime,
                          EventTime = eventTime, UserName = user, Message = message
@@ -263,6 +263,12 @@ namespace DB.Dao
 
     public class JobLogDao : BaseDao<JobLog>, IJobLogDao
     {
+        /// <summary>Своя сессия: конец фонового отчёта пишется из сессии генератора, которая только читает.</summary>
+        public override void Save(JobLog entity)
+        {
+            SaveInOwnSession(entity);
+        }
+
         public IList<JobLog> Get(DateTime? from, DateTime? to, int? count)
         {
             return Do(s =>

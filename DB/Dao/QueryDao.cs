@@ -99,11 +99,17 @@ namespace DB.Dao
                 if (fromElements[i])
                 {
                     declared = FindClass(entities, tokens[i].Value);
-                    if (declared == null && Regex.IsMatch(tokens[i].Value, @"[^\x00-\x7F]"))
+                    if (declared == null)
                         throw new IxmenexException(string.Format("Неизвестный класс '{0}' в запросе", tokens[i].Value));
                 }
-                else if (i > 0 && Is(tokens[i - 1], "join", "fetch"))
-                    declared = ResolvePath(aliases, tokens[i].Value, null) as ClassMetadata;
+                else if (i > 0 && Is(tokens[i - 1], "join", "fetch") && !Is(tokens[i], "fetch", "all"))
+                {
+                    // соединяется только путь от псевдонима: по имени (entity join) прошёл бы класс, не предложенный схемой
+                    TypeMetadata joined = ResolvePath(aliases, tokens[i].Value, null);
+                    if (joined == null)
+                        throw new IxmenexException(string.Format("Неизвестный класс '{0}' в запросе", tokens[i].Value));
+                    declared = joined as ClassMetadata;
+                }
                 if (declared == null)
                     continue;
                 int next = i + 1 < tokens.Count && Is(tokens[i + 1], "as") ? i + 2 : i + 1;

@@ -171,4 +171,50 @@ namespace Migrations.db.migrations
             AddDictionaryItem(JobType.Совместительство, "Совместительство");
         }
     }
+
+    /// <summary>
+    /// Справочники перечислений, которые предлагает конструктор запросов: форма и вид обучения, тип занятия,
+    /// вид ОУ, смена, тип оценки.
+    /// </summary>
+    [Migration(18)]
+    public class QueryDesignerEnumsMigration : IXMENEXMigration
+    {
+        public override void Up()
+        {
+            AddDictionaryItem(EducationFormType.Дневная, "Дневная");
+            AddDictionaryItem(EducationFormType.Вечерняя, "Вечерняя");
+            AddDictionaryItem(EducationFormType.СемейноеОбразование, "Семейное образование");
+            AddDictionaryItem(EducationFormType.Экстернат, "Экстернат");
+            AddDictionaryItem(LessonType.Учебное, "Учебное");
+            AddDictionaryItem(LessonType.Консультация, "Консультация");
+            AddDictionaryItem(LessonType.ПодготовкаКЭкзамену, "Подготовка к экзамену");
+            AddDictionaryItem(LessonType.Факультатив, "Факультатив");
+            AddDictionaryItem(LessonType.Индивидуальное, "Индивидуальное");
+            AddDictionaryItem(LessonType.Кружок, "Кружок");
+            AddDictionaryItem(OuClass.School, "Школа");
+            AddDictionaryItem(OuClass.Gymnasium, "Гимназия");
+            AddDictionaryItem(OuClass.Lyceum, "Лицей");
+            AddDictionaryItem(SmenaType.Первая, "Первая");
+            AddDictionaryItem(SmenaType.Вторая, "Вторая");
+            AddDictionaryItem(SmenaType.Третья, "Третья");
+            AddDictionaryItem(StudyType.Очная, "Очная");
+            AddDictionaryItem(StudyType.Заочная, "Заочная");
+            AddDictionaryItem(StudyType.Семейная, "Семейная");
+            AddDictionaryItem(StudyType.Экстернат, "Экстернат");
+            AddDictionaryItem(StudyType.Индивидуальная, "Индивидуальная");
+            AddDictionaryItem(StandardMarkType.None, "Заведённая учителем");
+            AddDictionaryItem(StandardMarkType.Quarter1, "1 четверть");
+            AddDictionaryItem(StandardMarkType.Quarter2, "2 четверть");
+            AddDictionaryItem(StandardMarkType.Quarter3, "3 четверть");
+            AddDictionaryItem(StandardMarkType.Quarter4, "4 четверть");
+            AddDictionaryItem(StandardMarkType.Half1, "1 полугодие");
+            AddDictionaryItem(StandardMarkType.Half2, "2 полугодие");
+            AddDictionaryItem(StandardMarkType.Trimester1, "1 триместр");
+            AddDictionaryItem(StandardMarkType.Trimester2, "2 триместр");
+            AddDictionaryItem(StandardMarkType.Trimester3, "3 триместр");
+            AddDictionaryItem(StandardMarkType.YearMark, "Годовая");
+            AddDictionaryItem(StandardMarkType.Exam, "Экзаменационная");
+            AddDictionaryItem(StandardMarkType.Itog, "Итоговая");
+        }
+    }
 }
