@@ -96,19 +96,13 @@ namespace DB.Dao
                 if (!tokens[i].Groups["id"].Success)
                     continue;
                 ClassMetadata declared = null;
-                if (fromElements[i])
+                // соединяется только путь от псевдонима: по имени (entity join) прошёл бы класс, не предложенный схемой
+                if (fromElements[i] || i > 0 && Is(tokens[i - 1], "join", "fetch") && !Is(tokens[i], "fetch", "all"))
                 {
-                    declared = FindClass(entities, tokens[i].Value);
-                    if (declared == null)
+                    TypeMetadata found = fromElements[i] ? FindClass(entities, tokens[i].Value) : ResolvePath(aliases, tokens[i].Value, null);
+                    if (found == null)
                         throw new IxmenexException(string.Format("Неизвестный класс '{0}' в запросе", tokens[i].Value));
-                }
-                else if (i > 0 && Is(tokens[i - 1], "join", "fetch") && !Is(tokens[i], "fetch", "all"))
-                {
-                    // соединяется только путь от псевдонима: по имени (entity join) прошёл бы класс, не предложенный схемой
-                    TypeMetadata joined = ResolvePath(aliases, tokens[i].Value, null);
-                    if (joined == null)
-                        throw new IxmenexException(string.Format("Неизвестный класс '{0}' в запросе", tokens[i].Value));
-                    declared = joined as ClassMetadata;
+                    declared = found as ClassMetadata;
                 }
                 if (declared == null)
                     continue;
