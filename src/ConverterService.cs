@@ -215,9 +215,7 @@ namespace Server.Services {
         }
 
         public IList<DtoStudentInLesson> ToDtoStudentInLesson(StudentGroup group, DateTime now) {
-            // Both bounds are strict, so a record that begins or ends exactly at now is left out;
-            // a null end date never satisfies the upper check.
-            return group.StudentInClasses.Where(t => t.Period.BeginDate < now && now < t.Period.EndDate).Select(t => new DtoStudentInLesson(group.Text, t.Student.Person.Fio)).ToList();
+            return group.StudentInClasses.OnDate(now).Select(t => new DtoStudentInLesson(group.Text, t.Student.Person.Fio)).ToList();
         }
 
         public DtoDocument ToDtoDocument(StudentDocument studentDocument) {

@@ -35,11 +35,13 @@ namespace Server.Services
             return DatabaseExtractor.ReadInfo(backupGuid, size);
         }
 
+        [RequireAnyPrivilege("", Privilege.AdminSettings)]
         public DbBackupInfo PrepareDbFromBackup()
         {
             return DatabaseExtractor.PrepareDbFromBackup();
         }
 
+        [RequireAnyPrivilege("", Privilege.AdminSettings)]
         public void MakeDbFromBackup(DbBackupInfo dbBackupInfo)
         {
             DatabaseExtractor.MakeDbFromBackup(dbBackupInfo);
@@ -58,12 +60,20 @@ namespace Server.Services
             }
             var appServer = ApplicationServerDao.Get(appServerId);
             var fileInfo = new FileInfo(Path.GetTempFileName());
-            DatabaseExtractor.ExtractToFile(appServerId, fileInfo, true);
-            var stream = fileInfo.OpenRead();
-            var buffer = new byte[stream.Length];
-            stream.Read(buffer, 0, (int)stream.Length);
-            stream.Close();
-            fileInfo.Delete();
+            byte[] buffer;
+            try
+            {
+                DatabaseExtractor.ExtractToFile(appServerId, fileInfo, true);
+                using (var stream = fileInfo.OpenRead())
+                {
+                    buffer = new byte[stream.Length];
+                    stream.Read(buffer, 0, (int)stream.Length);
+                }
+            }
+            finally
+            {
+                fileInfo.Delete();
+            }
             AuditService.Save(AuditEventType.ExtractAppServerInfo, appServer.Code);
             return buffer;
         }

@@ -92,7 +92,7 @@ namespace Server.Services
         [RequireAnyPrivilege("", Privilege.ImportMarks)]
         public byte[] ExportForProverim(DateTime date)
         {
-            var data = OuDao.GetDataForProverimExport(ContextService.OuId, ContextService.Now);
+            var data = OuDao.GetDataForProverimExport(ContextService.OuId, date);
             using (MemoryStream outStream = new MemoryStream())
             {
                 using (MemoryStream stream = new MemoryStream())
@@ -162,7 +162,8 @@ namespace Server.Services
             }
             else // ищем по данным
             {
-                student.Variants = IntegrationDao.FindStudent(student, ContextService.Now);
+                student.Variants = IntegrationDao.FindStudent(student, ContextService.Now)
+                    .Where(v => excludeStudents == null || !excludeStudents.Contains(v.Id)).ToList();
             }
             return student;
         }
@@ -306,6 +307,7 @@ namespace Server.Services
             return marks;
         }
 
+        [RequireAnyPrivilege("", Privilege.ImportMarks)]
         public bool ImportMarksFromProverimCom(ConflictingStudentMark studentMark)
         {
             var mark = StudentMarkDao.Get(studentMark.Id);

@@ -110,7 +110,7 @@ namespace Server.Services
         [Spring.Transaction.Interceptor.Transaction]
         public void SaveMarksForSchoolClass(DtoSchoolClassMarks dto)
         {
-            if (!ContextService.CurrentUser.HasAnyPrivilege(Privilege.ReadMarks)
+            if (!ContextService.CurrentUser.HasAnyPrivilege(Privilege.SaveMarks)
                 && !SchoolClassDao.IsWorkerClassMaster(dto.SchoolClassId, ContextService.CurrentUser.Worker.Id))
                 throw new InsufficientPrivilegeException();
 

@@ -73,6 +73,11 @@ namespace Server.Tests
             var extract = server.Get<IExtractService>("ExtractService");
             Assert.Throws<IxmenexException>(() => extract.PrepareDbBackup());
             Assert.Throws<IxmenexException>(() => extract.ExtractAppServer(server.Data.Ou.ApplicationServer.Id));
+
+            // the restore, like the backup, is the administrator's
+            server.Get<ILogonService>("LogonService").Logout();
+            Assert.Throws<InsufficientPrivilegeException>(() => extract.PrepareDbFromBackup());
+            Assert.Throws<InsufficientPrivilegeException>(() => extract.MakeDbFromBackup(new DbBackupInfo()));
         }
 
         [Fact]

@@ -130,17 +130,24 @@ namespace Server.Tests
         [Fact]
         public void ExportForProverimDecompressesIntoTheSchoolData()
         {
-            byte[] bytes = integration.ExportForProverim(DateTime.Now);
-
-            long size = BitConverter.ToInt64(bytes, 5);
-            string text;
-            using (var lzma = new LzmaStream(bytes.Take(5).ToArray(), new MemoryStream(bytes, 13, bytes.Length - 13), bytes.Length - 13, size))
-            using (var reader = new StreamReader(lzma, Encoding.UTF8))
-                text = reader.ReadToEnd();
-            Assert.Equal(size, Encoding.UTF8.GetByteCount(text));
-            string[] lines = text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            Func<DateTime, string[]> export = date =>
+                                                  {
+                                                      byte[] bytes = integration.ExportForProverim(date);
+                                                      long size = BitConverter.ToInt64(bytes, 5);
+                                                      if (size == 0)
+                                                          return new string[0];
+                                                      string text;
+                                                      using (var lzma = new LzmaStream(bytes.Take(5).ToArray(), new MemoryStream(bytes, 13, bytes.Length - 13), bytes.Length - 13, size))
+                                                      using (var reader = new StreamReader(lzma, Encoding.UTF8))
+                                                          text = reader.ReadToEnd();
+                                                      Assert.Equal(size, Encoding.UTF8.GetByteCount(text));
+                                                      return text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                                                  };
+            string[] lines = export(DateTime.Now);
             Assert.Contains(lines, l => l.StartsWith(string.Format("{0};Проверкин;Пётр;;7;Ъ;{1};Алгебра-Пр;7Ъ.Весь класс;Учителев И.;1;", pupilId, lessonId)));
             Assert.Contains(string.Format("{0};Проверкин;Пётр;;7;Ъ;{1};Химия-Пр;7Ъ.Весь класс;Учителев И.;;", pupilId, otherLessonId), lines);
+            // on a date before the pupils came into their classes
+            Assert.DoesNotContain(export(DateTime.Now.AddDays(-60)), l => l.StartsWith(pupilId + ";"));
         }
 
         [Fact]
@@ -207,6 +214,9 @@ namespace Server.Tests
             Assert.Equal(new Dictionary<StandardMarkType, MarkValue> { { StandardMarkType.Quarter1, MarkValue.Four }, { StandardMarkType.Quarter2, MarkValue.Five } }, marks(lessonId));
             Assert.Empty(marks(otherLessonId));
 
+            server.Get<ILogonService>("LogonService").Login("teacher", "teacher");
+            Assert.Throws<Contracts.Exceptions.InsufficientPrivilegeException>(() => integration.ImportMarksFromProverimCom(changed));
+            server.Get<ILogonService>("LogonService").Login("ouadmin", "ouadmin");
             Assert.True(integration.ImportMarksFromProverimCom(changed));
             Assert.Equal(MarkValue.Three, marks(lessonId)[StandardMarkType.Quarter1]);
             changed.Student.Solution = new Contracts.DTO.ProverimCom.Student { Id = namesakeId };

@@ -237,6 +237,8 @@ namespace Server.Tests
                                          return new[] { lesson.Id, hours.Id, plan.Id };
                                      });
             Assert.Equal(new[] { "Алг" }, groups.GetLessonsGroupAssignedTo(whole.Id).ToArray());
+            Enrol(created.SchoolClassId, "Уроков");
+            Assert.Equal("Уроков", classes.GetDtoSchoolClassView(created.SchoolClassId).Lessons.Single().StudentLesson.Single().StudentFio.Family);
             Assert.True(lessons.SubjectHoursHasLessons(ids[1]));
             Assert.True(lessons.StudyPlanHasLessons(ids[2]));
             Assert.False(lessons.LessonHasMarks(ids[0]));
