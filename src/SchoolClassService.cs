@@ -171,7 +171,7 @@ namespace Server.Services
       var nsc = new SchoolClass();
       nsc.UpdateFromDto(dtoNewSchoolClass);
       // используем фейковый период
-      if (dtoNewSchoolClass.Properties.ClassMaster != null)
+      if (dtoNewSchoolClass.Properties != null && dtoNewSchoolClass.Properties.ClassMaster != null)
       {
         Worker dtoWorker = WorkerDao.Get(dtoNewSchoolClass.Properties.ClassMaster.WorkerId);
         KAssert.IsNotNull(dtoWorker);
@@ -508,7 +508,8 @@ namespace Server.Services
       {
         sc.MaxLoad = dto.Education.MaxLoad;
         sc.MinLoad = dto.Education.MinLoad;
-        sc.StudyPeriodType = dto.Properties.StudyPeriodType;
+        if (dto.Properties != null)
+          sc.StudyPeriodType = dto.Properties.StudyPeriodType;
       }
       // Groups are loaded even when the user may not edit them, because SaveAll below saves this
       // list whatever the rights are.

@@ -353,7 +353,7 @@ namespace Server.Services
         private string OuDocumentToString(object ouDocument)
         {
             var dc = (OuDocument)ouDocument;
-            return String.Format("{0}-{1} {2} {3} {4}", ToString(dc.DocumentType), ToString(dc.EndDate), ToString(dc.DocumentType), dc.Seria, dc.Number);
+            return String.Format("{0}-{1} {2} {3} {4}", ToString(dc.BeginDate), ToString(dc.EndDate), ToString(dc.DocumentType), dc.Seria, dc.Number);
         }
         private static string OrphanToString(object orphan)
         {

@@ -444,10 +444,9 @@ namespace Server.Services
                         ousMarks[studentInOu.Ou].Add(testMark);
                     }
                 }
-                // On a school server, marks may only touch its own school. If the rows span more
-                // than one school, every row of a foreign school is flagged. When only one school
-                // is present, it is taken as the local one without checking its server.
-                if (appServerDb is SchoolAppServer && ousMarks.Count > 1)
+                // On a school server, marks may only touch its own school: every row of a foreign
+                // school is flagged.
+                if (appServerDb is SchoolAppServer)
                 {
                     foreach (KeyValuePair<Ou, List<XmlTestMark>> pair in ousMarks)
                     {

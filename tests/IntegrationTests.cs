@@ -220,7 +220,7 @@ namespace Server.Tests
             Assert.Equal(65, chrono.Length);
             Assert.Equal(new[] { "", "7Ы", "", "Хронов", "Олег", "", "05.03.2010", "М" }, chrono.Take(8));
             Assert.Equal(new[] { "II-БА", "123456" }, chrono.Skip(13).Take(2));
-            Assert.Equal(", 89001112233(Мобильный)", chrono[21]);
+            Assert.Equal("89001112233(Мобильный)", chrono[21]);
             Assert.Equal(new[] { "Ачинск", "Ленина", "1", "2" }, chrono.Skip(26).Take(4));
             Assert.Equal(new[] { "Хронова", "Анна" }, chrono.Skip(43).Take(2));
 

@@ -158,6 +158,7 @@ namespace Server.Tests
             Assert.Equal(new[] { "Школа №13", "0", "0" }, Row(reports.GenerateMovementReport(true, false, true, begin, end, ous), "Школа №13"));
             Assert.Equal(new[] { "Предметников", "Математика", "5Р", "2", "1", "1", "0", "0", "100", "100" },
                          Row(reports.GenerateSubjectTeacherReport(teacher.Id, StandardMarkType.YearMark, DateTime.Today), "Предметников"));
+            Assert.Empty(reports.GenerateSubjectTeacherReport(teacher.Id, StandardMarkType.YearMark, begin.AddDays(-1)).Rows);
             DtoReport classRuk = reports.GenerateClassRukReport(false, stavka.Id, DateTime.Today);
             Assert.Equal(new[] { "5Р", "Предметников" }, Row(classRuk, "5Р"));
             Assert.Equal(new[] { "Учитель", "Предметников" }, Row(classRuk, "Учитель"));

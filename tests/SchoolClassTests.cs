@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Contracts;
 using Contracts.DTO;
 using Contracts.DTO.Components;
 using Contracts.DTO.Dictionaries;
@@ -10,6 +11,7 @@ using Contracts.DTO.StudyPlan;
 using Contracts.Exceptions;
 using Contracts.Services;
 using DB.Objects;
+using DB.Utils;
 using NHibernate;
 using Xunit;
 
@@ -111,6 +113,23 @@ namespace Server.Tests
 
             view.Version = version + 1;
             Assert.Throws<ObjectVersionException>(() => classes.SaveSchoolClass(view));
+
+            // a new class with no properties; a user who sees and edits only the education load (no properties section)
+            classes.SaveNewSchoolClass(new DtoNewSchoolClass { ClassType = ClassType.Xкласс, Letter = "Н" });
+            Assert.Contains(classes.GetSchoolClasses(ClassType.Xкласс), c => c.Letter == "Н");
+            server.Session(s =>
+                               {
+                                   var role = new Role { Name = "Нагрузка класса", Privileges = new List<Privilege> { Privilege.SchoolClassEducationLoad, Privilege.UpdateSchoolClassEducationLoad } };
+                                   s.Save(role);
+                                   return s.Save(new User { Name = "load", PasswordHash = RoleManagerService.GetPasswordHash("load"), ApplicationServer = s.Get<Ou>(server.Data.Ou.Id).ApplicationServer, Roles = new List<Role> { role } });
+                               });
+            logon.Logout();
+            logon.Login("load", "load");
+            view = classes.GetDtoSchoolClassView(created.SchoolClassId);
+            Assert.Null(view.Properties);
+            view.Education.MaxLoad = 32;
+            classes.SaveSchoolClass(view);
+            Assert.Equal(32, classes.GetDtoSchoolClassView(created.SchoolClassId).Education.MaxLoad);
         }
 
         [Fact]

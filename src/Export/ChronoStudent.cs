@@ -242,7 +242,7 @@ namespace Server.Services.Export
                 if (contact.ContactType == ContactType.Mobile || contact.ContactType == ContactType.Home)
                 {
                     resultContact =
-                        String.Format("{0}, {1}({2})", resultContact, contact.ContactResource,
+                        String.Format(resultContact.Length == 0 ? "{1}({2})" : "{0}, {1}({2})", resultContact, contact.ContactResource,
                                       contactType[contact.ContactType].Text);
 
                 }

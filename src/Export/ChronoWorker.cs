@@ -574,7 +574,7 @@ namespace Server.Services.Export
             foreach (var contact in worker.Contacts)
             {
                 if (contact.ContactType == ContactType.Mobile || contact.ContactType == ContactType.Cell)
-                    phones = string.Format("{0}, {1}({2})", phones, contact.ContactResource, contactTypes[contact.ContactType].Text);
+                    phones = string.Format(phones.Length == 0 ? "{1}({2})" : "{0}, {1}({2})", phones, contact.ContactResource, contactTypes[contact.ContactType].Text);
             }
             Telephone = phones;
 
