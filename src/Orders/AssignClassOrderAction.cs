@@ -96,7 +96,7 @@ namespace Server.Services.Orders
                 // StopOnErrors on the enrolment check means the later rules, which read class
                 // records, do not run for pupils outside the school.
                 rules.Add(new StudentsAreInOu{ StopOnErrors = true});
-                rules.Add(new StudentsStudyType(StudyType.EXTERNAL, false, "экстернат"));
+                rules.Add(new StudentsStudyType(StudyType.Extern, false, "экстернат"));
                 rules.Add(new StudentsAreInClass(false));
                 rules.Add(new StudentsInSameParallel());
                 rules.Add(new CanAssignClass());

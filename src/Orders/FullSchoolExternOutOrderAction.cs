@@ -24,7 +24,7 @@ namespace Server.Services.Orders
                 // Graduates only externs on the full-school course, and only if they already hold
                 // the matching extern exam admission order.
                 IList<IValidationRule> list = base.ValidationRules;
-                list.Add(new StudentsStudyType(StudyType.SchoolTeacher, true, "экстернат"));
+                list.Add(new StudentsStudyType(StudyType.Extern, true, "экстернат"));
                 list.Add(new StudentsGraduateType(GraduateType.FullSchool, "курс полной средней школы", true));
                 list.Add(new StudentsHaveOrder(OrderType.GrantExamFullExternOrder,
                     "Приказ о допуске к экзаменам обучающихся по системе экстернат за курс полной средней школы"));

@@ -22,7 +22,7 @@ namespace Server.Services.Orders
         // The last rule refers to this same order type with different flags, likely to stop repeat
         // admission.
         IList<IValidationRule> list = base.ValidationRules;
-        list.Add(new StudentsStudyType(StudyType.SchoolTeacher, true, "экстернат"));
+        list.Add(new StudentsStudyType(StudyType.Extern, true, "экстернат"));
         list.Add(new StudentsGraduateType(GraduateType.Basic, "курс общей школы", true));
         list.Add(new StudentsHaveOrder(OrderType.GrantExamBasicExternOrder, "Приказ о допуске к экзаменам обучающихся по системе экстернат за курс основной школы", false, true));
         return list;

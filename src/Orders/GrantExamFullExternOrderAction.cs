@@ -21,7 +21,7 @@ namespace Server.Services.Orders
         // Extern students on the full-school course. The last rule refers to this order type
         // itself.
         IList<IValidationRule> list = base.ValidationRules;
-        list.Add(new StudentsStudyType(StudyType.SchoolTeacher, true, "экстернат"));
+        list.Add(new StudentsStudyType(StudyType.Extern, true, "экстернат"));
         list.Add(new StudentsGraduateType(GraduateType.FullSchool, "курс полной средней школы", true));
         list.Add(new StudentsHaveOrder(OrderType.GrantExamFullExternOrder, "Приказ о допуске к экзаменам обучающихся по системе экстернат за курс полной средней школы", false, true));
         return list;

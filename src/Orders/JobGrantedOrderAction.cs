@@ -129,12 +129,15 @@ namespace Server.Services.Orders
             //предполагается, что почасовые ставки выдаются только преподавателям
             System.Linq.Expressions.Expression<Func<Stavka, bool>> predicate = t => t.JobType == JobType.Peremennay;
             // Hourly rates open on the cancellation date are removed together with the cancelled
-            // rate.
+            // rate; the cancelled rate itself is left out here and deleted below, once the order no
+            // longer refers to it.
             IEnumerable<Stavka> ratesToDelete =
                 //вообще все открытые (на текущее время) ставки
                 StavkaDao.GetAllOpenStavks(worker.Id, dtoOrderCancelOrder.OrderInfo.Date)
                          //только почасовые
-                         .Where(predicate.Compile());
+                         .Where(predicate.Compile())
+                         //кроме ставки самого приказа
+                         .Where(t => t.Id != stavka.Id);
 
             StavkaDao.DeleteAll(ratesToDelete);
             // The order's reference to the rate is cleared and saved before the rate is deleted,

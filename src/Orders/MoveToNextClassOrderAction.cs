@@ -28,7 +28,7 @@ namespace Server.Services.Orders
                 list.Add(new StudentsHaveOrder(OrderType.MoveToNextClassCond, "Приказ об условном переводе учащихся в следующий класс", false, true));
                 list.Add(new StudentsAreInClass());
                 list.Add(new StudentsAreInSameClass());
-                list.Add(new StudentsStudyType(StudyType.Externat, false, "экстернат"));
+                list.Add(new StudentsStudyType(StudyType.Extern, false, "экстернат"));
                 list.Add(new StudentsGraduateType(GraduateType.Unknown, string.Empty));
                 list.Add(new StudentsHaveMarks(StandardMarkType.YearMark, "годовая"));
                 return list;

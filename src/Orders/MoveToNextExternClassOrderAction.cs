@@ -32,7 +32,7 @@ namespace Server.Services.Orders
         IList<IValidationRule> list = base.ValidationRules;
         list.Add(new StudentsHaveOrder(OrderType.LackOrder, "Приказ об условном переводе учащихся в следующий класс",false, true));
         list.Add(new HasStudent());
-        list.Add(new StudentsStudyType(StudyType.SchoolTeacher, true, "экстернат"));
+        list.Add(new StudentsStudyType(StudyType.Extern, true, "экстернат"));
         list.Add(new StudentsGraduateType(GraduateType.No, string.Empty, true));
         return list;
       }

@@ -37,7 +37,7 @@ namespace Server.Services.Orders
                 rules.Add(new StudentsAreInSameClass());
                 // StopOnErrors set here, so that when this rule reports errors for students of the
                 // excluded study type, the rules after it are not checked.
-                rules.Add(new StudentsStudyType(StudyType.Pedagogical, inclusive: false, fioClassName: "экстернат") { StopOnErrors = true });
+                rules.Add(new StudentsStudyType(StudyType.Extern, inclusive: false, fioClassName: "экстернат") { StopOnErrors = true });
                 rules.Add(new OldAndNewSchoolClassDiffer());
 
                 return rules;

@@ -61,7 +61,7 @@ namespace Server.Services.Orders
                 var rules = base.ValidationRules;
                 rules.Add(new StudentsAreInOu());
                 rules.Add(new StudentsAreInSameClass());
-                rules.Add(new StudentsStudyType(StudyType.Pedagogical, inclusive: false, fioClassName: "экстернат") { StopOnErrors = true });
+                rules.Add(new StudentsStudyType(StudyType.Extern, inclusive: false, fioClassName: "экстернат") { StopOnErrors = true });
                 rules.Add(new OldAndNewSchoolClassDiffer());
 
                 return rules;

@@ -40,7 +40,7 @@ namespace Server.Services.Orders
                 // promotion order of this type.
                 validationRules.Add(new StudentsHaveOrder(OrderType.TrialMoveToNextClass, "Приказ об условном переводе учащихся в следующий класс", false, true));
                 validationRules.Add(new StudentsAreInSameClass());
-                validationRules.Add(new StudentsStudyType(StudyType.External, false, "экстернат"));
+                validationRules.Add(new StudentsStudyType(StudyType.Extern, false, "экстернат"));
                 validationRules.Add(new StudentsHaveMarks(StandardMarkType.FinalYearMark, "итоговая"));
                 // Requires at least 2 final marks from the negative group; with only 1 such mark
                 // the order is refused.

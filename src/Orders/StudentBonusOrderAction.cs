@@ -53,9 +53,9 @@ namespace Server.Services.Orders
         {
             get
             {
-                // This takes commonRules itself, not a copy, so the rule added below goes into
-                // that shared list on every read of the property.
-                IList<IValidationRule> validationRules = commonRules;
+                // The base edit rules keep the order type and the listed students unchanged; the
+                // students must also still be in the school.
+                IList<IValidationRule> validationRules = base.ValidationEditRules;
                 validationRules.Add(new StudentsAreInOu());
                 return validationRules;
             }

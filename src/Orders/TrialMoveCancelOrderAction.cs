@@ -43,7 +43,7 @@ namespace Server.Services.Orders
                 // The conditional promotion being cancelled must come from the previous study
                 // year.
                 validationRules.Add(new StudentsHaveOrderInPrevYear(OrderType.TrialMoveToNextClass, "Приказ об условном переводе учащихся в следующий класс"));
-                validationRules.Add(new StudentsStudyType(StudyType.External, false, "экстернат"));
+                validationRules.Add(new StudentsStudyType(StudyType.Extern, false, "экстернат"));
                 return validationRules;
             }
         }

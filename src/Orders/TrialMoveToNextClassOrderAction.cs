@@ -53,7 +53,7 @@ namespace Server.Services.Orders
                 validationRules.Add(new StudentsAreInSameClass());
                 // An empty message is passed, so the text shown comes from the rule itself.
                 validationRules.Add(new StudentsGraduateType(GraduateType.Graduate, string.Empty));
-                validationRules.Add(new StudentsStudyType(StudyType.External, false, "экстернат"));
+                validationRules.Add(new StudentsStudyType(StudyType.Extern, false, "экстернат"));
                 // At least one year mark is needed; a student with none is refused.
                 validationRules.Add(new StudentsHaveAtleastNMarks(StandardMarkType.YearMark, 1, "годовой оценки"));
                 return validationRules;

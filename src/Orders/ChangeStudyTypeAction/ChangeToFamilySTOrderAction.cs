@@ -54,7 +54,7 @@ namespace Server.Services.Orders.ChangeStudyTypeAction
             // ToClass is taken from the old record, which the new family record also keeps.
             orderInDb.ToClass = sic.SchoolClass;
             OrderDao.Save(orderInDb);
-            return dto;
+            return FillDtoWithInfo(dto, orderInDb);
         }
 
         /// <summary>

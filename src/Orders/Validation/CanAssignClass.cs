@@ -39,22 +39,22 @@ namespace Server.Services.Orders.Validation
 
                 var schoolClass = context.DaoContainer.SchoolClassDao.Get(dtoOrder.SchoolClass.SchoolClassId);
                 var studyYear = context.DaoContainer.ContextService.StudyYear;
-                // Window from 7 days before the year starts to 97 days before it ends; for a year
-                // from 1 Sep to 31 Aug that end is 26 May, not the 31 May shown in the message.
-                var availableDaysForGraduates = new Period(studyYear.BeginDate.AddDays(-7d), studyYear.EndDate.AddDays(-97d)); // 31 мая (если начало с 1 сент.)
-                // The same start, but ending 77 days before the year ends; with a 31 Aug end that
-                // is 15 Jun, while the message says 20 June.
-                var availableDaysForNoneGraduates = new Period(studyYear.BeginDate.AddDays(-7d), studyYear.EndDate.AddDays(-77d)); // 20 июня (если начало с 1 сент.)
+                // Window from 7 days before the year starts to 92 days before it ends; for a year
+                // from 1 Sep to 31 Aug that end is 31 May, as the message says.
+                var availableDaysForGraduates = new Period(studyYear.BeginDate.AddDays(-7d), studyYear.EndDate.AddDays(-92d)); // 31 мая (если начало с 1 сент.)
+                // The same start, but ending 72 days before the year ends; with a 31 Aug end that
+                // is 20 June, as the message says.
+                var availableDaysForNoneGraduates = new Period(studyYear.BeginDate.AddDays(-7d), studyYear.EndDate.AddDays(-72d)); // 20 июня (если начало с 1 сент.)
                 if (schoolClass.GraduateType == GraduateType.Graduate)
                 {
-                    if (!availableDaysForGraduates.Contains(context.DaoContainer.ContextService.Now))
+                    if (!availableDaysForGraduates.Contains(context.DaoContainer.ContextService.Now.Date))
                     {
                         return result.AddError("Для данного класса приказ может быть издан только до 31 мая текущего учебного года");
                     }
                 }
                 else
                 {
-                    if (!availableDaysForNoneGraduates.Contains(context.DaoContainer.ContextService.Now))
+                    if (!availableDaysForNoneGraduates.Contains(context.DaoContainer.ContextService.Now.Date))
                     {
                         return result.AddError("Для данного класса приказ может быть издан только до 20 июня текущего учебного года");
                     }

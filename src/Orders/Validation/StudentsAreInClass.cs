@@ -39,14 +39,14 @@ namespace Server.Services.Orders.Validation
             foreach (DtoOrderStudent student in studentOrder.Students)
             {
                 // The lookup is dated by the order date, so class membership is judged as of that
-                // date. The result is dereferenced without a null check.
+                // date. A student with no class record on that date counts as not in a class.
                 StudentInClass myStudentInClass = context.DaoContainer.StudentInClassDao.GetForStudent(student.Id,
                                                                                                        context.
                                                                                                            DtoBaseOrder.
                                                                                                            OrderInfo.Date);
                 if (needClass)
                 {
-                    if (myStudentInClass.SchoolClass == null)
+                    if (myStudentInClass == null || myStudentInClass.SchoolClass == null)
                     {
                         result.AddError(student.Id, "ученик не зачислен в класс");
                     }
@@ -55,7 +55,7 @@ namespace Server.Services.Orders.Validation
                 {
                     // The class text is put into the message so the user sees which class the
                     // student is still in.
-                    if (myStudentInClass.SchoolClass != null)
+                    if (myStudentInClass != null && myStudentInClass.SchoolClass != null)
                     {
                         result.AddError(student.Id,
                                         string.Format("ученик уже числится в '{0}' классе", myStudentInClass.SchoolClass.Text));

@@ -87,7 +87,8 @@ namespace Server.Services.Orders.Worker
 
         /// <summary>
         /// Undoes Do for each worker: restores the old qualification and rating on an open rate
-        /// found by the cancelled order's date, then deletes the certification record.
+        /// found by the cancelled order's date, and the worker's qualification to the rate's old
+        /// one, then deletes the certification record.
         /// </summary>
         public override void Cancel(DtoOrderCancelOrder dtoOrderCancelOrder)
         {
@@ -104,6 +105,9 @@ namespace Server.Services.Orders.Worker
                 stavka.Qualification = att.OldQualification;
                 stavka.Rating = att.OldRating;
                 StavkaDao.Save(stavka);
+                // Do set the worker's qualification to the same value as the rate's.
+                worker.Qualification = att.OldQualification;
+                WorkerDao.Save(worker);
                 AttestationDao.Delete(att);
             }
         }
@@ -142,8 +146,8 @@ namespace Server.Services.Orders.Worker
                 att.OldRating = stavka.Rating;
                 att.OldQualification = stavka.Qualification;
                 AttestationDao.Save(att);
-                // Worker qualification is changed as well, but Cancel restores only the rate and
-                // leaves it as set here.
+                // Worker qualification is changed to the same value as the rate's; Cancel restores
+                // it from the rate's old qualification.
                 workerToOrder.Worker.Qualification = ord.QualificationType;
                 workerToOrder.Worker.Attestations.Add(att);
                 WorkerDao.Save(workerToOrder.Worker);

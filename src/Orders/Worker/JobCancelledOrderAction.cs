@@ -114,6 +114,13 @@ namespace Server.Services.Orders.Worker {
 			canceledOrder.Stavka.Period.EndDate = Contracts.DTO.Components.Period.Infinity;//ставка того же работника
 			OrderDao.Save(canceledOrder);
 			StavkaDao.Save(stavka);
+			//открываем совместительства, которые приказ закончил той же датой
+			var extraStavkas = StavkaDao.GetAllOpenStavks(stavka.Worker.Id, canceledOrder.FireDate.Value)
+				.Where(t => t.JobType == JobType.ExtraJob && t.Period.EndDate == canceledOrder.FireDate);
+			foreach (Stavka extraStavka in extraStavkas) {
+				extraStavka.Period.EndDate = Contracts.DTO.Components.Period.Infinity;
+				StavkaDao.Save(extraStavka);
+			}
 		}
 	}
 }

@@ -135,8 +135,11 @@ namespace Server.Services.Orders.Validation.Workers
                 switch (orderType)
                 {
                     // These two order types are the only ones allowed to add or remove a director
-                    // job.
+                    // job; adding one needs the school to have no director yet.
                     case OrderType.FunctionAdded:
+                        if (DirectorExists(context))
+                            err = DirectorAlreadyExists;
+                        break;
                     case OrderType.FunctionUnSwitch:
                         break;
                     case OrderType.JobStavkaAdded:
