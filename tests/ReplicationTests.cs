@@ -220,9 +220,14 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timest
             District d = NewDistrict();
             byte[] up = Replication(d.Context).GenerateUpdate(d.CentralId);
             IReplicationService central = Replication(server.Context);
+            // Nothing received from the district yet, and no key of it: the package goes out plain.
+            Assert.NotEmpty(central.GenerateUpdate(d.Id));
             StartQueue(server.Context);
+            // A package that cannot be read fails alone; the queue goes on with the next one.
+            central.EnqueueReplica(d.Code, new byte[] { 1, 2, 3 });
             central.EnqueueReplica(d.Code, up);
             Assert.Null(Applied(server.Context, d.Code).Errors);
+            Assert.Single(central.GetQueuedMigrationList(d.Code, 0, 10), i => i.Errors != null);
 
             // The same package again answers a package the Central has had confirmed already.
             central.ReReceiveUpdate(Applied(server.Context, d.Code).Id);
@@ -281,6 +286,8 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, current_timestamp, current_timest
             Assert.Equal(new[] { "B", "A", "C" }, order.Cast<TableVertex>().Select(v => v.Name).ToArray());
             TableVertex b = order.Cast<TableVertex>().First();
             Assert.Equal("A_ID", ((ConstraintEdge)b.RemovedConstraints.Cast<object>().Single()).FieldName);
+            Assert.True(graph.ContainsTableVertex("c "));
+            Assert.False(graph.ContainsTableVertex("D"));
         }
     }
 

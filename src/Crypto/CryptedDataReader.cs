@@ -37,12 +37,14 @@ namespace Server.Services.Crypto {
             // and IV.
             byte[] iv = rsa.Decrypt(header.CryptedRijndaelIV, false);
             byte[] key = rsa.Decrypt(header.CryptedRijndaelKey, false);
+            rsa.Clear();
             ICryptoTransform decrypt = Rijndael.Create().CreateDecryptor(key, iv);
 
             MemoryStream ms = new MemoryStream(data);
             // Decryption starts right after the header; the output can only be shorter than the
             // input, so its length bounds the buffer.
             ms.Seek(headerSize, SeekOrigin.Begin);
+            using (decrypt)
             using (CryptoStream cs = new CryptoStream(ms, decrypt, CryptoStreamMode.Read)) {
                 byte[] buffer = new byte[1024 * 1024];
                 using (MemoryStream result = new MemoryStream(data.Length)) {

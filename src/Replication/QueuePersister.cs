@@ -48,8 +48,9 @@ namespace Server.Services.Replication
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                log.Error("Queue load failed", ex);
             }
         }
 

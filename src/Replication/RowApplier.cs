@@ -46,8 +46,8 @@ namespace Server.Services.Replication
                 insertText.Append(',');
                 if (column.ColumnName.ToUpper() != "ID")
                 {
-                    // Update parameters use the upper-cased column name to match the names given
-                    // in initializeParamForColumn, while the insert list below uses the name as
+                    // Update and insert parameters use the upper-cased column name to match the
+                    // names given in initializeParamForColumn; the column lists use the name as
                     // written.
                     updateText.AppendFormat("{0}={1}{2},", column.ColumnName, dbProvider.DbMetadata.ParameterNamePrefix, column.ColumnName.ToUpper());
                 }
@@ -69,7 +69,7 @@ namespace Server.Services.Replication
             insertText.Append(") values (");
             foreach (DataColumn column in table.Columns)
             {
-                insertText.AppendFormat("{0}{1},", dbProvider.DbMetadata.ParameterNamePrefix, column.ColumnName);
+                insertText.AppendFormat("{0}{1},", dbProvider.DbMetadata.ParameterNamePrefix, column.ColumnName.ToUpper());
             }
             insertText.Remove(insertText.Length - 1, 1);
             insertText.Append(')');

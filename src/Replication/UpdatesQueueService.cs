@@ -42,26 +42,38 @@ namespace Server.Services.Replication
                     {
                         currentItem = queue.Dequeue();
                     }
-                    // The item is saved with its receiving time before processing, so its state is
-                    // stored even if applying fails.
-                    currentItem.RecievingTime = DateTime.Now;
-                    QueuePersister.Save(currentItem);
-                    using (ApplicationServerDao.InitializeDbContext())
+                    try
                     {
-                        var data = QueuePersister.LoadData(currentItem);
-                        ErrorList validationErrors = ReplicationService.SercuredReceiveUpdate(currentItem.Sender, data);
+                        // The item is saved with its receiving time before processing, so its state
+                        // is stored even if applying fails.
+                        currentItem.RecievingTime = DateTime.Now;
+                        QueuePersister.Save(currentItem);
+                        using (ApplicationServerDao.InitializeDbContext())
+                        {
+                            var data = QueuePersister.LoadData(currentItem);
+                            ErrorList validationErrors = ReplicationService.SercuredReceiveUpdate(currentItem.Sender, data);
+                            currentItem.RecievedTime = DateTime.Now;
+                            if (validationErrors.HasErrors)
+                            {
+                                currentItem.Errors = validationErrors.ToString();
+                            }
+                            else
+                            {
+                                // A reply update is produced only when the received data passed
+                                // validation; failed items keep their error text instead.
+                                var updateToSend = ReplicationService.GenerateUpdateExt(ApplicationServerDao.GetByIxmenexCode(currentItem.Sender));
+                                this.QueuePersister.SaveGeneratedContent(updateToSend.Guid, updateToSend.Data);
+                            }
+                            this.QueuePersister.SaveCompleted(currentItem);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failure of one item is stored on it like a validation error, so the
+                        // loop goes on with the next item.
+                        log.Error(ex);
                         currentItem.RecievedTime = DateTime.Now;
-                        if (validationErrors.HasErrors)
-                        {
-                            currentItem.Errors = validationErrors.ToString();
-                        }
-                        else
-                        {
-                            // A reply update is produced only when the received data passed
-                            // validation; failed items keep their error text instead.
-                            var updateToSend = ReplicationService.GenerateUpdateExt(ApplicationServerDao.GetByIxmenexCode(currentItem.Sender));
-                            this.QueuePersister.SaveGeneratedContent(updateToSend.Guid, updateToSend.Data);
-                        }
+                        currentItem.Errors = ex.Message;
                         this.QueuePersister.SaveCompleted(currentItem);
                     }
                     // Signals itself so the WaitOne below returns at once and the next queued item

@@ -165,7 +165,7 @@ namespace Server.Services.Replication.Dependencies{
 		}
 		
 		public bool ContainsTableVertex(string table){
-			return FindTableVertex(table) == null;
+			return FindTableVertex(table) != null;
 		}
 
 	}
