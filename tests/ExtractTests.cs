@@ -57,10 +57,14 @@ namespace Server.Tests
             Assert.Equal(TaskStatus.Failed, task.Status);
             Assert.Contains("сбой задачи", task.Error);
 
-            long endless = Tasks.Start(r => Thread.Sleep(Timeout.Infinite), null, null);
+            var running = new ManualResetEvent(false);
+            long endless = Tasks.Start(r => { running.Set(); Thread.Sleep(Timeout.Infinite); }, null, null);
             Assert.Contains(Tasks.GetStartedTasks(), t => t.Id == endless);
+            running.WaitOne();
+            var stopping = System.Diagnostics.Stopwatch.StartNew();
             Tasks.Stop(endless);
-            Assert.Equal(TaskStatus.Aborted, Tasks.GetTask(endless).Status);
+            Assert.Equal(TaskStatus.Aborted, Wait(endless).Status);
+            Assert.True(stopping.Elapsed < TimeSpan.FromSeconds(10), stopping.Elapsed.ToString());
             Assert.Equal("admin", Tasks.GetTask(endless).Result.AbortedByUsername);
 
             Assert.Throws<TaskUnknownException>(() => Tasks.GetTask(-1));

@@ -43,6 +43,12 @@ namespace Server.Tests
             Assert.Equal("admin", context.CurrentUser.Name);
             logon.Logout();
             Assert.Null(context.CurrentUser);
+
+            // Logins from several clients at once get sessions of their own.
+            var sids = new System.Collections.Concurrent.ConcurrentBag<object>();
+            System.Threading.Tasks.Parallel.For(0, 32, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 8 },
+                i => { logon.Login("admin", "admin"); sids.Add(CallContext.LogicalGetData("SID")); logon.Logout(); });
+            Assert.Equal(32, sids.Distinct().Count());
         }
 
         [Fact]

@@ -67,15 +67,16 @@ namespace Server.Services.TaskSystem
         public void Abort(string abortedByUsername)
         {
             KAssert.IsTrue(Status == TaskStatus.Started);
-            if (this.stopAction != null)
+            var worker = this.thread;
+            if (this.stopAction != null && worker != null)
             {
                 this.stopAction();
-                this.thread.Join(SLEEP_AFTER_STOP_ACTION);
+                worker.Join(SLEEP_AFTER_STOP_ACTION);
             }
 
-            if (thread != null)
+            if (worker != null)
             {
-                thread.Abort();
+                worker.Abort();
             }
 
             Status = TaskStatus.Aborted;
@@ -91,7 +92,6 @@ namespace Server.Services.TaskSystem
             }
             catch (ThreadAbortException)
             {
-                this.thread.Join(30 * 1000);
                 Status = TaskStatus.Aborted;
             }
             catch (Exception ex)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Remoting.Messaging;
+using System.Threading;
 using Contracts;
 using Contracts.Exceptions;
 using Contracts.Utils;
@@ -55,9 +56,12 @@ namespace Server.Authorization
             }
             long sid = (long) result;
 
-            if (!sessionCollection.ContainsKey(sid))
+            lock (sessionCollection)
             {
-                throw new UserNotLoggedInException();
+                if (!sessionCollection.ContainsKey(sid))
+                {
+                    throw new UserNotLoggedInException();
+                }
             }
 
             return sid;
@@ -70,7 +74,7 @@ namespace Server.Authorization
         /// <param name="user"></param>
         public virtual long CreateNewSession(DtoUser user)
         {
-            sessionId++;
+            long sid = Interlocked.Increment(ref sessionId);
             var newSession = new Session(user) {LastActivityTime = DateTime.Now};
 
             var server = ContextService.GetCurrentAppServer();
@@ -97,9 +101,12 @@ namespace Server.Authorization
             //Если его получить не удалось, то взять последний существующий
             newSession.StudyYear = curYear ?? StudyYearDao.GetLastExistingYear();
 
-            sessionCollection.Add(sessionId, newSession);
-            CallContext.LogicalSetData("SID", sessionId);
-            return sessionId;
+            lock (sessionCollection)
+            {
+                sessionCollection.Add(sid, newSession);
+            }
+            CallContext.LogicalSetData("SID", sid);
+            return sid;
         }
 
         private static T GetFromChild<T>(ApplicationServer appServer, Func<ApplicationServer, T> getter) where T : class
@@ -119,16 +126,22 @@ namespace Server.Authorization
 
         public virtual void CloseSession()
         {
-            sessionCollection.Remove(GetCurrentSid());
+            lock (sessionCollection)
+            {
+                sessionCollection.Remove(GetCurrentSid());
+            }
         }
 
         public Session GetSessionById(long sessionId)
         {
-            if (sessionCollection.ContainsKey(sessionId))
+            lock (sessionCollection)
             {
-                Session session = sessionCollection[sessionId];
-                session.LastActivityTime = DateTime.Now;
-                return session;
+                if (sessionCollection.ContainsKey(sessionId))
+                {
+                    Session session = sessionCollection[sessionId];
+                    session.LastActivityTime = DateTime.Now;
+                    return session;
+                }
             }
             return null;
         }
