@@ -68,10 +68,11 @@ namespace Server.Services.TaskSystem
         {
             KAssert.IsTrue(Status == TaskStatus.Started);
             var worker = this.thread;
-            if (this.stopAction != null && worker != null)
+            if (this.stopAction != null)
             {
                 this.stopAction();
-                worker.Join(SLEEP_AFTER_STOP_ACTION);
+                if (worker != null)
+                    worker.Join(SLEEP_AFTER_STOP_ACTION);
             }
 
             if (worker != null)
