@@ -118,16 +118,8 @@ namespace Server.Tests
             Assert.Contains(marks.GetMarksStat(StandardMarkType.Quarter1), x => x.Subject == "Физика М" && x.Mark == MarkValue.Five && x.Count == 1);
 
             // reading all marks lets a teacher save only the marks of the classes he leads
-            server.Session(s =>
-                               {
-                                   var role = new Role { Name = "Чтение оценок", Privileges = new List<Contracts.Privilege> { Contracts.Privilege.ReadMarks, Contracts.Privilege.SaveOwnMarksAlways } };
-                                   s.Save(role);
-                                   return s.Save(new User
-                                                     {
-                                                         Name = "reader", PasswordHash = DB.Utils.RoleManagerService.GetPasswordHash("reader"), Worker = s.Get<Worker>(server.Data.Teacher.Id),
-                                                         ApplicationServer = s.Get<ApplicationServer>(server.Data.Ou.ApplicationServer.Id), Roles = new List<Role> { role }
-                                                     });
-                               });
+            server.Session(s => SchoolData.NewUser(s, "reader", "Чтение оценок", s.Get<Worker>(server.Data.Teacher.Id), s.Get<ApplicationServer>(server.Data.Ou.ApplicationServer.Id),
+                                                   Contracts.Privilege.ReadMarks, Contracts.Privilege.SaveOwnMarksAlways));
             server.Get<ILogonService>("LogonService").Login("reader", "reader");
             Assert.Throws<InsufficientPrivilegeException>(() => marks.SaveMarksForSchoolClass(saved));
             server.Get<ILogonService>("LogonService").Login("ouadmin", "ouadmin");

@@ -11,7 +11,6 @@ using Contracts.DTO.StudyPlan;
 using Contracts.Exceptions;
 using Contracts.Services;
 using DB.Objects;
-using DB.Utils;
 using NHibernate;
 using Xunit;
 
@@ -117,12 +116,8 @@ namespace Server.Tests
             // a new class with no properties; a user who sees and edits only the education load (no properties section)
             classes.SaveNewSchoolClass(new DtoNewSchoolClass { ClassType = ClassType.Xкласс, Letter = "Н" });
             Assert.Contains(classes.GetSchoolClasses(ClassType.Xкласс), c => c.Letter == "Н");
-            server.Session(s =>
-                               {
-                                   var role = new Role { Name = "Нагрузка класса", Privileges = new List<Privilege> { Privilege.SchoolClassEducationLoad, Privilege.UpdateSchoolClassEducationLoad } };
-                                   s.Save(role);
-                                   return s.Save(new User { Name = "load", PasswordHash = RoleManagerService.GetPasswordHash("load"), ApplicationServer = s.Get<Ou>(server.Data.Ou.Id).ApplicationServer, Roles = new List<Role> { role } });
-                               });
+            server.Session(s => SchoolData.NewUser(s, "load", "Нагрузка класса", null, s.Get<Ou>(server.Data.Ou.Id).ApplicationServer,
+                                                   Privilege.SchoolClassEducationLoad, Privilege.UpdateSchoolClassEducationLoad));
             logon.Logout();
             logon.Login("load", "load");
             view = classes.GetDtoSchoolClassView(created.SchoolClassId);

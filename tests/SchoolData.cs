@@ -46,13 +46,7 @@ namespace Server.Tests
                 Teacher.Person.Fio.Family = "Учителев";
                 Teacher.Person.Fio.Name = "Иван";
                 s.Save(Teacher);
-                var teacherRole = new Role { Name = "Классный руководитель", Privileges = new List<Privilege> { Privilege.ViewClassByClassMaster } };
-                s.Save(teacherRole);
-                s.Save(new User
-                           {
-                               Name = "teacher", PasswordHash = RoleManagerService.GetPasswordHash("teacher"), Worker = Teacher,
-                               ApplicationServer = Ou.ApplicationServer, Roles = new List<Role> { teacherRole }
-                           });
+                NewUser(s, "teacher", "Классный руководитель", Teacher, Ou.ApplicationServer, Privilege.ViewClassByClassMaster);
                 var adminRole = s.QueryOver<Role>().Where(r => r.Name == "Администратор").SingleOrDefault();
                 s.Save(new User { Name = "ouadmin", PasswordHash = RoleManagerService.GetPasswordHash("ouadmin"), ApplicationServer = Ou.ApplicationServer, Roles = new List<Role> { adminRole } });
                 s.Save(new User { Name = "muoadmin", PasswordHash = RoleManagerService.GetPasswordHash("muoadmin"), ApplicationServer = region, Roles = new List<Role> { adminRole } });
@@ -70,6 +64,16 @@ namespace Server.Tests
                     server.IsDbOwner = server.Code == code;
                 tx.Commit();
             }
+        }
+
+        /// <summary>A user of the server, with a role of his own that holds these privileges.</summary>
+        public static User NewUser(ISession s, string name, string role, Worker worker, ApplicationServer server, params Privilege[] privileges)
+        {
+            var userRole = new Role { Name = role, Privileges = new List<Privilege>(privileges) };
+            s.Save(userRole);
+            var user = new User { Name = name, PasswordHash = RoleManagerService.GetPasswordHash(name), Worker = worker, ApplicationServer = server, Roles = new List<Role> { userRole } };
+            s.Save(user);
+            return user;
         }
 
         private static Ou School(ISession s, RegionAppServer region, string code, string name)
