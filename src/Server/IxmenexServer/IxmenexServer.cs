@@ -56,7 +56,7 @@ namespace Server.IxmenexServer
                 // applies to the new file.
                 string filename = @"..\..\data\converted.new";
                 if(File.Exists(filename))
-                    {
+                {
                     log.Info("Найдена новая база - заменяем");
                     string filenameOld = @"..\..\data\converted.fbd";
                     string filenameHist = @"..\..\data\converted.bak";
@@ -65,16 +65,16 @@ namespace Server.IxmenexServer
                     File.Delete(filenameHist);
                     File.Move(filenameOld, filenameHist);
                     File.Move(filename, filenameOld);
-                    }
+                }
                 // Migration runs before the Spring context objects are used so that data access
                 // sees the current schema.
                 Migrate();
 
                 IApplicationContext context = ContextRegistry.GetContext();
-                var auditService = (IAuditDao)context.GetObject("AuditDao");
+                var auditDao = (IAuditDao)context.GetObject("AuditDao");
                 // The audit store is initialized before the unhandled exception handler is
                 // attached, since that handler writes through it.
-                auditService.Init();
+                auditDao.Init();
                 AppDomain.CurrentDomain.UnhandledException += unhandledException;
                 var ctx = (IContextService)context.GetObject("ContextService");
                 string serviceName;
@@ -104,20 +104,20 @@ namespace Server.IxmenexServer
 
                 // Запуск фонового потока обработки заданий на формирование отчетов.
                 if (ctx.ServerType == ApplicationServerType.Central)
-                    {
+                {
                     // Report jobs are processed only on the central server, on a background thread
                     // so it does not keep the process alive.
-                    Services.ReportJobExecutor rje = Services.ReportJobExecutor.Instance;
-                    rje.ApplicationContext = context;
-                    reportJobExecutorThread = new Thread(rje.Run) {IsBackground = true};
+                    Services.ReportJobExecutor reportJobExecutor = Services.ReportJobExecutor.Instance;
+                    reportJobExecutor.ApplicationContext = context;
+                    reportJobExecutorThread = new Thread(reportJobExecutor.Run) {IsBackground = true};
                     reportJobExecutorThread.Start();
-                    }
+                }
 
-		        // The updates queue runs on every server type, also as a background thread.
-		        var usq = (Server.Services.Replication.UpdatesQueueService)context["UpdatesQueueService"];
-		        var usqt = new Thread(usq.Run){IsBackground = true};
-		        usqt.Start();
-		    }
+                // The updates queue runs on every server type, also as a background thread.
+                var updatesQueue = (Server.Services.Replication.UpdatesQueueService)context["UpdatesQueueService"];
+                var updatesQueueThread = new Thread(updatesQueue.Run){IsBackground = true};
+                updatesQueueThread.Start();
+            }
             catch(Exception ex)
             {
                 // Startup failures go to the Windows event log as well, since the regular log may
@@ -216,7 +216,7 @@ namespace Server.IxmenexServer
                 return;
             }
 
-            int num = 1;
+            int number = 1;
             var extractor = (IDatabaseExtractor)context.GetObject("DatabaseExtractor");
             var asDao = (IApplicationServerDao)context.GetObject("ApplicationServerDao");
             using(asDao.InitializeDbContext())
@@ -236,7 +236,7 @@ namespace Server.IxmenexServer
                 Console.WriteLine("Будет выгружено {0} МУО", muosIds.Count);
                 foreach(var muo in muosIds)
                 {
-                    Console.WriteLine("Выгружаем N{0} - {1}", num++, muo.Key);
+                    Console.WriteLine("Выгружаем N{0} - {1}", number++, muo.Key);
                     // The folder name is the code trimmed and upper-cased; an existing folder is
                     // reused and its converted.fbd is overwritten by the extractor.
                     string code = muo.Key.Trim().ToUpper();
@@ -267,7 +267,7 @@ namespace Server.IxmenexServer
                 return;
             }
 
-            int num = 1;
+            int number = 1;
             var extractor = (IDatabaseExtractor)context.GetObject("DatabaseExtractor");
             var asDao = (IApplicationServerDao)context.GetObject("ApplicationServerDao");
             using(asDao.InitializeDbContext())
@@ -287,8 +287,8 @@ namespace Server.IxmenexServer
                     var notValid = ousIds.Where(t => t.Value == 0);
                     if(notValid.Count() > 0)
                     {
-                        string nonValidMuo = notValid.MakeErrorString(t => t.Key);
-                        Console.WriteLine("Ошибка, не являются ОУ: {0}.", nonValidMuo);
+                        string nonValidOuNames = notValid.MakeErrorString(t => t.Key);
+                        Console.WriteLine("Ошибка, не являются ОУ: {0}.", nonValidOuNames);
                         return;
                     }
 
@@ -301,8 +301,8 @@ namespace Server.IxmenexServer
                     // exported.
                     if(notOfThisMuo.Count() > 0)
                     {
-                        string nonUsers = notOfThisMuo.MakeErrorString(t => t.Code);
-                        Console.WriteLine("Ошибка, ОУ не входящие в данное МУО: {0}.", nonUsers);
+                        string notOfThisMuoNames = notOfThisMuo.MakeErrorString(t => t.Code);
+                        Console.WriteLine("Ошибка, ОУ не входящие в данное МУО: {0}.", notOfThisMuoNames);
                         return;
                     }
 
@@ -324,10 +324,10 @@ namespace Server.IxmenexServer
                 foreach(SchoolAppServer server in appServers)
                 {
                     string code = server.Code;
-                    Console.WriteLine("Выгружаем N{0} - {1}", num++, code);
+                    Console.WriteLine("Выгружаем N{0} - {1}", number++, code);
                     //если папки не существует - создаём
-                    DirectoryInfo muoDir = !Directory.Exists(code) ? Directory.CreateDirectory(code) : new DirectoryInfo(code);
-                    var file = new FileInfo(muoDir.FullName + @"\converted.fbd");
+                    DirectoryInfo ouDir = !Directory.Exists(code) ? Directory.CreateDirectory(code) : new DirectoryInfo(code);
+                    var file = new FileInfo(ouDir.FullName + @"\converted.fbd");
                     // School extraction always runs the migration cycle after export.
                     extractor.ExtractToFile(server.Id, file, true);
                     Console.WriteLine("Выгрузили " + code);
@@ -339,17 +339,17 @@ namespace Server.IxmenexServer
     internal static class IEnumerableExt
     {
         /// <summary>
-        	/// Создание строки из данных перечислителей.
-        	/// </summary>
-        	/// <typeparam name="T">Тип данных перечисления.</typeparam>
-        	/// <param name="list">Списко данных перечисления.</param>
-        	/// <param name="getString">Функция создания строки для отдельного элемента.</param>
-        	/// <returns>Строка из набора данных перечислителей.</returns>
-        	public static string MakeErrorString<T>(this IEnumerable<T> list, Func<T, string> getString)
-        	{
-        			// Each item is appended as ", 'x'" and the leading two characters removed; for
-        			// items a and b the result is 'a', 'b'. An empty list makes Remove throw.
-        			return list.Aggregate(string.Empty, (r, n) => string.Format("{0}, '{1}'", r, getString.Invoke(n))).Remove(0, 2);
-        	}
+        /// Создание строки из данных перечислителей.
+        /// </summary>
+        /// <typeparam name="T">Тип данных перечисления.</typeparam>
+        /// <param name="list">Списко данных перечисления.</param>
+        /// <param name="getString">Функция создания строки для отдельного элемента.</param>
+        /// <returns>Строка из набора данных перечислителей.</returns>
+        public static string MakeErrorString<T>(this IEnumerable<T> list, Func<T, string> getString)
+        {
+            // Each item is appended as ", 'x'" and the leading two characters removed; for
+            // items a and b the result is 'a', 'b'. An empty list makes Remove throw.
+            return list.Aggregate(string.Empty, (r, n) => string.Format("{0}, '{1}'", r, getString.Invoke(n))).Remove(0, 2);
+        }
     }
 }
