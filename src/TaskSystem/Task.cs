@@ -48,11 +48,11 @@ namespace Server.Services.TaskSystem
 
         private void InvokeFinished()
         {
-            var fnd = Finished;
+            var handler = Finished;
 
-            if (fnd != null)
+            if (handler != null)
             {
-                fnd.Invoke(this);
+                handler.Invoke(this);
             }
         }
 
