@@ -36,7 +36,7 @@ namespace Server.Authorization
 
         public void ResetNow()
         {
-            TimeDiff = new TimeSpan(00); //Ставим его всегда в ноль
+            TimeDiff = TimeSpan.Zero; //Ставим его всегда в ноль
         }
     }
 }
