@@ -20,7 +20,7 @@ namespace Server.Authorization
             sessionCollection =
                 new Dictionary<long, Session>(); /*Список сессий, где ключ=sid*/
 
-        private long sessionId = 1; /*Последний выданный sid*/
+        private long lastSessionId = 1; /*Последний выданный sid*/
 
         public virtual Session CurrentSession
         {
@@ -74,7 +74,7 @@ namespace Server.Authorization
         /// <param name="user"></param>
         public virtual long CreateNewSession(DtoUser user)
         {
-            long sid = Interlocked.Increment(ref sessionId);
+            long sid = Interlocked.Increment(ref lastSessionId);
             var newSession = new Session(user) {LastActivityTime = DateTime.Now};
 
             var server = ContextService.GetCurrentAppServer();
