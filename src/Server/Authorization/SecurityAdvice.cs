@@ -53,8 +53,8 @@ namespace Server.Authorization
 
             // Both attribute lookups include inherited attributes; a method with neither attribute
             // runs unchecked and unaudited.
-            var attributes = invocation.Method.GetCustomAttributes(typeof(SecurityAttribute), true);
-            var auditAttr = invocation.Method.GetCustomAttributes(typeof(AuditAttribute), true);
+            var securityAttributes = invocation.Method.GetCustomAttributes(typeof(SecurityAttribute), true);
+            var auditAttributes = invocation.Method.GetCustomAttributes(typeof(AuditAttribute), true);
 
             // Without a session manager no caller can be identified, so every intercepted call is
             // refused rather than run unchecked.
@@ -71,18 +71,18 @@ namespace Server.Authorization
             {
                 // Audit entries are written before the privilege check, so a refused call is still
                 // logged as attempted, followed by an error entry.
-                foreach (AuditAttribute aAttr in auditAttr)
+                foreach (AuditAttribute auditAttribute in auditAttributes)
                 {
                     // The Spring expression is evaluated against the argument array; a null result
                     // from it would fail here and surface as a check error.
-                    string parms = invocation.Arguments != null
-                                       ? ExpressionEvaluator.GetValue(invocation.Arguments, aAttr.SpringExpression).
+                    string parameters = invocation.Arguments != null
+                                       ? ExpressionEvaluator.GetValue(invocation.Arguments, auditAttribute.SpringExpression).
                                              ToString()
                                        : string.Empty;
-                    Audit(AuditLevel.Info, aAttr.Action, parms, userName);
+                    Audit(AuditLevel.Info, auditAttribute.Action, parameters, userName);
                 }
 
-                foreach (SecurityAttribute attr in attributes)
+                foreach (SecurityAttribute attr in securityAttributes)
                 {
                     // Any failing attribute stops the call; the target method is reached only when
                     // every attribute passes.
@@ -102,7 +102,7 @@ namespace Server.Authorization
             {
                 // Authorization failures are logged as warnings and rethrown unchanged so the
                 // caller receives the original exception type.
-                log.Warn(string.Format("Проверка привилегий пользователя {0} при вызове {1}, атрибутов безопасности: {2} потерпела неудачу: {3}.", userName, invocation.Method.Name, attributes.Length, ex));
+                log.Warn(string.Format("Проверка привилегий пользователя {0} при вызове {1}, атрибутов безопасности: {2} потерпела неудачу: {3}.", userName, invocation.Method.Name, securityAttributes.Length, ex));
                 Audit(AuditLevel.Error, "недостаточно привелегий", "", userName);
                 throw;
 
