@@ -181,7 +181,7 @@ namespace DB.Dao
                                                        });
                                   }
                               }
-                              return (IList<object[]>)rows;
+                              return rows;
                           });
         }
 

@@ -459,7 +459,7 @@ namespace DB.Dao
                                                                          Hours = l.SubjectHours.HoursFederal + l.SubjectHours.HoursRegional + l.SubjectHours.HoursOu
                                                                      });
                               }
-                              return (IDictionary<long, IList<StudentLessonHours>>)result;
+                              return result;
                           });
         }
 

@@ -80,7 +80,7 @@ namespace DB.Dao
                                   foreach (var lg in LessonsOf(s, sic))
                                       result[sic.Student.Id].Add(new LessonVariant { Id = lg.Key.Id, Subject = lg.Key.Subject.Text, Group = lg.Value.Text });
                               }
-                              return (IDictionary<long, IList<LessonVariant>>)result;
+                              return result;
                           });
         }
 
