@@ -216,8 +216,7 @@ values (gen_id(HIBERNATE_SEQUENCE, 1), @p0, 1, 0, current_timestamp, 'EMPTY', @p
                     if (Pulled.Contains(table))
                         referenced = new HashSet<object>(keys.Where(k => k.RefTable == table && owned.Contains(k.Table) && rows.ContainsKey(k.Table))
                                                              .SelectMany(k => rows[k.Table].Where(r => kept[k.Table].Contains(r["ID"])).Select(r => r[k.Column])));
-                    string name = table;
-                    var now = rows[table].Where(r => (referenced == null || referenced.Contains(r["ID"])) && Refers(name, r, keys, kept)).Select(r => r["ID"]).ToList();
+                    var now = rows[table].Where(r => (referenced == null || referenced.Contains(r["ID"])) && Refers(table, r, keys, kept)).Select(r => r["ID"]).ToList();
                     if (now.Count != kept[table].Count)
                     {
                         kept[table] = new HashSet<object>(now);
