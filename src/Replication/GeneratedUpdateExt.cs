@@ -7,10 +7,10 @@ namespace Server.Services.Replication
     {
         private readonly byte[] data;
         private readonly string guid;
-        public GeneratedUpdateExt(byte[] data, string generatedUpdate)
+        public GeneratedUpdateExt(byte[] data, string guid)
         {
             this.data = data;
-            this.guid = generatedUpdate;
+            this.guid = guid;
         }
 
         public byte[] Data { get { return data; } }
