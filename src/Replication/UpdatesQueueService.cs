@@ -111,27 +111,27 @@ namespace Server.Services.Replication
         /// </summary>
         private class RWLock : IDisposable
         {
-            private readonly Action da;
-            private RWLock(Action da)
+            private readonly Action exitAction;
+            private RWLock(Action exitAction)
             {
-                this.da = da;
+                this.exitAction = exitAction;
             }
 
-            internal static IDisposable Read(ReaderWriterLockSlim cont)
+            internal static IDisposable Read(ReaderWriterLockSlim lockSlim)
             {
-                cont.EnterReadLock();
-                return new RWLock(cont.ExitReadLock);
+                lockSlim.EnterReadLock();
+                return new RWLock(lockSlim.ExitReadLock);
             }
 
-            internal static IDisposable Write(ReaderWriterLockSlim cont)
+            internal static IDisposable Write(ReaderWriterLockSlim lockSlim)
             {
-                cont.EnterWriteLock();
-                return new RWLock(cont.ExitWriteLock);
+                lockSlim.EnterWriteLock();
+                return new RWLock(lockSlim.ExitWriteLock);
             }
 
             public void Dispose()
             {
-                da();
+                exitAction();
             }
         }
     }
