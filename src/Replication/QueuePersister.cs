@@ -84,8 +84,7 @@ namespace Server.Services.Replication
                 
                 // Merge returns the stored instance, so its Id is copied back. Later saves of the
                 // same item then take the "already stored" branch above.
-                var t = UpdateQueueItemDao.Merge(item);
-                item.Id = t.Id;
+                item.Id = UpdateQueueItemDao.Merge(item).Id;
             }
         }
 

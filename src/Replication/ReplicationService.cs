@@ -187,8 +187,7 @@ namespace Server.Services.Replication
         {
             var rec = ApplicationServerDao.GetGeneratedUpdate(generatedId);
             var data = QueuePersister.GetGeneratedContent(rec.GUID);
-            var res = new KeyValuePair<DtoMigrationRecord, byte[]>(rec.ToDtoMigrationRecord(), data);
-            return res;
+            return new KeyValuePair<DtoMigrationRecord, byte[]>(rec.ToDtoMigrationRecord(), data);
         }
 
         [RequireAnyPrivilege("", Privilege.Administration_ReplicationIn)]

@@ -105,8 +105,7 @@ namespace Server.Services.Replication.Dependencies{
 		}		
 
 		public IList ReversedTopologicalSort(){
-			ArrayList result = topologicalSortInternal();
-			return result;
+			return topologicalSortInternal();
 		}
 		
 		private ArrayList topologicalSortInternal(){
@@ -179,8 +178,7 @@ namespace Server.Services.Replication.Dependencies{
 		
 		public IEdge ProvideEdge(IVertex u, IVertex v)
 		{
-			ConstraintEdge result = new ConstraintEdge((TableVertex)u, (TableVertex)v, "");
-			return result;
+			return new ConstraintEdge((TableVertex)u, (TableVertex)v, "");
 		}
 	}
 	
