@@ -67,7 +67,7 @@ namespace Server.Services.Replication.Dependencies{
 		public IList ComputeCycles(){
 			cycles = new ArrayList();
 
-			BreadthFirstSearchAlgorithm bfs = new BreadthFirstSearchAlgorithm((IVertexListGraph)this);
+			BreadthFirstSearchAlgorithm bfs = new BreadthFirstSearchAlgorithm(this);
 			PredecessorRecorderVisitor recorder = new PredecessorRecorderVisitor();
 			bfs.RegisterPredecessorRecorderHandlers(recorder);
 			
@@ -115,8 +115,8 @@ namespace Server.Services.Replication.Dependencies{
 			
 			ArrayList result = new ArrayList();
 			
-			TopologicalSortAlgorithm a = new TopologicalSortAlgorithm((IVertexListGraph)this, result);
-			a.Compute();
+			TopologicalSortAlgorithm sort = new TopologicalSortAlgorithm(this, result);
+			sort.Compute();
 			
 			return result;
 		}		
