@@ -118,7 +118,7 @@ namespace Server.Services.Replication
             log.Debug("Process all log records");
             foreach (DataRow row in replica.changesLog.Tables[0].Rows)
             {
-                ProcessAllLogRecords(row);
+                ProcessLogRecord(row);
             }
         }
 
@@ -463,7 +463,7 @@ namespace Server.Services.Replication
             }
         }
 
-        private void ProcessAllLogRecords(DataRow row)
+        private void ProcessLogRecord(DataRow row)
         {
             row["ID"] = DBNull.Value;
             getRowApplier(row.Table).InsertRow(row, trans);
