@@ -22,16 +22,16 @@ namespace Server.Services.Replication
             {
                 var right = obj as ComparableUpdate;
 
-                 if (this.generation < right.generation)
+                if (this.generation < right.generation)
                     return 1;
                 if (this.generation == right.generation)
                     if (date < right.date)
                         return 1;
                     else
                         if (date == right.date)
-                        return 0;
-                    else
-                        return -1;
+                            return 0;
+                        else
+                            return -1;
                 return -1;
             }
 

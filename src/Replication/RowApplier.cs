@@ -120,7 +120,7 @@ namespace Server.Services.Replication
                 case "System.Single":
                     param.DbType = DbType.Single;
                     break;
-				case "System.Byte[]":
+	                case "System.Byte[]":
                     // With a ":" prefix only, BASIC_ORDER.TEXT byte data is bound as AnsiString;
                     // the break leaves the switch before Binary is set.
                     if (dbProvider.DbMetadata.ParameterNamePrefix == ":")
@@ -139,7 +139,7 @@ namespace Server.Services.Replication
                 // Any column type not listed stops command creation, so the table cannot be
                 // applied at all.
                 default:
-                        throw new ArgumentException(string.Format( "invalid column type: column {0} type '{1}'", column.ColumnName, column.DataType.FullName));
+                    throw new ArgumentException(string.Format( "invalid column type: column {0} type '{1}'", column.ColumnName, column.DataType.FullName));
             }
             // SourceColumn is what ExecCmdWithRowParams uses to read each row value.
             param.SourceColumn = column.ColumnName;
@@ -195,13 +195,13 @@ namespace Server.Services.Replication
                 // value never reaches the database; this also covers the BASIC_ORDER.TEXT byte
                 // column.
                 if (param.DbType == DbType.AnsiString && row[param.SourceColumn].ToString() == string.Empty)
-                { 
+                {
                     param.Value = DBNull.Value;
                 }
                 else
                 {
-                param.Value = row[param.SourceColumn];
-            }
+                    param.Value = row[param.SourceColumn];
+                }
             }
             // For updates the affected-row count is returned, so a caller can see zero when no row
             // has that ID.

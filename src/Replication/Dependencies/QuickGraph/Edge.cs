@@ -34,10 +34,10 @@ namespace Server.Services.Replication.Dependencies.QuickGraph
         public Vertex Target { get { return m_Target; } }
 
 
-       #region IComparable Members
+        #region IComparable Members
 
         public int CompareTo(object obj)
-		{
+        {
             if (!(obj is Edge)) 
                 throw new ArgumentException("Cannot compare two objects");
 
