@@ -85,7 +85,7 @@ namespace Server.Services.Replication
         {
             log.Debug("Reading changes");
             IDbDataAdapter ad = DbProvider.CreateDataAdapter();
-            using (IDbCommand cmd = CreateCommandInTrans(string.Format(@"select * from tmp_migr_segment order by ID")))
+            using (IDbCommand cmd = CreateCommandInTrans(@"select * from tmp_migr_segment order by ID"))
             {
                 ad.SelectCommand = cmd;
                 ad.Fill(dataSet);
