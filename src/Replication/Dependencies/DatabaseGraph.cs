@@ -67,7 +67,7 @@ namespace Server.Services.Replication.Dependencies{
 		public IList ComputeCycles(){
 			cycles = new ArrayList();
 
-			BreadthFirstSearchAlgorithm bfs = new BreadthFirstSearchAlgorithm((IVertexListGraph)this);
+			BreadthFirstSearchAlgorithm bfs = new BreadthFirstSearchAlgorithm(this);
 			PredecessorRecorderVisitor recorder = new PredecessorRecorderVisitor();
 			bfs.RegisterPredecessorRecorderHandlers(recorder);
 			
@@ -105,8 +105,7 @@ namespace Server.Services.Replication.Dependencies{
 		}		
 
 		public IList ReversedTopologicalSort(){
-			ArrayList result = topologicalSortInternal();
-			return result;
+			return topologicalSortInternal();
 		}
 		
 		private ArrayList topologicalSortInternal(){
@@ -116,8 +115,8 @@ namespace Server.Services.Replication.Dependencies{
 			
 			ArrayList result = new ArrayList();
 			
-			TopologicalSortAlgorithm a = new TopologicalSortAlgorithm((IVertexListGraph)this, result);
-			a.Compute();
+			TopologicalSortAlgorithm sort = new TopologicalSortAlgorithm(this, result);
+			sort.Compute();
 			
 			return result;
 		}		
@@ -179,8 +178,7 @@ namespace Server.Services.Replication.Dependencies{
 		
 		public IEdge ProvideEdge(IVertex u, IVertex v)
 		{
-			ConstraintEdge result = new ConstraintEdge((TableVertex)u, (TableVertex)v, "");
-			return result;
+			return new ConstraintEdge((TableVertex)u, (TableVertex)v, "");
 		}
 	}
 	
