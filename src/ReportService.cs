@@ -300,21 +300,18 @@ namespace Server.Services
         [RequireAnyPrivilege(Privilege.RP_Student)]
         public DtoReport GeneratePrintStuderCardReport(long studentId)
         {
-            var report = printStudentCardReportGenerator.Generate(studentId);
-            return report;
+            return printStudentCardReportGenerator.Generate(studentId);
         }
 
         [RequireAnyPrivilege(Privilege.RP_Worker)]
         public DtoReport GenerateT2Report(long workerId)
         {
-            var report = t2ReportGenerator.Generate(workerId);
-            return report;
+            return t2ReportGenerator.Generate(workerId);
         }
 
         public DtoReport GenerateStudentTabelReport(long studentId)
         {
-            var report = studentTabelReportGenerator.Generate(studentId);
-            return report;
+            return studentTabelReportGenerator.Generate(studentId);
         }
 
         private readonly PrintStudentCardReportGenerator printStudentCardReportGenerator =
