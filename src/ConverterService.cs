@@ -147,9 +147,7 @@ namespace Server.Services {
         public DtoOu ToDto(Ou ou) {
             KAssert.IsNotNull(ou);
 
-            DtoOu result = new DtoOu(ou.Id, ou.OuName, ou.OuShortName, ou.IxmenexCode, ou.IsActive) { IxmenexCode = ou.IxmenexCode };
-            
-            return result;
+            return new DtoOu(ou.Id, ou.OuName, ou.OuShortName, ou.IxmenexCode, ou.IsActive) { IxmenexCode = ou.IxmenexCode };
         }
 
         public DtoRik83DataHelper ToDto(Rik83DataHelper dataHelper, DateTime date) {
@@ -219,7 +217,7 @@ namespace Server.Services {
         }
 
         public DtoDocument ToDtoDocument(StudentDocument studentDocument) {
-            var result = new DtoDocument {
+            return new DtoDocument {
                 Number = studentDocument.Number,
                 Seria = studentDocument.Seria,
                 DocumentType = studentDocument.DocType,
@@ -228,11 +226,10 @@ namespace Server.Services {
                 OtherDocumentName = studentDocument.OtherDocumentName,
                 DocTypes = DocumentTypes
             };
-            return result;
         }
 
         public DtoDocument ToDtoDocument(WorkerDocument workerDocument) {
-            var result = new DtoDocument {
+            return new DtoDocument {
                 Number = workerDocument.Number,
                 Seria = workerDocument.Seria,
                 DocumentType = workerDocument.DocType,
@@ -241,7 +238,6 @@ namespace Server.Services {
                 OtherDocumentName = workerDocument.OtherDocumentName,
                 DocTypes = DictionaryService.GetEnum<DocumentType, DocumentTypeEx>()
             };
-            return result;
         }
 
         public DtoStudyPlan ToDtoStudyPlan(StudyPlan plan) {
@@ -304,8 +300,7 @@ namespace Server.Services {
         private static object GetMessageContent(MigrationMessage mm) {
             // The stored message type is resolved as a type name inside the Contracts assembly; an
             // unknown name yields no content rather than an error.
-            string tmp = Assembly.CreateQualifiedName("Contracts", mm.Type);
-            Type t = Type.GetType(tmp);
+            Type t = Type.GetType(Assembly.CreateQualifiedName("Contracts", mm.Type));
 
             if (t == null) {
                 return null;
@@ -314,8 +309,7 @@ namespace Server.Services {
             // The body bytes are read as UTF-8 XML and deserialized into the resolved type.
             using (var sr = new StringReader(Encoding.UTF8.GetString(mm.Body))) {
                 XmlSerializer s = new XmlSerializer(t);
-                var result = s.Deserialize(sr);
-                return result;
+                return s.Deserialize(sr);
             }
         }
 
@@ -404,7 +398,7 @@ namespace Server.Services {
         }
 
         public DtoLesson ToDtoLesson(Lesson lesson) {
-            var result = new DtoLesson {
+            return new DtoLesson {
                 HoursFederal = lesson.SubjectHours.HoursFederal,
                 HoursRegional = lesson.SubjectHours.HoursRegional,
                 HoursSchool = lesson.SubjectHours.HoursOu,
@@ -412,8 +406,6 @@ namespace Server.Services {
                 StudentsByGroups = LessonDao.GetStudentByGroupCount(lesson.Id),
                 TotalStudents = LessonDao.GetTotalStudentsCount(lesson.Id)
             };
-
-            return result;
         }
 
         public DtoStudyPlanForClassPad ToDtoStudyPlanForClassPad(StudyPlanForClass studyPlanForClass) {
@@ -462,7 +454,7 @@ namespace Server.Services {
         }
 
         public DtoNewSchoolClass ToDtoNewSchoolClass(SchoolClass schoolClass) {
-            DtoNewSchoolClass result = new DtoNewSchoolClass() {
+            return new DtoNewSchoolClass() {
                 ClassType = schoolClass.ClassType,
                 Letter = schoolClass.Letter,
                 Schedule = schoolClass.StudyingSchedule,
@@ -478,8 +470,6 @@ namespace Server.Services {
                     StudyPeriodType = schoolClass.StudyPeriodType
                 }
             };
-
-            return result;
         }
     }
 }
