@@ -109,12 +109,11 @@ namespace Server.Services
         public DtoMuoPropertyFolder GetRootPropertyFolder()
         {
             var folder = DictionaryService.GetRootMuoFolder();
-            var rootFolder = new DtoMuoPropertyFolder(folder.Key)
-                                 {
-                                     Text = folder.Text,
-                                     Children = GetChildren(folder)
-                                 };
-            return rootFolder;
+            return new DtoMuoPropertyFolder(folder.Key)
+                       {
+                           Text = folder.Text,
+                           Children = GetChildren(folder)
+                       };
         }
 
         [RequireAnyPrivilege("", (Privilege)Privileges.MuoEdit)]

@@ -42,11 +42,10 @@ namespace Server.Services
             // Students list rather than null.
             var students =  StudentRequestDao.Find(family, name, surname, seria, number);
 
-            var res = new DtoRequestedStudents
+            return new DtoRequestedStudents
             {
                 Students = students.ToList(),
             };
-            return res;
         }
 
         /// <summary>

@@ -301,20 +301,19 @@ namespace Server.Services
                 if (test == null)
                     throw new ObjectDeletedException("Тестирование было удалено, редактирование участников невозможно");
 
-                var dtoTestParticipants = new DtoTestParticipants
-                                              {
-                                                  Id = test.Id,
-                                                  Version = test.Version,
-                                                  Code = test.Code,
-                                                  ParticipantsType = test.ParticipantsType,
-                                                  ShortText = test.ShortText,
-                                                  Text = test.Text,
+                return new DtoTestParticipants
+                           {
+                               Id = test.Id,
+                               Version = test.Version,
+                               Code = test.Code,
+                               ParticipantsType = test.ParticipantsType,
+                               ShortText = test.ShortText,
+                               Text = test.Text,
 
-                                                  Editable = TestDao.TestParticipantsEditable(test.Id, ContextService.Now),
-                                                  Subject = ConverterService.ToDto(EgeSubjectDao.Get(subjectId)),
-                                                  Participants = TestParticipantDao.GetTestParticipants(testId, subjectId)
-                                              };
-                return dtoTestParticipants;
+                               Editable = TestDao.TestParticipantsEditable(test.Id, ContextService.Now),
+                               Subject = ConverterService.ToDto(EgeSubjectDao.Get(subjectId)),
+                               Participants = TestParticipantDao.GetTestParticipants(testId, subjectId)
+                           };
             }
         }
 
@@ -334,19 +333,18 @@ namespace Server.Services
                 if (test == null)
                     throw new ObjectDeletedException("Тестирование было удалено, редактирование оценок невозможно");
 
-                var dtoTestMarks = new DtoTestMarks
-                                       {
-                                           Id = test.Id,
-                                           Version = test.Version,
-                                           Code = test.Code,
-                                           ShortText = test.ShortText,
-                                           Text = test.Text,
+                return new DtoTestMarks
+                           {
+                               Id = test.Id,
+                               Version = test.Version,
+                               Code = test.Code,
+                               ShortText = test.ShortText,
+                               Text = test.Text,
 
-                                           Editable = TestDao.TestMarksEditable(test.Id, ContextService.Now),
-                                           Subject = ConverterService.ToDto(EgeSubjectDao.Get(subjectId)),
-                                           Marks = TestParticipantDao.GetTestMarks(testId, subjectId)
-                                       };
-                return dtoTestMarks;
+                               Editable = TestDao.TestMarksEditable(test.Id, ContextService.Now),
+                               Subject = ConverterService.ToDto(EgeSubjectDao.Get(subjectId)),
+                               Marks = TestParticipantDao.GetTestMarks(testId, subjectId)
+                           };
             }
         }
 

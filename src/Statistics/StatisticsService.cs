@@ -35,8 +35,7 @@ namespace Server.Services.Statistics
         [RequireAnyPrivilege(Privilege.RtStatisticsView)]
         public IList<DtoRegionWithCount> GetRegionAppServersStats(DateTime date)
         {
-            IList<DtoRegionWithCount> regionAppServerStatistics = ApplicationServerDao.GetAllRegionsWithCount(date);
-            return regionAppServerStatistics;
+            return ApplicationServerDao.GetAllRegionsWithCount(date);
         }
 
         [RequireAnyPrivilege(Privilege.RtStatisticsView)]
@@ -60,7 +59,7 @@ namespace Server.Services.Statistics
             var ouPassport = OuService.GetPassport(ouId);
 
             // Boss is always the empty string here and is never read from the passport.
-            var result = new DtoOuInfo
+            return new DtoOuInfo
             {
                 IxmenexCode = ouPassport.GeneralData.IxmenexCode,
                 Name = ouPassport.GeneralData.Name,
@@ -79,8 +78,6 @@ namespace Server.Services.Statistics
                 OpenDate = ouPassport.AdditionalInfo.OpenOuDate,
                 EGEResponsible = ouPassport.GeneralData.EGEResponsible
             };
-
-            return result;
         }
 
         [RequireAnyPrivilege(Privilege.RtStatisticsView)]
