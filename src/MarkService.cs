@@ -65,7 +65,7 @@ namespace Server.Services
 
                 foreach (MarkType markType in markTypesForStudyPeriod)
                 {
-                    StudentMark m = (StudentMark)(GetForStudentAndMarkType(student.Id, markType.Id, false) ?? new StudentMark { Id = -1, MarkType = markType, Student = student });
+                    StudentMark m = GetForStudentAndMarkType(student.Id, markType.Id, false) ?? new StudentMark { Id = -1, MarkType = markType, Student = student };
                     long key;
 
                     if (markType.StandardMark.IsStandard())
@@ -135,23 +135,23 @@ namespace Server.Services
 
                 foreach (var dtoStudMarks in dto.Marks)
                 {
-                    long worker = dtoStudMarks.StudentId;
-                    if (!classStudents.Any(s => s.Id == worker))
+                    long studentId = dtoStudMarks.StudentId;
+                    if (!classStudents.Any(s => s.Id == studentId))
                         throw new InsufficientPrivilegeException();
-                    Student student = StudentDao.Get(worker);
+                    Student student = StudentDao.Get(studentId);
                     foreach (var mark in dtoStudMarks.Marks)
                     {
                         StudentMark m = null;
                         if (mark.Value.DtoMarkType.Id != -1)
                         {
                             if (mark.Value.Id == -1)
-                                m = (StudentMark)GetForStudentAndMarkType(worker, mark.Value.DtoMarkType.Id, true);
+                                m = GetForStudentAndMarkType(studentId, mark.Value.DtoMarkType.Id, true);
                             else m = StudentMarkDao.Get(mark.Value.Id);
                         }
 
                         if (m != null)
                         {
-                            if (m.Student.Id != worker || !markTypesForStudyPeriod.Contains(m.MarkType))
+                            if (m.Student.Id != studentId || !markTypesForStudyPeriod.Contains(m.MarkType))
                                 throw new InsufficientPrivilegeException();
 
                             if (mark.Value.Value != MarkValue.Unset && m.Mark != mark.Value.Value)
@@ -199,7 +199,7 @@ namespace Server.Services
 
                             if (markType.Id != -1)
                             {
-                                m = (StudentMark)GetForStudentAndMarkType(worker, markType.Id, true);
+                                m = GetForStudentAndMarkType(studentId, markType.Id, true);
                             }
                             if (m == null)
                             {
@@ -263,7 +263,7 @@ namespace Server.Services
                 var marksToDel = marks.Skip(1);
                 StudentMarkDao.DeleteAll(marksToDel);
             }
-            return (StudentMark)first;
+            return first;
         }
 
         /// <summary>
