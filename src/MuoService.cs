@@ -61,7 +61,7 @@ namespace Server.Services
         }
 
         [Audit("Сохранить характеристики МУО")]
-        [RequireAnyPrivilege("", (Privilege)100004)]
+        [RequireAnyPrivilege("", Privilege.MuoPropertiesEdit)]
         [Transaction]
         public void SaveProperties(IList<DtoMuoProperty> properties)
         {
