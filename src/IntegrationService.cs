@@ -46,12 +46,12 @@ namespace Server.Services
 
         private static Object[] properties = 
         {
-            (Int32)(dictionary),
-            (Int32)(posStateBits),
-            (Int32)(litContextBits),
-            (Int32)(litPosBits),
-            (Int32)(algorithm),
-            (Int32)(numFastBytes),
+            dictionary,
+            posStateBits,
+            litContextBits,
+            litPosBits,
+            algorithm,
+            numFastBytes,
             mf,
             eos
         };
