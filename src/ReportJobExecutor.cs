@@ -133,7 +133,7 @@ namespace Server.Services
         {
             using (ISession session = sessionFactory.OpenSession())
             {
-                global::NHibernate.ITransaction t = session.BeginTransaction();
+                ITransaction t = session.BeginTransaction();
                 // Merge attaches the job, which was loaded by a stateless session, to this session
                 // before the update.
                 session.Update(session.Merge(job));
@@ -162,11 +162,11 @@ namespace Server.Services
 
                     using (ISession session = sessionFactory.OpenSession())
                     {
-                        global::NHibernate.ITransaction t = session.BeginTransaction();
+                        ITransaction t = session.BeginTransaction();
                         // The job is read again by id in this session instead of reusing task.Job,
                         // which was saved through another session.
                         ReportJob job = session.Get<ReportJob>(task.Job.Id);
-                        job.WorkPeriod.EndDate = new DateTime?(DateTime.Now);
+                        job.WorkPeriod.EndDate = DateTime.Now;
                         if (task.Status == StatusType.CALCULATED)
                         {
                             var serializer = new XmlSerializer(typeof (DtoReport), string.Empty);
