@@ -67,15 +67,16 @@ namespace Server.Services
                 };
 
             var classes =
-                assemblies.SelectMany(a => a.GetExportedTypes(), (a, t) => new { a, t })
-                    .SelectMany(a => a.t.GetCustomAttributes(typeof(RussianNamesAttribute), true), (a, att) => new { a, att })
-                    .Where(a => !a.a.t.Name.EndsWith("Ex"))
-                    .Select(a => new { a, rn = (RussianNamesAttribute)a.att })
-                    .Select(a => new ClassDef
-                                 {
-                                     Type = a.a.a.t,
-                                     ClassMetadata = a.a.a.t.IsEnum ? new EnumMetadata(a.a.a.t, a.rn.NormalizedName, new[] { a.a.a.t.Name, a.a.a.t.FullName }) : new ClassMetadata(a.rn.NormalizedName, new[] { a.a.a.t.Name, a.a.a.t.FullName })
-                                 })
+                (from a in assemblies
+                 from t in a.GetExportedTypes()
+                 from att in t.GetCustomAttributes(typeof(RussianNamesAttribute), true)
+                 where !t.Name.EndsWith("Ex")
+                 let rn = (RussianNamesAttribute)att
+                 select new ClassDef
+                            {
+                                Type = t,
+                                ClassMetadata = t.IsEnum ? new EnumMetadata(t, rn.NormalizedName, new[] { t.Name, t.FullName }) : new ClassMetadata(rn.NormalizedName, new[] { t.Name, t.FullName })
+                            })
                     .ToList();
 
 
