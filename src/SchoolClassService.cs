@@ -173,15 +173,15 @@ namespace Server.Services
       // используем фейковый период
       if (dtoNewSchoolClass.Properties != null && dtoNewSchoolClass.Properties.ClassMaster != null)
       {
-        Worker dtoWorker = WorkerDao.Get(dtoNewSchoolClass.Properties.ClassMaster.WorkerId);
-        KAssert.IsNotNull(dtoWorker);
-        nsc.ClassMaster = dtoWorker;
+        Worker classMaster = WorkerDao.Get(dtoNewSchoolClass.Properties.ClassMaster.WorkerId);
+        KAssert.IsNotNull(classMaster);
+        nsc.ClassMaster = classMaster;
       }
       if (dtoNewSchoolClass.Ukp != null)
       {
-        Ukp dtoUkp = UkpDao.Get(dtoNewSchoolClass.Ukp.Id);
-        KAssert.IsNotNull(dtoUkp);
-        nsc.Ukp = dtoUkp;
+        Ukp ukp = UkpDao.Get(dtoNewSchoolClass.Ukp.Id);
+        KAssert.IsNotNull(ukp);
+        nsc.Ukp = ukp;
       }
       var sp = StudyPlanDao.Get(ContextService.StudyPlanId);
       nsc.StudyPlan = sp;
@@ -199,8 +199,8 @@ namespace Server.Services
       StudentGroupDao.Save(sg);
       
       // Пишем в лог
-      var falsh = nsc.Text + nsc.StudyPlan.StudyYear.YearNumber;
-      AuditService.Save(AuditEventType.AddSchoolClass, falsh);
+      var auditMessage = nsc.Text + nsc.StudyPlan.StudyYear.YearNumber;
+      AuditService.Save(AuditEventType.AddSchoolClass, auditMessage);
     }
 
     /// <summary>
@@ -243,8 +243,8 @@ namespace Server.Services
       }
 
       // Пишем в лог
-      var falsh = schoolClass.Text + schoolClass.StudyPlan.StudyYear.YearNumber;
-      AuditService.Save(AuditEventType.DeleteSchoolClass, falsh);
+      var auditMessage = schoolClass.Text + schoolClass.StudyPlan.StudyYear.YearNumber;
+      AuditService.Save(AuditEventType.DeleteSchoolClass, auditMessage);
       return true;
     }
 
@@ -353,7 +353,7 @@ namespace Server.Services
       {
         var eduOnly = !ContextService.CurrentUser.HasAnyPrivilege(Privilege.SchoolClassEducationLoad);
 
-        var l = new List<DtoSchoolClassLesson>();
+        var dtoLessons = new List<DtoSchoolClassLesson>();
         // Distinct removes a lesson returned more than once by the query, so it is not listed
         // twice.
         var lessons = LessonDao.GetForClass(id).Distinct().ToList();
@@ -383,9 +383,9 @@ namespace Server.Services
           // of those groups is counted twice.
           item.StudentLesson = students.OrderBy(t => t.StudentFio.LongFio).ToList();
           item.TotalStudent = students.Count;
-          l.Add(item);
+          dtoLessons.Add(item);
         }
-        result.Lessons = l;
+        result.Lessons = dtoLessons;
 
         var education = new DtoSchoolClassEducationLoad{ IsClassMasterMode = eduOnly };
         var dtoLoads = new List<DtoStudentEducationLoad>();
@@ -532,8 +532,8 @@ namespace Server.Services
       //save all groups
       StudentGroupDao.SaveAll(studentGroups);
       SchoolClassDao.Save(sc);
-      var falsh = sc.Text + sc.StudyPlan.StudyYear.YearNumber;
-      AuditService.Save(AuditEventType.EditSchoolClass, falsh); 
+      var auditMessage = sc.Text + sc.StudyPlan.StudyYear.YearNumber;
+      AuditService.Save(AuditEventType.EditSchoolClass, auditMessage); 
       // Returns the version after Save, so the client can use it for its next optimistic check.
       return sc.Version;
     }
@@ -553,9 +553,9 @@ namespace Server.Services
       // Saved groups are matched by Id. When either side is new (Id −1), they are matched by class
       // and group name instead.
       Utils.ComparerDelegate<StudentGroup, DtoStudentGroupWithStudents> comparer =
-        (studentGroup, dto1) => studentGroup.Id != -1 && dto1.Id != -1
-                                  ? studentGroup.Id == dto1.Id
-                                  : studentGroup.SchoolClass.Id == dto1.SchoolClass.Id && studentGroup.Text == dto1.GroupName;
+        (studentGroup, dtoGroup) => studentGroup.Id != -1 && dtoGroup.Id != -1
+                                     ? studentGroup.Id == dtoGroup.Id
+                                     : studentGroup.SchoolClass.Id == dtoGroup.SchoolClass.Id && studentGroup.Text == dtoGroup.GroupName;
         Utils.UpdateCollection(
           studentGroups, 
           dto.Groups.Groups, 
@@ -710,8 +710,8 @@ namespace Server.Services
       ClassComplectDao.Save(cc);
       ClassComplectDao.Delete(cc);
       // Пишем в лог
-      var falsh = cc.Text + cc.StudyPlan.StudyYear.YearNumber;
-      AuditService.Save(AuditEventType.DeleteSchoolClass, falsh);
+      var auditMessage = cc.Text + cc.StudyPlan.StudyYear.YearNumber;
+      AuditService.Save(AuditEventType.DeleteSchoolClass, auditMessage);
     }
 
     /// <summary>
@@ -767,9 +767,9 @@ namespace Server.Services
       if (classComplect.Version != dto.Version)
         throw new IxmenexException("Класс-комплект был изменен за время редактирования");
 
-      foreach (DtoSchoolClass clsId in dto.DtoSchoolClasses)
+      foreach (DtoSchoolClass dtoClass in dto.DtoSchoolClasses)
       {
-        SchoolClass schoolClass = GetStuderObject(clsId.SchoolClassId, SchoolClassDao, false);
+        SchoolClass schoolClass = GetStuderObject(dtoClass.SchoolClassId, SchoolClassDao, false);
         if (schoolClass == null)
           throw new IxmenexException("Нельзя причислить к класс-комплекту несохраненные классы");
         classComplect.Classes.Add(schoolClass);
@@ -778,15 +778,15 @@ namespace Server.Services
       // allowed.
       if(!ClassComplectDao.AllClassesUnboundOrFromComplect(dto.DtoSchoolClasses, dto.Id))
         throw new ServerValidationException("Нельзя причислить к класс-комплекту классы, состоящие в других класс-комплектах");
-      var falsh = classComplect.Text + classComplect.StudyPlan.StudyYear.YearNumber;
+      var auditMessage = classComplect.Text + classComplect.StudyPlan.StudyYear.YearNumber;
       // Id is still −1 here for a new complect, because the save happens after the audit.
       if (classComplect.Id == -1)
       {
-        AuditService.Save(AuditEventType.AddSchoolClass, falsh);
+        AuditService.Save(AuditEventType.AddSchoolClass, auditMessage);
       }
       else
       {
-        AuditService.Save(AuditEventType.EditSchoolClass, falsh); 
+        AuditService.Save(AuditEventType.EditSchoolClass, auditMessage); 
       }
       ClassComplectDao.Save(classComplect);
     }
@@ -911,24 +911,24 @@ namespace Server.Services
       bool corrFound = false;
       bool notCorrFound = false;
 
-      Action<SchoolClass> valueSubstraction = delegate(SchoolClass cl)
-                                                {
-                                                  eveningFound = eveningFound ||
-                                                                 (cl.EducationFormType == EducationFormType.Вечерняя ||
-                                                                  cl.EducationFormType ==
-                                                                  EducationFormType.СемейноеОбразование ||
-                                                                  cl.EducationFormType == EducationFormType.Экстернат);
+      Action<SchoolClass> noteClassKinds = delegate(SchoolClass cl)
+                                             {
+                                               eveningFound = eveningFound ||
+                                                              (cl.EducationFormType == EducationFormType.Вечерняя ||
+                                                               cl.EducationFormType ==
+                                                               EducationFormType.СемейноеОбразование ||
+                                                               cl.EducationFormType == EducationFormType.Экстернат);
 
-                                                  commonFound = commonFound ||
-                                                                 cl.EducationFormType == EducationFormType.Дневная;
+                                               commonFound = commonFound ||
+                                                              cl.EducationFormType == EducationFormType.Дневная;
 
-                                                  corrFound = corrFound || cl.CorrectionType != null;
-                                                  notCorrFound = notCorrFound || (cl.CorrectionType == null);
-                                                };
-      valueSubstraction(schoolClass);
-      foreach (var schoolClassEx in classComplect.Classes)
+                                               corrFound = corrFound || cl.CorrectionType != null;
+                                               notCorrFound = notCorrFound || (cl.CorrectionType == null);
+                                             };
+      noteClassKinds(schoolClass);
+      foreach (var memberClass in classComplect.Classes)
       {
-        valueSubstraction(schoolClassEx);
+        noteClassKinds(memberClass);
       }
       // A complect may not mix evening, family or external forms with day classes, and it may not
       // mix correctional with ordinary classes. The class being added is counted together with the
@@ -940,8 +940,8 @@ namespace Server.Services
       classComplect.Classes.Add(schoolClass);
       ClassComplectDao.Save(classComplect);
       // Пишем в лог
-      var falsh = classComplect.Text + classComplect.StudyPlan.StudyYear.YearNumber;
-      AuditService.Save(AuditEventType.EditSchoolClass, falsh);
+      var auditMessage = classComplect.Text + classComplect.StudyPlan.StudyYear.YearNumber;
+      AuditService.Save(AuditEventType.EditSchoolClass, auditMessage);
       // Null means success. Any other return value is a message for the user.
       return null;
 
