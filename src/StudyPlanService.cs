@@ -321,11 +321,11 @@ namespace Server.Services
 													output.MaxRegionalHours = GetRegionalHours(studyPlanForClassId, input.GroupSubject);
 													output.Lessons =
 														new List<Lesson>(input.Lessons).ConvertAll(
-															inp =>
+															lesson =>
 															{
-																DtoLessonInStudyPlan output2 = inp.ToDtoLessonInStudyPlan();
-																output2.SubjectHours = output;
-																return output2;
+																DtoLessonInStudyPlan dtoLesson = lesson.ToDtoLessonInStudyPlan();
+																dtoLesson.SubjectHours = output;
+																return dtoLesson;
 															});
 													return output;
 												});
@@ -558,11 +558,11 @@ namespace Server.Services
 			Lesson lesson = LessonDao.Get(lessonId);
 			if (lesson != null)
 			{
-				var d = lesson.ToDtoLessonInStudyPlan();
-				d.SubjectHours = lesson.SubjectHours.ToDtoSubjectHours();
-				d.SubjectHours.GroupSubjects = DictionaryService.GetEnum<GroupSubject, GroupSubjectEx>();
-				d.AvailableSubjectHours = new List<DtoSubjectHours> { d.SubjectHours };
-				return d;
+				var result = lesson.ToDtoLessonInStudyPlan();
+				result.SubjectHours = lesson.SubjectHours.ToDtoSubjectHours();
+				result.SubjectHours.GroupSubjects = DictionaryService.GetEnum<GroupSubject, GroupSubjectEx>();
+				result.AvailableSubjectHours = new List<DtoSubjectHours> { result.SubjectHours };
+				return result;
 			}
 			return null;
 		}
