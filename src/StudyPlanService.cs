@@ -533,14 +533,14 @@ namespace Server.Services
 
 					}
 					SchoolClassDao.Save(schoolClass);
-	
-							var group = new StudentGroup
-												{
-													IsDefault = true,
-													SchoolClass = schoolClass,
-													Text = schoolClass.Text + ".Весь класс"
-												};
-							StudentGroupDao.Save(group);
+
+					var group = new StudentGroup
+					{
+						IsDefault = true,
+						SchoolClass = schoolClass,
+						Text = schoolClass.Text + ".Весь класс"
+					};
+					StudentGroupDao.Save(group);
 				}
 			}
 			string remark = String.Format("Учебный план на год {0}", studyPlan.Id);
@@ -583,20 +583,20 @@ namespace Server.Services
 			applyProps(lesson, dtoLesson, hour);
 
 			lesson.Groups.UpdateIndependentObjectsCollection(dtoLesson.Groups,
-				  dtoGrp=>{ 
-								//новую группу создаем
-								if(dtoGrp.Id == -1 )
-								{
-								 var group =	new StudentGroup
-									{
-										SchoolClass = SchoolClassDao.Get(dtoGrp.SchoolClassId),
-										Text = dtoGrp.Text
-									};	
-									StudentGroupDao.Save(group);
-									return group;
-								}
-								//Существующую дергаем из бд
-								return StudentGroupDao.Get(dtoGrp.Id);
+				dtoGrp=>{ 
+					//новую группу создаем
+					if(dtoGrp.Id == -1 )
+					{
+						var group =	new StudentGroup
+						{
+							SchoolClass = SchoolClassDao.Get(dtoGrp.SchoolClassId),
+							Text = dtoGrp.Text
+						};	
+						StudentGroupDao.Save(group);
+						return group;
+					}
+					//Существующую дергаем из бд
+					return StudentGroupDao.Get(dtoGrp.Id);
 			});
 
 			LessonDao.Save(lesson);
