@@ -224,13 +224,13 @@ namespace Server.Services
         }
         private string StudentDocumentToString(object studentDocument)
         {
-            var student = (StudentDocument)studentDocument;
-            return String.Format("{0}: серия {1} № {2} выдан: {3} дата выдачи {4}", ToString(student.DocType), student.Seria, student.Number, student.GivenBy, ToString(student.GivenDate));
+            var document = (StudentDocument)studentDocument;
+            return String.Format("{0}: серия {1} № {2} выдан: {3} дата выдачи {4}", ToString(document.DocType), document.Seria, document.Number, document.GivenBy, ToString(document.GivenDate));
         }
         private string WorkerDocumentToString(object workerDocument)
         {
-            var worker = (WorkerDocument)workerDocument;
-            return String.Format("{0}: серия {1} № {2} выдан: {3} дата выдачи {4}", ToString(worker.DocType), worker.Seria, worker.Number, worker.GivenBy, ToString(worker.GivenDate));
+            var document = (WorkerDocument)workerDocument;
+            return String.Format("{0}: серия {1} № {2} выдан: {3} дата выдачи {4}", ToString(document.DocType), document.Seria, document.Number, document.GivenBy, ToString(document.GivenDate));
         }
         private string WorkerAwardToString(object workerAward)
         {
@@ -261,8 +261,8 @@ namespace Server.Services
         }
         private string WorkerContactToString(object workerContact)
         {
-            var worker = (WorkerContact)workerContact;
-            return String.Format("{0} ({1}): {2} ({3})", ToString(worker.ContactType), ToString(worker.ContactLocation), worker.ContactResource, worker.Description);
+            var contact = (WorkerContact)workerContact;
+            return String.Format("{0} ({1}): {2} ({3})", ToString(contact.ContactType), ToString(contact.ContactLocation), contact.ContactResource, contact.Description);
         }
         private static string StazhToString(object stazh)
         {
@@ -645,7 +645,7 @@ namespace Server.Services
             {
                 et = p.EndDate != null ? p.EndDate.Value.ToShortDateString() : "..";
             }
-                        return String.Format("c {0} по {1}", bt, et);
+            return String.Format("c {0} по {1}", bt, et);
         }
 
         private static string FilialInfoToString(object filialInfo)
