@@ -61,7 +61,7 @@ namespace Server.Services
         }
 
         [Audit("Сохранить характеристики МУО")]
-        [RequireAnyPrivilege("", (Privilege)100004)]
+        [RequireAnyPrivilege("", Privilege.MuoPropertiesEdit)]
         [Transaction]
         public void SaveProperties(IList<DtoMuoProperty> properties)
         {
@@ -109,12 +109,11 @@ namespace Server.Services
         public DtoMuoPropertyFolder GetRootPropertyFolder()
         {
             var folder = DictionaryService.GetRootMuoFolder();
-            var rootFolder = new DtoMuoPropertyFolder(folder.Key)
-                                 {
-                                     Text = folder.Text,
-                                     Children = GetChildren(folder)
-                                 };
-            return rootFolder;
+            return new DtoMuoPropertyFolder(folder.Key)
+                       {
+                           Text = folder.Text,
+                           Children = GetChildren(folder)
+                       };
         }
 
         [RequireAnyPrivilege("", (Privilege)Privileges.MuoEdit)]

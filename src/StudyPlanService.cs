@@ -321,11 +321,11 @@ namespace Server.Services
 													output.MaxRegionalHours = GetRegionalHours(studyPlanForClassId, input.GroupSubject);
 													output.Lessons =
 														new List<Lesson>(input.Lessons).ConvertAll(
-															inp =>
+															lesson =>
 															{
-																DtoLessonInStudyPlan output2 = inp.ToDtoLessonInStudyPlan();
-																output2.SubjectHours = output;
-																return output2;
+																DtoLessonInStudyPlan dtoLesson = lesson.ToDtoLessonInStudyPlan();
+																dtoLesson.SubjectHours = output;
+																return dtoLesson;
 															});
 													return output;
 												});
@@ -533,14 +533,14 @@ namespace Server.Services
 
 					}
 					SchoolClassDao.Save(schoolClass);
-	
-							var group = new StudentGroup
-												{
-													IsDefault = true,
-													SchoolClass = schoolClass,
-													Text = schoolClass.Text + ".Весь класс"
-												};
-							StudentGroupDao.Save(group);
+
+					var group = new StudentGroup
+					{
+						IsDefault = true,
+						SchoolClass = schoolClass,
+						Text = schoolClass.Text + ".Весь класс"
+					};
+					StudentGroupDao.Save(group);
 				}
 			}
 			string remark = String.Format("Учебный план на год {0}", studyPlan.Id);
@@ -558,11 +558,11 @@ namespace Server.Services
 			Lesson lesson = LessonDao.Get(lessonId);
 			if (lesson != null)
 			{
-				var d = lesson.ToDtoLessonInStudyPlan();
-				d.SubjectHours = lesson.SubjectHours.ToDtoSubjectHours();
-				d.SubjectHours.GroupSubjects = DictionaryService.GetEnum<GroupSubject, GroupSubjectEx>();
-				d.AvailableSubjectHours = new List<DtoSubjectHours> { d.SubjectHours };
-				return d;
+				var result = lesson.ToDtoLessonInStudyPlan();
+				result.SubjectHours = lesson.SubjectHours.ToDtoSubjectHours();
+				result.SubjectHours.GroupSubjects = DictionaryService.GetEnum<GroupSubject, GroupSubjectEx>();
+				result.AvailableSubjectHours = new List<DtoSubjectHours> { result.SubjectHours };
+				return result;
 			}
 			return null;
 		}
@@ -583,20 +583,20 @@ namespace Server.Services
 			applyProps(lesson, dtoLesson, hour);
 
 			lesson.Groups.UpdateIndependentObjectsCollection(dtoLesson.Groups,
-				  dtoGrp=>{ 
-								//новую группу создаем
-								if(dtoGrp.Id == -1 )
-								{
-								 var group =	new StudentGroup
-									{
-										SchoolClass = SchoolClassDao.Get(dtoGrp.SchoolClassId),
-										Text = dtoGrp.Text
-									};	
-									StudentGroupDao.Save(group);
-									return group;
-								}
-								//Существующую дергаем из бд
-								return StudentGroupDao.Get(dtoGrp.Id);
+				dtoGrp=>{ 
+					//новую группу создаем
+					if(dtoGrp.Id == -1 )
+					{
+						var group =	new StudentGroup
+						{
+							SchoolClass = SchoolClassDao.Get(dtoGrp.SchoolClassId),
+							Text = dtoGrp.Text
+						};	
+						StudentGroupDao.Save(group);
+						return group;
+					}
+					//Существующую дергаем из бд
+					return StudentGroupDao.Get(dtoGrp.Id);
 			});
 
 			LessonDao.Save(lesson);
