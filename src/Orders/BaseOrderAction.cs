@@ -128,7 +128,7 @@ namespace Server.Services.Orders {
 		protected OrderInfo GetInfo(DtoBaseOrder dto) {
 			// The signer is optional; without one the order is saved with no boss.
 			Stavka boss = dto.OrderInfo.Signer != null ? StavkaDao.Get(dto.OrderInfo.Signer.StavkaId) : null;
-			var info = new OrderInfo() {
+			return new OrderInfo() {
 				Boss = boss,
 				Number = dto.OrderInfo.Number,
 				OrderDate = ContextService.Now,
@@ -136,7 +136,6 @@ namespace Server.Services.Orders {
 				Ou = this.OuDao.Get(ContextService.OuId),
 				StudyYear = StudyYearDao.Get(ContextService.StudyYearId)
 				};
-			return info;
 		}
 
 		protected BaseOrderAction(OrderType orderType) {
@@ -154,10 +153,9 @@ namespace Server.Services.Orders {
 		}
 
 		protected virtual WorkerToOrder CreateWorkerToOrder(WorkerOrder order, long workerId) {
-			var workerToOrder = new WorkerToOrder {
+			return new WorkerToOrder {
 				Order = order, Worker = WorkerDao.Get(workerId)
 			};
-			return workerToOrder;
 		}
 
 		public virtual IList<DtoWorker> ConvertWorkersToDto(IEnumerable<DB.Objects.Worker> list) {

@@ -20,8 +20,7 @@ namespace Server.Services.Orders
 
         public override DtoBaseOrder CreateEmptyDtoClass()
         {
-            var dto = new DtoJobSwitchOrder() { SwitchReason = string.Empty };
-            return dto;
+            return new DtoJobSwitchOrder() { SwitchReason = string.Empty };
         }
 
         public override void Cancel(DtoOrderCancelOrder dtoOrderCancelOrder)

@@ -48,8 +48,7 @@ namespace Server.Services.Orders
         /// </summary>
         protected override ClassType GetClassType(StudentInClass sic)
         {
-            var cType = sic.ClassType.GetNextClassType();
-            return cType;
+            return sic.ClassType.GetNextClassType();
         }
 
     }
