@@ -44,7 +44,7 @@ namespace Server.Services.Orders
             };
 
             // The chosen school class is used only when the student's current record has no class.
-            StudentInClass sic = CloseOldAndCreateNewStudentInClass(((DtoOrderStudent)dtoInstance.Students[0]).Id,
+            StudentInClass sic = CloseOldAndCreateNewStudentInClass(dtoInstance.Students[0].Id,
                 dtoInstance.Date, order, StudyType.Classic, SchoolClassDao.Get(dtoInstance.SchoolClass.Id));
             // The previous study type and class type are read from the closed record that
             // CloseOldAndCreateNewStudentInClass returns.

@@ -53,7 +53,7 @@ namespace Server.Services.Orders
                                                          };
             // The order date is the effective date, and sc is null because external students get
             // no school class.
-            StudentInClass sic = CloseOldAndCreateNewStudentInClass(((DtoOrderStudent) dtoInstance.Students[0]).Id,
+            StudentInClass sic = CloseOldAndCreateNewStudentInClass(dtoInstance.Students[0].Id,
                                                                     dto.OrderInfo.Date,
                                                                     orderInDb,
                                                                     StudyType.Extern,

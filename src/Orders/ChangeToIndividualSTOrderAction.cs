@@ -48,7 +48,7 @@ namespace Server.Services.Orders
                                                              };
             // The order date is the effective date, and the class is carried over from the old
             // record.
-            StudentInClass sic = CloseOldAndCreateNewStudentInClass(((DtoOrderStudent) dtoInstance.Students[0]).Id,
+            StudentInClass sic = CloseOldAndCreateNewStudentInClass(dtoInstance.Students[0].Id,
                                                                     dto.OrderInfo.Date,
                                                                     orderInDb,
                                                                     StudyType.Individual, null);

@@ -35,7 +35,7 @@ namespace Server.Services.Orders
             info.LeavingPlace = place[((LeaveOuOrder)order).ReasonToPlace.LeavingPlaceType];
             info.LeavingReason = reason[((LeaveOuOrder)order).ReasonToPlace.LeavingReasonType];
 
-            FillStudentInfo(info, ((DtoLeaveOuOrder)dtoOrder).Students.Cast<IHasId>());
+            FillStudentInfo(info, info.Students.Cast<IHasId>());
             return dtoOrder;
         }
 

@@ -74,7 +74,7 @@ namespace Server.Services.Orders
             {
                 Decision = new TeacherCouncilDecision(dtoOrder.DecisionNumber, dtoOrder.DecisionDate),
                 OrderInfo = GetInfo(dto),
-                NewClassType = ((DtoMoveToNextClassOrder)dto).NewClassType.Key
+                NewClassType = dtoOrder.NewClassType.Key
             };
 
             // The old class type comes from the client DTO as filled in by FillDtoWithBaseInfo.

@@ -48,7 +48,7 @@ namespace Server.Services.Orders.ChangeStudyTypeAction
                                              };
             // sc is null, so the new record keeps the old school class, or is left without one if
             // the old record had none.
-            StudentInClass sic = CloseOldAndCreateNewStudentInClass(((DtoOrderStudent)dtoInstance.Students[0]).Id,
+            StudentInClass sic = CloseOldAndCreateNewStudentInClass(dtoInstance.Students[0].Id,
                 dto.OrderInfo.Date, orderInDb, StudyType.Family, null);
             orderInDb.ResponsibleFio = dtoInstance.Person;
             // ToClass is taken from the old record, which the new family record also keeps.

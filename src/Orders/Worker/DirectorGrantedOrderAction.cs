@@ -34,7 +34,7 @@ namespace Server.Services.Orders.Worker
             // match for the director to land on the right school.
             var ou = OuDao.Get(ContextService.OuId);
             // Reads Workers[0].Id, whereas the base class uses Workers[0].WorkerId.
-            var workerId = (((DtoJobGrantedOrder)dto)).Workers[0].Id;
+            var workerId = ((DtoJobGrantedOrder)dto).Workers[0].Id;
 
             ou.Passport.Director = WorkerDao.Get(workerId);
             OuDao.Save(ou);
