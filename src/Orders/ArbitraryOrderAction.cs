@@ -39,7 +39,7 @@ namespace Server.Services.Orders
             return dtoOrder;
         }
 
-        private readonly Regex r = new Regex(@"\d+$");
+        private readonly Regex trailingDigits = new Regex(@"\d+$");
 
         /// <summary>
         /// Suggests the next number using the text before the trailing digits of the given number.
@@ -51,18 +51,18 @@ namespace Server.Services.Orders
             string number = dto.OrderInfo.Number;
             if (!string.IsNullOrEmpty(number))
             {
-                string numberstartingpart = string.Empty;
-                Match match = r.Match(number);
+                string prefix = string.Empty;
+                Match match = trailingDigits.Match(number);
                 if (match.Success)
                 {
-                    string numberstart = match.Value;
+                    string digits = match.Value;
                     // A number of digits only keeps the empty prefix.
-                    if (numberstart.Length < number.Length)
+                    if (digits.Length < number.Length)
                     {
-                        numberstartingpart = number.Substring(0, number.Length - numberstart.Length);
+                        prefix = number.Substring(0, number.Length - digits.Length);
                     }
                 }
-                return OrderDao.GetNextOrderNumber(numberstartingpart, dto.OrderInfo.Date, dto.OrderInfo.OuId);
+                return OrderDao.GetNextOrderNumber(prefix, dto.OrderInfo.Date, dto.OrderInfo.OuId);
             }
             return string.Empty;
         }

@@ -19,7 +19,7 @@ namespace Server.Services.Orders
         /// <summary>
         /// Matches the digits at the end of a string.
         /// </summary>
-        private readonly Regex r = new Regex(@"\d+$");
+        private readonly Regex trailingDigits = new Regex(@"\d+$");
 
         public OrderCancelOrderAction()
             : base(OrderType.OrderCancel)
