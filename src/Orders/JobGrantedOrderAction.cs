@@ -147,8 +147,8 @@ namespace Server.Services.Orders
             StavkaDao.Delete(stavka);
             // A true result means the worker still holds another open rate at the cut-off date, so
             // lessons are kept.
-            var hasClosedStavk = StavkaDao.HasOpenStavka(worker.Id, date);
-            if (!hasClosedStavk)
+            var hasOpenStavka = StavkaDao.HasOpenStavka(worker.Id, date);
+            if (!hasOpenStavka)
             {
                 //если это было последнее место работы, то удаляем работника из всех расписаний,
                 //которые действительны, хотя бы один день после увольнения

@@ -49,7 +49,7 @@ namespace Server.Services.Orders
             {
                 LeavingAddress = dtoOrder.Address,
                 Reason = dtoOrder.Reason,
-                ReasonToPlace = GetReasonToDate(dtoOrder.LeavingReason.Key, dtoOrder.LeavingPlace.Key),
+                ReasonToPlace = GetReasonToPlace(dtoOrder.LeavingReason.Key, dtoOrder.LeavingPlace.Key),
                 OrderInfo = GetInfo(dtoOrder)
             };
 
@@ -90,7 +90,7 @@ namespace Server.Services.Orders
         /// Only reason/place pairs present in ReasonToPlaceTypeDao are allowed; any other pair
         /// throws a IxmenexException with a user-facing message.
         /// </summary>
-        private ReasonToPlaceType GetReasonToDate(LeavingReasonType reason, LeavingPlaceType place)
+        private ReasonToPlaceType GetReasonToPlace(LeavingReasonType reason, LeavingPlaceType place)
         {
             var reasonToPlace = ReasonToPlaceTypeDao.Get(reason, place);
             if(reasonToPlace == null)
@@ -155,7 +155,7 @@ namespace Server.Services.Orders
             var order = GetSavedOrder<LeaveOuOrder>(info.Id);
             order.LeavingAddress = info.Address;
             order.Reason = info.Reason;
-            order.ReasonToPlace = GetReasonToDate(info.LeavingReason.Key, info.LeavingPlace.Key);
+            order.ReasonToPlace = GetReasonToPlace(info.LeavingReason.Key, info.LeavingPlace.Key);
             OrderDao.Save(order);
         }
 

@@ -117,8 +117,8 @@ namespace Server.Services.Orders
             nameChangeOrder.Document = studentDoc;
             SaveOrder(nameChangeOrder);
 
-            var stud = CreateStudentToOrder(nameChangeOrder, student.Id);
-            StudentToOrderDao.Save(stud);
+            var studentToOrder = CreateStudentToOrder(nameChangeOrder, student.Id);
+            StudentToOrderDao.Save(studentToOrder);
 
             return dto;
         }

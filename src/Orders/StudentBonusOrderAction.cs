@@ -87,11 +87,11 @@ namespace Server.Services.Orders
 
             // Each student gets a link to the order and an award; the award date, name and reason
             // are copied from the order.
-            foreach (var studentId in dtoOrder.Students)
+            foreach (var dtoStudent in dtoOrder.Students)
             {
                 // A student id with no record gives a null student, and student.Awards then
                 // throws.
-                var student = StudentDao.Get(studentId.Id);
+                var student = StudentDao.Get(dtoStudent.Id);
                 StudentToOrderDao.Save(new StudentToOrder { Student = student, Order = order });
 
                 var award = new Award

@@ -92,13 +92,13 @@ namespace Server.Services.Orders
         {
             // "Previous year" means the study year that contains the current date minus one year;
             // orders that were cancelled are not counted.
-            var order = OrderDao.GetForStudentInStudyYear(student.Id, this.ContextService.Now.AddYears(-1))
+            var orders = OrderDao.GetForStudentInStudyYear(student.Id, this.ContextService.Now.AddYears(-1))
                 .Where(t => t.OrderType == OrderType.TrialMoveToNextClass && t.CancelledBy == null)
                 .ToList();
             // Exactly one active conditional promotion must exist; none or more than one stops the
             // process here.
-            KAssert.IsTrue(order.Count == 1, "У ученика в предыдущем учебном году либо нет приказа об условном переводе либо их несколько");
-            return TrialMoveToNextClassOrderDao.Get(order[0].Id);
+            KAssert.IsTrue(orders.Count == 1, "У ученика в предыдущем учебном году либо нет приказа об условном переводе либо их несколько");
+            return TrialMoveToNextClassOrderDao.Get(orders[0].Id);
         }
 
         /// <summary>

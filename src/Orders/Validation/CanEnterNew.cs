@@ -94,9 +94,9 @@ namespace Server.Services.Orders.Validation
             // Both bounds are day-of-year numbers in the order's own year, so leap years move them
             // together; the second bound is 5 Sep.
             var juneFirst = new DateTime(context.DtoBaseOrder.OrderInfo.Date.Year, 6, 1).DayOfYear;
-            var septemberNinth = new DateTime(context.DtoBaseOrder.OrderInfo.Date.Year, 9, 5).DayOfYear;
+            var septemberFifth = new DateTime(context.DtoBaseOrder.OrderInfo.Date.Year, 9, 5).DayOfYear;
             var orderDay = context.DtoBaseOrder.OrderInfo.Date.DayOfYear;
-            var isHolidays = orderDay >= juneFirst && orderDay <= septemberNinth;
+            var isHolidays = orderDay >= juneFirst && orderDay <= septemberFifth;
 
             var result = new ErrorList();
             var students = ((DtoStudentOrder)context.DtoBaseOrder).Students;

@@ -101,17 +101,17 @@ namespace Server.Services.Orders.Worker
 
                 // The grid dictionary is keyed by DtoWorker, so the workers in Workers must match
                 // the keys built by ConvertWorkers.
-                var list = ord.VacationList[dtoWorker];
+                var grid = ord.VacationList[dtoWorker];
 
                 var vacation = new Vacation()
                                    {
                                        Worker = ownerOrder.Worker,
-                                       BaseVacationDays = list.MainDays,
+                                       BaseVacationDays = grid.MainDays,
                                        ExtraVacationType = ord.VacationType,
                                        VacationOrder = order,
                                        VacationPeriod =
-                                           new Period(list.VacationBeginDate, list.VacationEndDate),
-                                       WorkingPeriod = new Period(list.WorkBeginDate, list.WorkEndDate)
+                                           new Period(grid.VacationBeginDate, grid.VacationEndDate),
+                                       WorkingPeriod = new Period(grid.WorkBeginDate, grid.WorkEndDate)
                                    };
                 VacationDao.Save(vacation);
             }
