@@ -48,7 +48,7 @@ namespace Server.Services.Orders
 
             // The order is saved before any StudentToOrder links are built, so each link refers to
             // an order that is already stored.
-            BaseGrantExamOrder o = new BaseGrantExamOrder
+            BaseGrantExamOrder order = new BaseGrantExamOrder
                                        {
                                            Decision =
                                                new TeacherCouncilDecision
@@ -58,7 +58,7 @@ namespace Server.Services.Orders
                                                    },
                                            OrderInfo = GetInfo(instance)
                                        };
-            SaveOrder(o);
+            SaveOrder(order);
 
             IList<StudentToOrder> stOrders = new List<StudentToOrder>();
 
@@ -66,14 +66,14 @@ namespace Server.Services.Orders
             // still saved, but it has no students.
             foreach (var st in instance.Students)
             {
-                stOrders.Add(CreateStudentToOrder(o, st.Id));
+                stOrders.Add(CreateStudentToOrder(order, st.Id));
             }
 
             SaveStudentInOrders(stOrders);
 
             // The result is rebuilt from the saved order, and the student list is copied from the
             // request rather than reloaded.
-            DtoCouncilDecision result = (DtoCouncilDecision) FillDtoWithInfo(CreateEmptyDtoClass(), o);
+            DtoCouncilDecision result = (DtoCouncilDecision) FillDtoWithInfo(CreateEmptyDtoClass(), order);
             result.Students = instance.Students;
             return result;
         }

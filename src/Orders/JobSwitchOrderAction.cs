@@ -59,15 +59,15 @@ namespace Server.Services.Orders
 
 
             var job = DictionaryDao.GetJob(ord.Stavka.Job.Id);
-            var wrkr = WorkerDao.Get(ord.Workers[0].WorkerId);
-            WorkerDao.Save(wrkr);
+            var worker = WorkerDao.Get(ord.Workers[0].WorkerId);
+            WorkerDao.Save(worker);
             // An open-ended new post gets the Infinity end date, matching how Cancel reopens the
             // old post.
             ord.Stavka.WorkingEndDate = ord.Stavka.WorkingEndDate ?? Contracts.DTO.Components.Period.Infinity;
 
-            var nstav = new Stavka()
+            var newStavka = new Stavka()
             {
-                Worker = wrkr,
+                Worker = worker,
                 Period = new Contracts.DTO.Components.Period(ord.Stavka.WorkingStartDate, ord.Stavka.WorkingEndDate),
                 ContractDate = ord.Stavka.ContractDate,
                 ContractNumber = ord.Stavka.ContractNumber,
@@ -82,7 +82,7 @@ namespace Server.Services.Orders
                 StavkaPercent = ord.Stavka.StavkaPercent,
                 TrialPeriod = ord.Stavka.TrialPeriod,
             };
-            StavkaDao.Save(nstav);
+            StavkaDao.Save(newStavka);
 
             // Old* fields copy the old stavka's values now, so the order keeps the pre-switch
             // terms even after that stavka is later changed.
@@ -91,24 +91,24 @@ namespace Server.Services.Orders
                 SwitchReason = ord.SwitchReason,
                 SwitchType = (string)ord.SwitchType,
                 OldStavka = oldStavka,
-                Stavka = nstav,
+                Stavka = newStavka,
 
-                ContractDate = nstav.ContractDate,
-                ContractNumber = nstav.ContractNumber,
-                Department = nstav.Department,
-                BeginDate = nstav.Period.BeginDate,
-                EndDate = nstav.Period.EndDate,
-                ExtraMoney = nstav.ExtraMoney,
+                ContractDate = newStavka.ContractDate,
+                ContractNumber = newStavka.ContractNumber,
+                Department = newStavka.Department,
+                BeginDate = newStavka.Period.BeginDate,
+                EndDate = newStavka.Period.EndDate,
+                ExtraMoney = newStavka.ExtraMoney,
                 Job = job,
-                JobCharacter = nstav.JobCharacter,
-                JobType = nstav.JobType,
-                Money = nstav.Money,
+                JobCharacter = newStavka.JobCharacter,
+                JobType = newStavka.JobType,
+                Money = newStavka.Money,
                 OrderInfo = GetInfo(ord),
-                Rating = nstav.Rating,
-                Reason = nstav.Reason,
-                StavkaPercent = nstav.StavkaPercent,
-                TrialPeriod = nstav.TrialPeriod,
-                WorkerQualification = nstav.Qualification,
+                Rating = newStavka.Rating,
+                Reason = newStavka.Reason,
+                StavkaPercent = newStavka.StavkaPercent,
+                TrialPeriod = newStavka.TrialPeriod,
+                WorkerQualification = newStavka.Qualification,
 
 
                 OldContractDate = oldStavka.ContractDate,
@@ -130,7 +130,7 @@ namespace Server.Services.Orders
             // already has an identity.
             SaveOrder(baseOrder);
 
-            var workerToOrder = CreateWorkerToOrder(baseOrder, wrkr.Id);
+            var workerToOrder = CreateWorkerToOrder(baseOrder, worker.Id);
             WorkerToOrderDao.Save(workerToOrder);
 
             return dto;

@@ -44,14 +44,14 @@ namespace Server.Services.Orders
 
         // The record open on the order date is the one being closed. Its class type and study type
         // feed the new record, so it must be read before the new one is opened.
-        var step = StudentInClassDao.GetForStudent(dtoStudent.Id,
+        var sic = StudentInClassDao.GetForStudent(dtoStudent.Id,
               order.OrderInfo.OrderDate.Value);
-        step.OrderOut = order;
+        sic.OrderOut = order;
         // Closing on the order date makes the old period end exactly where the new one starts.
-        step.Period.EndDate = order.OrderInfo.OrderDate;
-        StudentInClassDao.Save(step);
+        sic.Period.EndDate = order.OrderInfo.OrderDate;
+        StudentInClassDao.Save(sic);
 
-        OpenStudentInClass(order, StudentDao.Get(dtoStudent.Id), calcClassType(step), step.StudyType);
+        OpenStudentInClass(order, StudentDao.Get(dtoStudent.Id), calcClassType(sic), sic.StudyType);
       }
     }
 

@@ -108,7 +108,7 @@ namespace Server.Services.Orders
             SaveOrder(moveOrder);
 
             //  2. При создании приказа для каждого выбранного ученика закрывается запись с состоянием в классе
-            var statToOrder = new List<StudentToOrder>();
+            var studentsToOrder = new List<StudentToOrder>();
             foreach (var student in dtoMove.Students)
             {
                 // The record active on the order date is the one closed. A record already carrying
@@ -125,16 +125,16 @@ namespace Server.Services.Orders
                 studentInClass.Period.EndDate = moveOrder.OrderInfo.OrderDate;
 
                 //  3. Создается новая запись с состоянием в классе, с периодом, начинающимся с даты приказа и классом, взятым из приказа
-                var medStud = StudentDao.Get(student.Id);
+                var dbStudent = StudentDao.Get(student.Id);
                 // Study type is carried over from the closed record, so a move never changes how
                 // the student is taught.
-                OpenStudentInClass(moveOrder, medStud, newSchoolClass, studentInClass.StudyType);
-                statToOrder.Add(CreateStudentToOrder(moveOrder, student.Id));
+                OpenStudentInClass(moveOrder, dbStudent, newSchoolClass, studentInClass.StudyType);
+                studentsToOrder.Add(CreateStudentToOrder(moveOrder, student.Id));
             }
 
             // Student-to-order links are saved together after the loop; they are what Cancel reads
             // to find the affected students.
-            SaveStudentInOrders(statToOrder);
+            SaveStudentInOrders(studentsToOrder);
 
             return dtoMove;
         }
@@ -152,7 +152,7 @@ namespace Server.Services.Orders
             foreach (var student in students)
             {
                 //вытащим запись класса, которая открылась приказом
-                var stud = StudentInClassDao.GetForStudentAndOrderIn(student.Id, order.Id);
+                var studentIn = StudentInClassDao.GetForStudentAndOrderIn(student.Id, order.Id);
 
                 // получим списки групп
                 var groups = StudentGroupDao.GetForStudent(student.Id, order.OrderInfo.OrderDate.Value);
@@ -161,10 +161,10 @@ namespace Server.Services.Orders
                 foreach (var studentGroup in groups)
                 {
                     //убираем запись из группы и сохраняем
-                    studentGroup.StudentInClasses.Remove(stud);
+                    studentGroup.StudentInClasses.Remove(studentIn);
                     StudentGroupDao.Save(studentGroup);
                 }
-                StudentInClassDao.Delete(stud);
+                StudentInClassDao.Delete(studentIn);
 
                 //Теперь нужно снова открыть запись, в которой была отметка о выписке приказом
                 var studentOut = StudentInClassDao.GetForStudentAndOrderOut(student.Id, order.Id);

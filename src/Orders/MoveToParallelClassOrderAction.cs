@@ -116,7 +116,7 @@ namespace Server.Services.Orders
             SaveOrder(moveOrder);
 
             //  2. При создании приказа для каждого выбранного ученика закрывается запись с состоянием в классе
-            var statToOrder = new List<StudentToOrder>();
+            var studentsToOrder = new List<StudentToOrder>();
             foreach (var student in dtoMove.Students)
             {
                 // Picks the record active on the order date; one that is already closed by an
@@ -132,13 +132,13 @@ namespace Server.Services.Orders
                 studentInClass.Period.EndDate = moveOrder.OrderInfo.OrderDate;
 
                 //  3. Создается новая запись с состоянием в классе, с периодом, начинающимся с даты приказа и классом, взятым из приказа
-                var medStud = StudentDao.Get(student.Id);
+                var dbStudent = StudentDao.Get(student.Id);
                 // Keeps the student's study type in the new class.
-                OpenStudentInClass(moveOrder, medStud, newSchoolClass, studentInClass.StudyType);
-                statToOrder.Add(CreateStudentToOrder(moveOrder, student.Id));
+                OpenStudentInClass(moveOrder, dbStudent, newSchoolClass, studentInClass.StudyType);
+                studentsToOrder.Add(CreateStudentToOrder(moveOrder, student.Id));
             }
 
-            SaveStudentInOrders(statToOrder);
+            SaveStudentInOrders(studentsToOrder);
 
             return dtoMove;
         }
@@ -156,7 +156,7 @@ namespace Server.Services.Orders
             foreach (var student in students)
             {
                 //вытащим запись класса, которая открылась приказом
-                var stud = StudentInClassDao.GetForStudentAndOrderIn(student.Id, order.Id);
+                var studentIn = StudentInClassDao.GetForStudentAndOrderIn(student.Id, order.Id);
 
                 // получим списки групп
                 var groups = StudentGroupDao.GetForStudent(student.Id, order.OrderInfo.OrderDate.Value);
@@ -164,10 +164,10 @@ namespace Server.Services.Orders
                 foreach (var studentGroup in groups)
                 {
                     //убираем запись из группы и сохраняем
-                    studentGroup.StudentInClasses.Remove(stud);
+                    studentGroup.StudentInClasses.Remove(studentIn);
                     StudentGroupDao.Save(studentGroup);
                 }
-                StudentInClassDao.Delete(stud);
+                StudentInClassDao.Delete(studentIn);
 
                 //Теперь нужно снова открыть запись, в которой была отметка о выписке приказом
                 var studentOut = StudentInClassDao.GetForStudentAndOrderOut(student.Id, order.Id);

@@ -42,15 +42,15 @@ namespace Server.Services.Orders.Worker {
 		}
 		//Получить информацию для отображения
 		public override DtoBaseOrder FillDtoWithInfo(DtoBaseOrder dtoOrder, BaseOrder order) {
-			DtoJobCancelledOrder dtoJobJobCancelledOrder = (DtoJobCancelledOrder)base.FillDtoWithInfo(dtoOrder, order);
+			DtoJobCancelledOrder dtoJobCancelledOrder = (DtoJobCancelledOrder)base.FillDtoWithInfo(dtoOrder, order);
 			JobCancelOrder finalOrder = (JobCancelOrder)order;
-			dtoJobJobCancelledOrder.CancelledDate = finalOrder.FireDate;
-			dtoJobJobCancelledOrder.CancelledReason = finalOrder.WhyFired;
-			dtoJobJobCancelledOrder.OrganDate = finalOrder.AgreementDate;
-			dtoJobJobCancelledOrder.Reason = finalOrder.Reason;
-			dtoJobJobCancelledOrder.OrganNumber = finalOrder.AgreementNumber;
-			dtoJobJobCancelledOrder.Stavka = ConverterService.ToDto(finalOrder.Stavka);
-			return dtoJobJobCancelledOrder;
+			dtoJobCancelledOrder.CancelledDate = finalOrder.FireDate;
+			dtoJobCancelledOrder.CancelledReason = finalOrder.WhyFired;
+			dtoJobCancelledOrder.OrganDate = finalOrder.AgreementDate;
+			dtoJobCancelledOrder.Reason = finalOrder.Reason;
+			dtoJobCancelledOrder.OrganNumber = finalOrder.AgreementNumber;
+			dtoJobCancelledOrder.Stavka = ConverterService.ToDto(finalOrder.Stavka);
+			return dtoJobCancelledOrder;
 		}
 
 		/// <summary>
@@ -65,9 +65,9 @@ namespace Server.Services.Orders.Worker {
 			StavkaDao.Save(stavka);
 			//заканчиваем все совместительства сотрудника
 			var listStavka = StavkaDao.GetAllOpenStavks(workerId, dtoSuggested.CancelledDate.Value).Where(t => t.JobType == JobType.ExtraJob);
-			foreach (Stavka studerObject in listStavka) {
-				studerObject.Period.EndDate = dtoSuggested.CancelledDate;
-				StavkaDao.Save(studerObject);
+			foreach (Stavka extraStavka in listStavka) {
+				extraStavka.Period.EndDate = dtoSuggested.CancelledDate;
+				StavkaDao.Save(extraStavka);
 			}
 
 			// Post details are copied into the order so it still shows them if the post changes
