@@ -30,8 +30,8 @@ namespace Server.Services.Orders {
 			return dtoOrder;
 		}
 
-		protected virtual void SaveWorkerInOrders(IList<WorkerToOrder> WorkerToOrders) {
-			WorkerToOrderDao.SaveAll(WorkerToOrders);
+		protected virtual void SaveWorkerInOrders(IList<WorkerToOrder> workerToOrders) {
+			WorkerToOrderDao.SaveAll(workerToOrders);
 		}
 	}
 }

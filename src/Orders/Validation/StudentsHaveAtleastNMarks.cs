@@ -46,22 +46,22 @@ namespace Server.Services.Orders.Validation
             var result = new ErrorList();
             foreach (DtoOrderStudent student in ((DtoStudentOrder) context.DtoBaseOrder).Students)
             {
-                long anotherCnt;
+                long markCount;
                 // A null markValues selects the unrestricted count; a non-null list, even an empty
                 // one, goes through CountMarksByLessonType.
                 if (markValues == null)
                 {
-                    anotherCnt = context.DaoContainer.LessonDao.CountMarks(
+                    markCount = context.DaoContainer.LessonDao.CountMarks(
                         student.Id, markType, context.DtoBaseOrder.OrderInfo.Date);
                 }
                 else
                 {
-                    anotherCnt = context.DaoContainer.LessonDao.CountMarksByLessonType(
+                    markCount = context.DaoContainer.LessonDao.CountMarksByLessonType(
                         student.Id, markType, context.DtoBaseOrder.OrderInfo.Date, markValues);
                 }
                 // Every short student gets an error; the loop does not stop early. With count 0 or
                 // less no one fails.
-                if (anotherCnt < count)
+                if (markCount < count)
                 {
                     // Argument order is swapped in the format: {1} is the count and {0} the error
                     // text, giving e.g. "at least 3 <errorString>".

@@ -101,11 +101,11 @@ namespace Server.Services.Orders.Validation
 
 		public override int GetHashCode()
 		{
-			int num = base.GetHashCode();
+			int hash = base.GetHashCode();
 			// Multiplier 29 mixes fields in the same order as Equals compares them.
-			num = 29 * num + this.studyType.GetHashCode();
-			num = 29 * num + this.shouldHave.GetHashCode();
-			return num;
+			hash = 29 * hash + this.studyType.GetHashCode();
+			hash = 29 * hash + this.shouldHave.GetHashCode();
+			return hash;
 		}
 	}
 }

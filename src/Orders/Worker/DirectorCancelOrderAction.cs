@@ -18,8 +18,8 @@ namespace Server.Services.Orders.Worker {
 			Job postOfBoss = DictionaryDao.GetJob(1L);
 			// Overrides the post in the blank order with the head's post, so Do dismisses from
 			// that post.
-			Stavka BossStavka = StavkaDao.GetStavkaByJob(sug.Workers[0].WorkerId, postOfBoss.PositionName, ContextService.Now);
-			sug.Stavka = ConverterService.ToDto(BossStavka);
+			Stavka bossStavka = StavkaDao.GetStavkaByJob(sug.Workers[0].WorkerId, postOfBoss.PositionName, ContextService.Now);
+			sug.Stavka = ConverterService.ToDto(bossStavka);
 			return sug;
 		}
 
