@@ -51,7 +51,7 @@ namespace Server.Services.Orders
             return dtoCanc;
         }
 
-           public override DtoBaseOrder FillDtoWithInfo(DtoBaseOrder dtoOrder, BaseOrder order)
+        public override DtoBaseOrder FillDtoWithInfo(DtoBaseOrder dtoOrder, BaseOrder order)
         {
             base.FillDtoWithInfo(dtoOrder, order);
 

@@ -14,8 +14,8 @@ namespace Server.Services.Orders.Validation
 
 		public override ErrorList Validate(ValidationContext context)
 		{
-      var errorList = new ErrorList();
-      
+			var errorList = new ErrorList();
+			
 			// Issuing orders is allowed only when the current server is of type ОУ; every other
 			// server type gets one error.
 			if (context.DaoContainer.ServerInfo.ServerType != ApplicationServerType.ОУ)

@@ -47,7 +47,7 @@ namespace Server.Services.Orders.Validation
 			// Without the privilege, the list holds exactly one error.
 			if (!hasPrivilege) return errorList.AddError("Недостаточно привилегий");
 			return errorList;
-	}
+		}
 	}
 
 
