@@ -19,7 +19,7 @@ namespace Server.Services.Orders
         /// <summary>
         /// Matches the digits at the end of a string.
         /// </summary>
-        private readonly Regex r = new Regex(@"\d+$");
+        private readonly Regex trailingDigits = new Regex(@"\d+$");
 
         public OrderCancelOrderAction()
             : base(OrderType.OrderCancel)
@@ -51,7 +51,7 @@ namespace Server.Services.Orders
             return dtoCanc;
         }
 
-           public override DtoBaseOrder FillDtoWithInfo(DtoBaseOrder dtoOrder, BaseOrder order)
+        public override DtoBaseOrder FillDtoWithInfo(DtoBaseOrder dtoOrder, BaseOrder order)
         {
             base.FillDtoWithInfo(dtoOrder, order);
 
