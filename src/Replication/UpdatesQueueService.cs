@@ -29,7 +29,7 @@ namespace Server.Services.Replication
             using (RWLock.Write(this.queueLockSlim))
             {
                 QueuePersister.Load(this.queue);
-            };
+            }
 
             while (true)
             {
